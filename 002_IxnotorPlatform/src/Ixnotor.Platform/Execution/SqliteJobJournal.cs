@@ -1,0 +1,6 @@
+using Ixnotor.Core.Events;
+using System.Text.Json;
+
+namespace Ixnotor.Platform.Execution;
+
+public sealed record UndoOutcome(IReadOnlyList<(Guid ActionId, string Message)> Results, Exception? FirstError);

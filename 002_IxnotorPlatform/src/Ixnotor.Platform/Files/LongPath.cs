@@ -1,0 +1,22 @@
+using System.Runtime.InteropServices;
+
+namespace Ixnotor.Platform.Files;
+
+public static partial class LongPath
+{
+    public static string Of(string path)
+    {
+        var normalized = Ixnotor.Core.Files.WindowsPath.Normalize(path);
+        if (!OperatingSystem.IsWindows()) return normalized;
+        var buffer = new char[1024];
+        var length = GetLongPathNameW(normalized, buffer, (uint)buffer.Length);
+        if (length == 0 || length >= buffer.Length) return normalized;
+        return Ixnotor.Core.Files.WindowsPath.Normalize(new string(buffer, 0, (int)length));
+    }
+
+    [LibraryImport("kernel32.dll", EntryPoint = "GetLongPathNameW", StringMarshalling = StringMarshalling.Utf16)]
+    private static partial uint GetLongPathNameW(
+        string shortPath,
+        [Out] char[] longPath,
+        uint bufferLength);
+}
