@@ -12,7 +12,7 @@ public sealed record LeftoverGuards
     public IReadOnlySet<string> EmptiedByTidy { get; init; } =
         new HashSet<string>(WindowsPath.Comparer);
 
-    public IInstallerInspector Installers { get; init; } = new InstallerInspector();
+    public IInstallerInspector? Installers { get; init; }
 
     public DateTimeOffset Now { get; init; } = DateTimeOffset.UtcNow;
 }

@@ -308,7 +308,7 @@ public static partial class Leftovers
             var current = item.Kind switch
             {
                 LeftoverKind.EmptyFolder => EmptyFolder(item.Path, item.RootPath, guards),
-                LeftoverKind.DuplicateCopy => DuplicateCopy(item.Path, item.OriginalPath, item.RootPath, guards.Now, null),
+                LeftoverKind.DuplicateCopy => DuplicateCopy(item.Path, item.OriginalPath ?? "", item.RootPath, guards.Now, null),
                 LeftoverKind.ExtractedArchive => ExtractedArchive(item.Path, item.RootPath, guards.Now),
                 LeftoverKind.InstalledInstaller => guards.Installers is { } inspector ? InstalledInstaller(item.Path, item.RootPath, guards.Now, inspector) : null,
                 _ => null,

@@ -20,7 +20,7 @@ public sealed record ProjectContext(
     bool IsInProject,
     string? ProjectRootPath,
     bool IsBuildArtifact,
-    bool? IsGitTracked,
+    bool? IsGitTracked = null,
     string? UncertainFolderPath = null)
 {
     /// <summary>

@@ -24,7 +24,6 @@ public static class UndoPlanner
 
     public static bool IsReversible(RuleActionKind kind)
     {
-        return kind is not (RuleActionKind.DeletePermanently or RuleActionKind.Summarize or RuleActionKind.Translate
-            or RuleActionKind.Tag or RuleActionKind.FinalizeSubtree);
+        return kind is not RuleActionKind.DeletePermanently;
     }
 }

@@ -19,7 +19,7 @@ public sealed record LicenseState
         return trimmed.Length > 4 ? trimmed[^4..] : trimmed;
     }
 
-    public LicenseStatus Status { get; init; } = LicenseStatus.Inactive;
+    public LicenseStatus Status { get; init; } = LicenseStatus.NotActivated;
     public string? KeyLast4 { get; init; }
     public string? KeyId { get; init; }
     public string? InstanceId { get; init; }
@@ -69,7 +69,7 @@ public sealed record LicenseState
     /// <summary>A failed re-check short of a verdict (outage, refused request): <c>.Unreachable</c> — or backing to bare <c>.Inactive</c> when there is nothing to hold onto.</summary>
     public LicenseState UnreachableAt(string message) => this with
     {
-        Status = HasActivatedRecord ? LicenseStatus.Unreachable : LicenseStatus.Inactive,
+        Status = HasActivatedRecord ? LicenseStatus.NetworkIssue : LicenseStatus.NotActivated,
         Message = message,
     };
 }

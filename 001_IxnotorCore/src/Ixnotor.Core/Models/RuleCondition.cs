@@ -25,7 +25,7 @@ public static class RuleKindSupport
 
 	/// <summary>Whether the action runs a script.</summary>
 	public static bool IsScriptAction(this RuleActionKind kind) =>
-		kind is RuleActionKind.RunShellScript or RuleActionKind.RunAppleScript or RuleActionKind.RunAutomatorWorkflow;
+		kind is RuleActionKind.RunShellScript or RuleActionKind.RunAppleScript or RuleActionKind.RunJavaScriptAutomation;
 
 	/// <summary>Whether the action runs a script or a shortcut.</summary>
 	public static bool IsAutomationAction(this RuleActionKind kind) =>
@@ -33,14 +33,14 @@ public static class RuleKindSupport
 
 	/// <summary>Whether the action changes a file's tags.</summary>
 	public static bool IsTagAction(this RuleActionKind kind) =>
-		kind is RuleActionKind.AssignFinderTag or RuleActionKind.RemoveTag;
+		kind is RuleActionKind.AssignFinderTag or RuleActionKind.AssignLocalTag;
 
 	/// <summary>Whether an exclusion of this kind accepts several values; a folder path takes a single one.</summary>
 	public static bool SupportsMultipleValues(this ExclusionKind kind) => kind != ExclusionKind.FolderPath;
 
 	/// <summary>Whether the action is risky to run unattended in the background: deleting, trashing, scripts and shortcuts.</summary>
 	public static bool IsHighRiskForBackgroundExecution(this RuleActionKind kind) =>
-		kind is RuleActionKind.DeleteFile or RuleActionKind.MoveToTrash || kind.IsAutomationAction();
+		kind is RuleActionKind.DeletePermanently or RuleActionKind.MoveToTrash || kind.IsAutomationAction();
 
 	/// <summary>Whether a condition of this kind can be evaluated on Windows.</summary>
 	public static bool IsSupportedOnWindows(this RuleConditionKind kind) => kind != RuleConditionKind.FinderTag;
@@ -49,7 +49,7 @@ public static class RuleKindSupport
 	public static bool IsSupportedOnWindows(this RuleActionKind kind) =>
 		!(kind is RuleActionKind.AssignFinderTag
 			or RuleActionKind.RunAppleScript
-			or RuleActionKind.RunAutomatorWorkflow
+			or RuleActionKind.RunJavaScriptAutomation
 			or RuleActionKind.RunShortcut);
 }
 
@@ -128,4 +128,56 @@ public sealed record RuleCondition
 	[JsonRequired]
 	[JsonPropertyName("isNegated")]
 	public bool IsNegated { get; init; }
+}
+
+/// <summary>A group of conditions combined by its own match mode; the group counts as one part of the rule.</summary>
+public sealed record RuleConditionGroup
+{
+	/// <summary>The group's identity.</summary>
+	[JsonPropertyName("id")]
+	public Guid Id { get; init; } = Guid.NewGuid();
+
+	/// <summary>How the group's conditions combine.</summary>
+	[JsonPropertyName("matchMode")]
+	public RuleMatchMode MatchMode { get; init; }
+
+	/// <summary>The group's conditions.</summary>
+	[JsonPropertyName("conditions")]
+	public IReadOnlyList<RuleCondition> Conditions { get; init; } = [];
+}
+
+/// <summary>One further action a rule runs after its main action.</summary>
+public sealed record RuleActionStep
+{
+	/// <summary>The step's identity.</summary>
+	[JsonPropertyName("id")]
+	public Guid Id { get; init; } = Guid.NewGuid();
+
+	/// <summary>What the step does.</summary>
+	[JsonPropertyName("kind")]
+	public RuleActionKind Kind { get; init; }
+
+	/// <summary>The step's target folder, template, tag or script.</summary>
+	[JsonPropertyName("value")]
+	public string Value { get; init; } = "";
+}
+
+/// <summary>Files a rule (or every rule) leaves alone.</summary>
+public sealed record ExclusionRule
+{
+	/// <summary>The exclusion's identity.</summary>
+	[JsonPropertyName("id")]
+	public Guid Id { get; init; } = Guid.NewGuid();
+
+	/// <summary>Whether the exclusion applies.</summary>
+	[JsonPropertyName("isEnabled")]
+	public bool IsEnabled { get; init; } = true;
+
+	/// <summary>What the exclusion compares.</summary>
+	[JsonPropertyName("kind")]
+	public ExclusionKind Kind { get; init; }
+
+	/// <summary>The value the exclusion compares against.</summary>
+	[JsonPropertyName("value")]
+	public string Value { get; init; } = "";
 }

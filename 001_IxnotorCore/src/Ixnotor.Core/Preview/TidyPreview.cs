@@ -209,7 +209,7 @@ public sealed record TidyPreview(
     {
         var sourceParent = WindowsPath.GetDirectoryName(plan.SourcePath);
         var destParent = WindowsPath.GetDirectoryName(plan.DestinationPath);
-        var landsSomewhere = plan.ActionKind is RuleActionKind.Move or RuleActionKind.Copy or RuleActionKind.RenameAndMove or RuleActionKind.CompressToArchive;
+        var landsSomewhere = plan.ActionKind is RuleActionKind.MoveToFolder or RuleActionKind.CopyToFolder or RuleActionKind.ArchiveToFolder or RuleActionKind.CompressToArchive;
         if (landsSomewhere && !WindowsPath.AreEqual(sourceParent, destParent))
         {
             return (WindowsPath.Normalize(destParent), DisplayName(destParent, folderPath));

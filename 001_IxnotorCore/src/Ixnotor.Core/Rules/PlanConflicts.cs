@@ -94,6 +94,6 @@ public static class PlanConflictDetector
             return null;
         }
 
-        return new PlanConflict(plan.Id, plan.File.Name, original, UniqueDestination(original, reserved, pathExists), onDisk ? ConflictKind.ExistingFile : ConflictKind.DuplicateInPlan);
+        return new PlanConflict(plan.Id, plan.File.Name, original, UniqueDestination(original, reserved, pathExists), onDisk ? ConflictKind.DestinationExistsOnDisk : ConflictKind.ReservedByEarlierPlan);
     }
 }

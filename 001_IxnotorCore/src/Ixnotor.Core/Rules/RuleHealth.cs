@@ -3,6 +3,7 @@ using Ixnotor.Core.Models;
 
 namespace Ixnotor.Core.Rules;
 
+/// <summary>规则健康检查发现的严重程度。</summary>
 public enum RuleHealthSeverity
 {
     Warning,
@@ -92,7 +93,7 @@ public static class RuleHealth
             var value = steps[stepIndex].Value.Trim();
             switch (steps[stepIndex].Kind)
             {
-                case RuleActionKind.Move or RuleActionKind.Copy:
+                case RuleActionKind.MoveToFolder or RuleActionKind.CopyToFolder:
                     if (value.Trim(['/', '\\', ' ']).Length == 0)
                     {
                         issues.Add(new(
@@ -102,8 +103,8 @@ public static class RuleHealth
                             StepCount: steps.Count));
                     }
                     break;
-                case RuleActionKind.Rename or RuleActionKind.TextReplace or RuleActionKind.InsertText
-                    or RuleActionKind.EraseText:
+                case RuleActionKind.RunShellScript or RuleActionKind.RunAppleScript or RuleActionKind.RunJavaScriptAutomation
+                    or RuleActionKind.RunShortcut:
                     if (value.Length == 0)
                     {
                         issues.Add(new(
@@ -126,8 +127,5 @@ public static class RuleHealth
         return issues;
     }
 
-    public static bool RequiresNumber(RuleConditionKind kind) => kind
-        is RuleConditionKind.NameLengthAtMost or RuleConditionKind.NameLengthAtLeast
-        or RuleConditionKind.ModifiedAfterDays or RuleConditionKind.ModifiedBeforeDays
-        or RuleConditionKind.CreatedAfterDays or RuleConditionKind.CreatedBeforeDays;
+    public static bool RequiresNumber(RuleConditionKind kind) => kind.RequiresValue() && !kind.SupportsMultipleValues();
 }

@@ -52,7 +52,7 @@ public static partial class IxnotorLocalizer
     };
 
     public static IxnotorLanguage Resolve(IxnotorLanguage language) =>
-        language != IxnotorLanguage.Auto ? language : LanguageFor(CultureInfo.CurrentUICulture.Name);
+        language != IxnotorLanguage.System ? language : LanguageFor(CultureInfo.CurrentUICulture.Name);
 
     public static string Text(string key, IxnotorLanguage language)
     {

@@ -102,7 +102,7 @@ public sealed class RuleEngine
 
                 matchedRule = true;
                 AppendWithinLimit(Plans(file, compiledRule, includeMatchExplanations), result);
-                if (rule.ConflictStrategy == ConflictStrategy.Stop)
+                if (rule.ConflictStrategy == RuleConflictStrategy.StopAfterMatch)
                     break;
             }
 
@@ -452,8 +452,9 @@ public sealed class RuleEngine
     private static bool IsExecutablePlan(OrganizationPlan plan)
     {
         return !string.Equals(plan.SourcePath, plan.DestinationPath, WindowsPath.Comparison)
-            || plan.ActionKind is RuleActionKind.DelayedDeleteCandidate or RuleActionKind.PermanentlyRemove
-            or RuleActionKind.RenameWithDate or RuleActionKind.RenameWithTemplate
+            || plan.ActionKind is RuleActionKind.DeletePermanently or RuleActionKind.AssignLocalTag or RuleActionKind.AssignFinderTag
+            || plan.ActionKind is RuleActionKind.RenameWithDate or RuleActionKind.RenameWithTemplate
+                && !string.Equals(plan.SourcePath, plan.DestinationPath, StringComparison.Ordinal)
             || plan.ActionKind.IsAutomationAction();
     }
 
@@ -706,7 +707,7 @@ public sealed class RuleEngine
         Dictionary<string, bool> projectDirectoryCache)
     {
         // Smart suggestions skip these categories.
-        if (file.Category is FileCategory.Source or FileCategory.Version) return null;
+        if (file.Category is FileCategory.Code) return null;
 
         // Suggestions apply only to files directly inside a watched folder.
         if (!string.Equals(context.DirectoryPath, context.MonitoredFolderPath, WindowsPath.Comparison)) return null;

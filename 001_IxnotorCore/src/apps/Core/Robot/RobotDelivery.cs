@@ -15,7 +15,7 @@ public static class RobotDelivery
     public static double Stagger(int load) => load <= 8 ? LandingGap : 0.05;
 
     /// <summary>目标位于桌面下至少两层时，返回桌面上包含它的那个顶层文件夹；否则返回 null。</summary>
-    public static string HoldingFolder(string destination, string desktop)
+    public static string? HoldingFolder(string destination, string desktop)
     {
         var parent = WindowsPath.Normalize(desktop).TrimEnd('\\');
         var target = WindowsPath.Normalize(destination);

@@ -3,7 +3,7 @@ namespace Ixnotor.Core.Files;
 /// <summary>查询安装包对应的已安装产品。</summary>
 public interface IInstallerInspector
 {
-    InstalledProduct InstalledFor(string installerPath, long size, DateTimeOffset modifiedAt);
+    InstalledProduct? InstalledFor(string installerPath, long size, DateTimeOffset modifiedAt);
 }
 
 /// <summary>项目判定需要的唯一能力：在一个具体目录上查询名字、存在性与文件开头的文本。</summary>

@@ -59,7 +59,7 @@ public static class FileClassifier
         _ => "其他",
     };
 
-    public static bool ShouldSkipDirectory(string name, bool? inProject) => inProject switch
+    public static bool ShouldSkipDirectory(string name, bool? inProject = null) => inProject switch
     {
         true => SkippedDirectoryNamesInProjects.Contains(name),
         false => false,
