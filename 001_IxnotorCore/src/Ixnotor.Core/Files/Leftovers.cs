@@ -17,7 +17,7 @@ public static partial class Leftovers
 
     private const FileAttributes RecallOnOpen = (FileAttributes)0x40000;
     private const FileAttributes RecallOnDataAccess = (FileAttributes)0x400000;
-    private const FileAttributes CloudOnly = FileAttributes.Offline | RecallOnOpen | RecallOnDataAccess;
+    public const FileAttributes CloudOnly = FileAttributes.Offline | RecallOnOpen | RecallOnDataAccess;
 
     private static readonly HashSet<string> Housekeeping = new(StringComparer.OrdinalIgnoreCase) { "Thumbs.db", ".DS_Store" };
 

@@ -466,6 +466,11 @@ public static partial class DesktopIcons {
     );
   }
 
+  // The shell's window list (CLSID_ShellWindows), cast to IShellWindows.
+  [ComImport]
+  [Guid("9BA05972-F6A8-11CF-A442-00A0C90A8F39")]
+  class ShellWindows { }
+
   [ComImport]
   [Guid("85CB6900-4D95-11CF-960C-0080C7F4EE85")]
   [InterfaceType(ComInterfaceType.InterfaceIsDual)]

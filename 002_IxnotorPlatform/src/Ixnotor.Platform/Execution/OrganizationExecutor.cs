@@ -39,7 +39,7 @@ public sealed class OrganizationExecutor
             OperationLog log;
             if (cancellationToken.IsCancellationRequested)
             {
-                log = Log(plan, origin, batchId, snapshotId, OperationLogOutcome.Cancelled, plan.DestinationPath);
+                log = Log(plan, origin, batchId, snapshotId, OperationLogOutcome.Interrupted, plan.DestinationPath);
             }
             else if (outcome.IsSkipped)
             {
@@ -59,7 +59,7 @@ public sealed class OrganizationExecutor
                 try
                 {
                     var landedAt = Apply(plan);
-                    log = Log(plan, origin, batchId, snapshotId, OperationLogOutcome.Success, landedAt);
+                    log = Log(plan, origin, batchId, snapshotId, OperationLogOutcome.Completed, landedAt);
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException)
                 {
@@ -80,22 +80,22 @@ public sealed class OrganizationExecutor
         var source = plan.SourcePath;
         switch (plan.ActionKind)
         {
-            case RuleActionKind.Move:
-            case RuleActionKind.Rename:
-            case RuleActionKind.Archive:
-            case RuleActionKind.ToolboxAdd:
+            case RuleActionKind.MoveToFolder:
+            case RuleActionKind.RenameWithDate:
+            case RuleActionKind.ArchiveToFolder:
+            case RuleActionKind.RenameWithTemplate:
                 RequireFile(source);
                 var movedDestination = FreePath(plan.DestinationPath);
                 Directory.CreateDirectory(WindowsPath.GetDirectoryName(movedDestination));
                 File.Move(source, movedDestination, overwrite: false);
                 return movedDestination;
-            case RuleActionKind.Copy:
+            case RuleActionKind.CopyToFolder:
                 RequireFile(source);
                 var copiedDestination = FreePath(plan.DestinationPath);
                 Directory.CreateDirectory(WindowsPath.GetDirectoryName(copiedDestination));
                 File.Copy(source, copiedDestination, overwrite: false);
                 return copiedDestination;
-            case RuleActionKind.Compress:
+            case RuleActionKind.CompressToArchive:
                 RequireFile(source);
                 var compressedDestination = FreePath(plan.DestinationPath);
                 Directory.CreateDirectory(WindowsPath.GetDirectoryName(compressedDestination));
@@ -105,17 +105,22 @@ public sealed class OrganizationExecutor
                 }
 
                 return compressedDestination;
-            case RuleActionKind.Recycle:
+            case RuleActionKind.MoveToTrash:
                 if (!PathExists(source)) throw new FileNotFoundException("The file is no longer there.", source);
                 return RecycleBin.Recycle(source).DataPath;
-            case RuleActionKind.Delete:
+            case RuleActionKind.DeletePermanently:
                 RequireFile(source);
                 File.Delete(source);
                 return source;
-            case RuleActionKind.Notify:
+            // Tags are written by the session's tag book once the run is logged; the file itself stays.
+            case RuleActionKind.AssignLocalTag:
+            case RuleActionKind.AssignFinderTag:
                 return source;
-            case RuleActionKind.Script:
+            case RuleActionKind.RunShellScript:
                 throw new NotSupportedException("PowerShell actions are not available in this version yet.");
+            case RuleActionKind.RunAppleScript:
+            case RuleActionKind.RunJavaScriptAutomation:
+            case RuleActionKind.RunShortcut:
             default:
                 throw new NotSupportedException("This action only exists on the Mac.");
         }
@@ -149,15 +154,15 @@ public sealed class OrganizationExecutor
         var step = UndoPlanner.StepFor(log);
         switch (step.Kind)
         {
-            case UndoStepKind.Rename:
+            case UndoStepKind.MoveBack:
                 RequireFile(step.From);
                 var restoredName = FreePath(step.To);
                 Directory.CreateDirectory(WindowsPath.GetDirectoryName(restoredName));
                 File.Move(step.From, restoredName, overwrite: false);
                 return restoredName;
-            case UndoStepKind.RestoreFromRecycle:
+            case UndoStepKind.RestoreFromRecycleBin:
                 return RecycleBin.Restore(step.From, step.To);
-            case UndoStepKind.TrashCopy:
+            case UndoStepKind.RecycleCopy:
                 RequireFile(step.From);
                 RecycleBin.Recycle(step.From);
                 return step.To;
@@ -176,8 +181,8 @@ public sealed class OrganizationExecutor
         SourcePath = plan.SourcePath,
         DestinationPath = destination,
         Summary = plan.Note,
-        CanUndo = outcome == OperationLogOutcome.Success && UndoPlanner.IsReversible(plan.ActionKind),
-        SnapshotId = outcome == OperationLogOutcome.Success ? snapshotId : null,
+        CanUndo = outcome == OperationLogOutcome.Completed && UndoPlanner.IsReversible(plan.ActionKind),
+        SnapshotId = outcome == OperationLogOutcome.Completed ? snapshotId : null,
         ExecutionBatchId = batchId,
         RuleId = plan.Rule?.Id,
         RuleName = plan.Rule?.Name,

@@ -1,4 +1,3 @@
-using Ixnotor.Core.Events;
 using System.Text.Json;
 
 namespace Ixnotor.Platform.Execution;

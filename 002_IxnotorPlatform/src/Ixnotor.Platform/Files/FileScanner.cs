@@ -88,7 +88,7 @@ public sealed class FileScanner
 
             if (entry is DirectoryInfo directoryInfo)
             {
-                if (!includesSubfolders || FileClassifier.ShouldSkipDirectory(directoryInfo.Name)) continue;
+                if (!includesSubfolders || FileClassifier.ShouldSkipDirectory(directoryInfo.Name, null)) continue;
                 var child = WindowsPath.Normalize(directoryInfo.FullName);
                 var childProject = ProjectContextFor(child, root);
                 // Build artifacts inside a Project are noise even when the folder name is not known.
@@ -133,8 +133,8 @@ public sealed class FileScanner
     {
         var position = (string path) =>
             !WindowsPath.AreEqual(path, root) && WindowsPath.IsSameOrInside(path, root)
-                ? ProjectPosition.Descendant
-                : ProjectPosition.Root;
+                ? ProjectPosition.Inside
+                : ProjectPosition.RootOrAbove;
         var ancestors = ProjectDetector.Ancestors(root, _ancestorCeiling).Reverse().ToList();
         var descendants = new List<string>();
         for (var current = WindowsPath.Normalize(directory); WindowsPath.IsSameOrInside(current, root); current = WindowsPath.GetDirectoryName(current))
@@ -147,13 +147,13 @@ public sealed class FileScanner
         descendants.Reverse();
 
         var candidates = ancestors.Concat(descendants).ToList();
-        var anchorDirectory = candidates.FirstOrDefault(path => VerdictFor(path, position(path)) == ProjectVerdict.Anchor);
+        var anchorDirectory = candidates.FirstOrDefault(path => VerdictFor(path, position(path)) == ProjectVerdict.Project);
         if (anchorDirectory is null)
         {
-            var safeguardDirectory = candidates.FirstOrDefault(path => VerdictFor(path, position(path)) == ProjectVerdict.Safeguard);
+            var safeguardDirectory = candidates.FirstOrDefault(path => VerdictFor(path, position(path)) == ProjectVerdict.Uncertain);
             return safeguardDirectory is not null ? ProjectContext.None with { UncertainFolderPath = safeguardDirectory } : ProjectContext.None;
         }
-        return new ProjectContext(true, anchorDirectory, FileClassifier.IsInsideBuildArtifact(directory, anchorDirectory));
+        return new ProjectContext(true, anchorDirectory, FileClassifier.IsInsideBuildArtifact(directory, anchorDirectory), null);
     }
 
     private ProjectVerdict VerdictFor(string directory, ProjectPosition position)
@@ -168,7 +168,7 @@ public sealed class FileScanner
     }
 
     public bool IsProjectDirectory(string directory) =>
-        VerdictFor(WindowsPath.Normalize(directory), ProjectPosition.Root) == ProjectVerdict.Anchor;
+        VerdictFor(WindowsPath.Normalize(directory), ProjectPosition.RootOrAbove) == ProjectVerdict.Project;
 
     private ProjectContext WithGitStatus(ProjectContext project, string filePath)
     {

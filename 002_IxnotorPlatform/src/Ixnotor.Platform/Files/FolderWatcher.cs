@@ -44,7 +44,7 @@ public sealed class FolderWatcher : IDisposable
             InternalBufferSize = 64 * 1024
         };
         watcher.Created += (_, args) => Enqueue(args.FullPath, root, FileChangeKind.Created);
-        watcher.Changed += (_, args) => Enqueue(args.FullPath, root, FileChangeKind.Modified);
+        watcher.Changed += (_, args) => Enqueue(args.FullPath, root, FileChangeKind.Changed);
         watcher.Renamed += (_, args) => Enqueue(args.FullPath, root, FileChangeKind.Renamed);
         watcher.Error += (_, _) => RescanNeeded?.Invoke(root);
         watcher.EnableRaisingEvents = true;

@@ -95,7 +95,7 @@ public sealed partial class IxnotorSession : IDisposable
 
         RelocalizeBuiltInRules();
         this._scanner = new FileScanner(
-            notProjectRoots: () => Settings.NotProjectFolders.ToList());
+            notProjects: () => Settings.NotProjectFolders.ToList());
 
         this._tags = LocalTagBook.FromJson(
             File.Exists(paths.LocalTagsPath) ? File.ReadAllText(paths.LocalTagsPath) : null);
@@ -124,7 +124,7 @@ public sealed partial class IxnotorSession : IDisposable
 
     /// <summary>Whether any rule reasons about duplicates; only then does a scan look for them.</summary>
     public bool NeedsDuplicateAnalysis =>
-        Rules.Any(rule => rule.IsEnabled && rule.AllConditionKinds.Contains(RuleConditionKind.Duplicate));
+        Rules.Any(rule => rule.IsEnabled && rule.AllConditionKinds.Contains(RuleConditionKind.IsDuplicateFile));
 
     private static IReadOnlySet<string> DuplicatePaths(IEnumerable<FileRecord> files, CancellationToken cancellationToken) =>
         DuplicateDetector.FindDuplicates(files, cancellationToken)
@@ -134,7 +134,7 @@ public sealed partial class IxnotorSession : IDisposable
     /// <summary>Whether any rule looks inside files.</summary>
     public bool NeedsContentSearch =>
         Rules.Any(rule => rule.IsEnabled &&
-                          rule.AllConditionKinds.Contains(RuleConditionKind.Content));
+                          rule.AllConditionKinds.Contains(RuleConditionKind.ContentContains));
 
     /// <summary>
     /// Extracts text from every file a content rule can read. Cached by size and modification time,
@@ -188,7 +188,7 @@ public sealed partial class IxnotorSession : IDisposable
     /// </summary>
     public bool NeedsSourceApplication =>
         Rules.Any(rule => rule.IsEnabled &&
-                          rule.AllConditionKinds.Contains(RuleConditionKind.SourceDomain));
+                          rule.AllConditionKinds.Contains(RuleConditionKind.SourceApplication));
 
     public void UpdateSettings(Func<AppSettings, AppSettings> change)
     {
@@ -288,7 +288,7 @@ public sealed partial class IxnotorSession : IDisposable
     }
 
     public IReadOnlyList<ExclusionRule> KeptPlaces =>
-        Exclusions.Where(exclusion => exclusion.Kind == ExclusionKind.Folder).ToList();
+        Exclusions.Where(exclusion => exclusion.Kind == ExclusionKind.FolderPath).ToList();
 
     public void AddFolder(string path)
     {
@@ -355,7 +355,7 @@ public sealed partial class IxnotorSession : IDisposable
         string normalized = LongPath.Of(path);
         if (KeptPlaces.Any(kept => WindowsPath.AreEqual(kept.Value, normalized))) return;
         UpdateRules(Rules, Exclusions
-            .Append(new ExclusionRule { Kind = ExclusionKind.Folder, Value = normalized })
+            .Append(new ExclusionRule { Kind = ExclusionKind.FolderPath, Value = normalized })
             .ToList());
     }
 
@@ -452,7 +452,7 @@ public sealed partial class IxnotorSession : IDisposable
     {
         string ext = extension.Trim().ToLowerInvariant();
         if (ext.Length == 0) return;
-        if (Rules.Any(rule => rule.ConditionKind == RuleConditionKind.Extension &&
+        if (Rules.Any(rule => rule.ConditionKind == RuleConditionKind.FileExtension &&
                               string.Equals(rule.ConditionValue.Trim(), ext, StringComparison.OrdinalIgnoreCase)))
             return;
         UpdateRules(Rules
@@ -539,7 +539,7 @@ public sealed partial class IxnotorSession : IDisposable
         {
             files = EnabledFolders.SelectMany(folder => _scanner.Scan(folder.Path,
                     ScansSubfolders || rule.IncludesSubfolders, int.MaxValue, cancellationToken, null,
-                    NeedsSourceApplication || rule.AllConditionKinds.Contains(RuleConditionKind.SourceDomain)))
+                    NeedsSourceApplication || rule.AllConditionKinds.Contains(RuleConditionKind.SourceApplication)))
                 .ToList();
         }
         finally
@@ -549,11 +549,11 @@ public sealed partial class IxnotorSession : IDisposable
 
         List<OrganizationRule> rules = Rules.Select(other => other.Id == ruleId ? rule : other).ToList();
         IReadOnlySet<string> duplicates =
-            rule.AllConditionKinds.Contains(RuleConditionKind.Duplicate) && !NeedsDuplicateAnalysis
+            rule.AllConditionKinds.Contains(RuleConditionKind.IsDuplicateFile) && !NeedsDuplicateAnalysis
                 ? DuplicatePaths(files, cancellationToken)
                 : _duplicatePaths;
         IReadOnlyDictionary<string, string> content =
-            rule.AllConditionKinds.Contains(RuleConditionKind.Content) && !NeedsContentSearch
+            rule.AllConditionKinds.Contains(RuleConditionKind.ContentContains) && !NeedsContentSearch
                 ? ContentIndex(files, cancellationToken)
                 : _contentIndex;
         return Engine(duplicates, content).BuildPlans(files, rule, Exclusions, rules, false, cancellationToken);
@@ -631,22 +631,22 @@ public sealed partial class IxnotorSession : IDisposable
     private LeftoverGuards LeftoverGuards(IReadOnlyList<OrganizationPlan> plans)
     {
         List<string> kept = Exclusions
-            .Where(exclusion => exclusion.IsEnabled && exclusion.Kind == ExclusionKind.Folder)
+            .Where(exclusion => exclusion.IsEnabled && exclusion.Kind == ExclusionKind.FolderPath)
             .Select(exclusion => exclusion.Value)
             .ToList();
         if (KnownFolders.Screenshots is { } screenshots)
             kept.Add(screenshots);
 
         List<string> upcoming = plans
-            .Where(plan => plan.ActionKind is not (RuleActionKind.Trash or RuleActionKind.Delete))
+            .Where(plan => plan.ActionKind is not (RuleActionKind.MoveToTrash or RuleActionKind.DeletePermanently))
             .Select(plan => WindowsPath.GetDirectoryName(plan.DestinationPath))
             .Distinct(WindowsPath.Comparer)
             .ToList();
 
         HashSet<string> emptied = History()
-            .Where(log => log.Outcome == OperationLogOutcome.Succeeded &&
-                          (log.ActionKind is RuleActionKind.Move or RuleActionKind.Rename or RuleActionKind.Archive
-                              or RuleActionKind.Extract or RuleActionKind.Trash))
+            .Where(log => log.Outcome == OperationLogOutcome.Completed &&
+                          (log.ActionKind is RuleActionKind.MoveToFolder or RuleActionKind.RenameWithDate or RuleActionKind.RenameWithTemplate or RuleActionKind.ArchiveToFolder
+                              or RuleActionKind.MoveToTrash))
             .Select(log => WindowsPath.GetDirectoryName(log.SourcePath))
             .ToHashSet(WindowsPath.Comparer);
 
@@ -681,9 +681,9 @@ public sealed partial class IxnotorSession : IDisposable
         string note = item.Kind switch
         {
             LeftoverKind.EmptyFolder => IxnotorLocalizer.Phrase("空文件夹", Language),
-            LeftoverKind.Duplicate => IxnotorLocalizer.Format("和「%@」完全相同", Language,
+            LeftoverKind.DuplicateCopy => IxnotorLocalizer.Format("和「%@」完全相同", Language,
                 WindowsPath.GetFileName(item.OriginalPath ?? "")),
-            LeftoverKind.Installer => IxnotorLocalizer.Format("已安装「%@」%@", Language,
+            LeftoverKind.InstalledInstaller => IxnotorLocalizer.Format("已安装「%@」%@", Language,
                 item.AppName ?? "", item.AppVersion ?? ""),
             _ => IxnotorLocalizer.Format("已解压到「%@」", Language,
                 WindowsPath.GetFileName(item.ExtractedPath ?? "")),
@@ -696,14 +696,14 @@ public sealed partial class IxnotorSession : IDisposable
                 Path = item.Path,
                 Name = item.Name,
                 Extension = extension,
-                Category = isFolder ? FileCategory.Folders : FileClassifier.Category(extension),
+                Category = isFolder ? FileCategory.Other : FileClassifier.Category(extension),
                 ByteSize = item.ByteSize,
                 ModifiedAt = item.ModifiedAt ?? _clock.GetUtcNow(),
                 FolderPath = item.RootPath
             },
             SourcePath = item.Path,
             DestinationPath = "shell:RecycleBinFolder\\" + item.Name,
-            ActionKind = RuleActionKind.Trash,
+            ActionKind = RuleActionKind.MoveToTrash,
             Note = note
         };
     }
@@ -987,7 +987,7 @@ public sealed partial class IxnotorSession : IDisposable
             {
                 lock (Logs)
                 {
-                    return Logs.Count(log => log.Outcome == OperationLogOutcome.Succeeded);
+                    return Logs.Count(log => log.Outcome == OperationLogOutcome.Completed);
                 }
             }
         }

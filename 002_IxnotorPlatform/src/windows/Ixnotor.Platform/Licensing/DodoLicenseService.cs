@@ -19,7 +19,8 @@ public sealed class LicenseRejectedException : Exception
 
 public sealed class DodoLicenseService : ILicenseService
 {
-    private static readonly Uri Base = new("https://live.dodopayments.com/");
+    // IXNOTOR_LICENSE_API (an absolute URL ending in '/') points the app at another licence server, e.g. stubs/LicenseServer.
+    private static readonly Uri Base = new(Environment.GetEnvironmentVariable("IXNOTOR_LICENSE_API") is { Length: > 0 } api ? api : "https://live.dodopayments.com/");
     private readonly HttpClient _http;
 
     public DodoLicenseService(HttpClient? http = null)
