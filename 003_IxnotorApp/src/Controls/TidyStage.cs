@@ -1,6 +1,7 @@
 using System.Linq;
 using Ixnotor.Core.Preview;
-using Ixnotor.Core.Scan;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
 
 namespace Ixnotor.App.Controls;
 

@@ -1,4 +1,6 @@
 using Microsoft.UI.Dispatching;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
 using Ixnotor.Core.History;
 using Ixnotor.Platform.Session;
 
@@ -22,9 +24,9 @@ public sealed class UndoToast : Grid
         _dismiss = dismiss;
 
         var moves = result.Logs
-            .Where(log => log.Outcome == OperationLogOutcome.Success).ToList();
+            .Where(log => log.Outcome == OperationLogOutcome.Completed).ToList();
         bool recycle = moves.Count > 0
-            && moves.All(log => log.ActionKind == Core.Models.RuleActionKind.Recycle);
+            && moves.All(log => log.ActionKind == Core.Models.RuleActionKind.MoveToTrash);
         string title = recycle
             ? L.F("已放进废纸篓 %d 项", result.Counts.Completed)
             : L.F(background ? "通知：后台整理了 %d 个文件" : "已整理 %d 个文件",
@@ -47,7 +49,7 @@ public sealed class UndoToast : Grid
             recycle ? NoteText.NameSummary(result.Logs, L.Language)
                     : NoteText.DestinationSummary(result.Logs, L.Language),
             recycle ? NoteLead.Icon("trash") : NoteLead.FolderFull,
-            L.P("撤销"), undo, dismiss);
+            L.P("撤销"), undo, dismiss, NoteCard.WindowWidth, 14);
         ToolTipService.SetToolTip(_card, L.P("撤销本次整理"));
         Children.Add(_card);
 

@@ -5,7 +5,7 @@ namespace Ixnotor.App;
 /// <summary>Korte helpers voor lokalisatie in code-behind.</summary>
 public static class L
 {
-    public static IxnotorLanguage Language => App.Session?.Language ?? IxnotorLocalizer.Resolve(IxnotorLanguage.Automatic);
+    public static IxnotorLanguage Language => App.Session?.Language ?? IxnotorLocalizer.Resolve(IxnotorLanguage.System);
 
     public static string P(string source) => IxnotorLocalizer.Phrase(source, Language);
     public static string K(string key) => IxnotorLocalizer.Text(key, Language);

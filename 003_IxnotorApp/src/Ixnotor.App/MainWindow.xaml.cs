@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window
         ExtendsContentIntoTitleBar = true;
         SetTitleBar(AppTitleBar);
         AppWindow.TitleBar.PreferredHeightOption = TitleBarHeightOption.Collapsed;
-        AppWindow.TitleBar.PreferredTheme = TitleBarTheme.Auto;
+        AppWindow.TitleBar.PreferredTheme = TitleBarTheme.UseDefaultAppMode;
 
         // The shell's own ground: one layer under the content from the top of the window.
         if (Content is Grid shell)
@@ -340,7 +340,7 @@ public sealed partial class MainWindow : Window
     public void ShowSettings(bool robot = false)
     {
         ShowOverlay(new Ixnotor.App.Controls.SettingsDialog(ApplyLanguage,
-            robot ? Ixnotor.App.Controls.SettingsDialog.Tab.Suggests : Ixnotor.App.Controls.SettingsDialog.Tab.General));
+            robot ? Ixnotor.App.Controls.SettingsDialog.Tab.Robot : Ixnotor.App.Controls.SettingsDialog.Tab.General));
     }
 
     /// <summary>Retranslates whatever the chrome shows and rebuilds the current page.</summary>
@@ -391,7 +391,7 @@ public sealed partial class MainWindow : Window
 
     /// <summary>What the tray and a fresh launch both land on: the window, uncovered, on the
     /// section that has something to say.</summary>
-    public void ShowFromTray(int section)
+    public void ShowFromTray(int section = 0)
     {
         if (AppWindow.Presenter is OverlappedPresenter presenter
             && presenter.State == OverlappedPresenterState.Minimized)

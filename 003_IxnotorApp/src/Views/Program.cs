@@ -1,8 +1,10 @@
 namespace Ixnotor.App;
 
 public static class Program {
+	/// The single-instance lock this process holds; a second launch forwards its arguments and exits.
 	public static Ixnotor.Platform.Shell.SingleInstance Instance { get; private set; } = default !;
 
+	/// The command-line words this process was started with.
 	public static string[] Arguments { get; private set; } = [];
 
 	/// Velopack's hooks run first, so an uninstall removes the Explorer menu

@@ -111,7 +111,7 @@ public sealed partial class HomePage : Page
 
         var rows = new StackPanel { Margin = new Thickness(-16, 0, -16, 0) };
         foreach (var item in _leftovers) rows.Children.Add(LeftoverRow(item));
-        column.Children.Add(Motion.Entrance(rows, step: 2));
+        column.Children.Add(Motion.Entrance(rows, index: 2));
 
         int selected = SelectedLeftovers.Count;
         var trash = Buttons.Primary(this, L.F("放进废纸篓（%d）", selected), async (_, _) => await TrashLeftoversAsync());
@@ -246,8 +246,8 @@ public sealed partial class HomePage : Page
         return item.Kind switch
         {
             LeftoverKind.EmptyFolder => L.P("空文件夹") + " · " + FolderNames.Title(item.RootPath),
-            LeftoverKind.DuplicateFolder => L.F("和「%@」完全相同", System.IO.Path.GetFileName(item.OriginalPath ?? "")) + " · " + Size(item.ByteSize),
-            LeftoverKind.AppInstaller => L.F("已安装「%@」%@", item.AppName ?? "", item.AppVersion ?? "") + " · " + Size(item.ByteSize),
+            LeftoverKind.DuplicateCopy => L.F("和「%@」完全相同", System.IO.Path.GetFileName(item.OriginalPath ?? "")) + " · " + Size(item.ByteSize),
+            LeftoverKind.InstalledInstaller => L.F("已安装「%@」%@", item.AppName ?? "", item.AppVersion ?? "") + " · " + Size(item.ByteSize),
             _ => L.F("已解压到「%@」", System.IO.Path.GetFileName((item.ExtractedPath ?? "").TrimEnd('\\', '/'))) + " · " + Size(item.ByteSize),
         };
     }
@@ -255,8 +255,8 @@ public sealed partial class HomePage : Page
     private static string Symbol(LeftoverKind kind) => kind switch
     {
         LeftoverKind.EmptyFolder => "folder",
-        LeftoverKind.DuplicateFolder => "copy",
-        LeftoverKind.AppInstaller => "package",
+        LeftoverKind.DuplicateCopy => "copy",
+        LeftoverKind.InstalledInstaller => "package",
         _ => "file-zip",
     };
 
@@ -299,7 +299,7 @@ public sealed partial class HomePage : Page
         ActualThemeChanged += (_, _) => Render();
         Loaded += async (_, _) =>
         {
-            App.Session.BackgroundTidied += _ => App.OnUi(() =>
+            App.Session.BackgroundTidied += tidied => App.OnUi(() =>
             {
                 if (_state == State.Pending || _state == State.AllTidy) _ = CheckAsync();
             });
@@ -602,7 +602,7 @@ public sealed partial class HomePage : Page
                 {
                     var stage = new TidyStage { Preview = preview.Settled() };
                     stage.Loaded += (_, _) => stage.Progress = 1;
-                    column.Children.Add(Motion.Entrance(stage, step: 2));
+                    column.Children.Add(Motion.Entrance(stage, index: 2));
                     AddProtectedNote(column, preview.ProtectedCount, preview.ProtectedProjects);
                 }
                 var undo = Buttons.Secondary(this, L.P("撤销"), async (_, _) => await UndoAsync());
@@ -734,7 +734,7 @@ public sealed partial class HomePage : Page
             Progress = _progress,
         };
         stageColumn.Children.Add(_stage);
-        column.Children.Add(Motion.Entrance(stageColumn, step: 2));
+        column.Children.Add(Motion.Entrance(stageColumn, index: 2));
         AddProtectedNote(column, preview.ProtectedCount, preview.ProtectedProjects);
         AddUncertainNote(column, preview.UncertainFolders);
         AddUncoveredNote(column);
@@ -915,7 +915,7 @@ public sealed partial class HomePage : Page
         titleRow.Children.Add(text);
         stack.Children.Add(titleRow);
         _lead = new TextBlock { Text = lead, Style = Theme.TextStyle("IxnotorLead"), TextAlignment = centered ? TextAlignment.Center : TextAlignment.Start, HorizontalAlignment = align };
-        stack.Children.Add(Motion.Entrance(_lead, step: 1));
+        stack.Children.Add(Motion.Entrance(_lead, index: 1));
         return Motion.Entrance(stack);
     }
 

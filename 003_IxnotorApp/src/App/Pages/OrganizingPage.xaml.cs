@@ -113,14 +113,14 @@ public sealed partial class OrganizingPage : Page
         var folders = session.Settings.Folders;
         var folderLink = LinkRow("folder", L.P("监控文件夹"),
             folders.Count == 0 ? L.P("尚未选择文件夹") : LocaleFormats.List(folders.Select(f => FolderNames.Title(f.Path)).ToList(), session.Language));
-        folderLink.Tapped += (_, _) => { App.Window!.ShowOverlay(new Dialogs.WatchedFoldersDialog()); };
+        folderLink.Tapped += (_, _) => { App.Window!.ShowOverlay(new WatchedFoldersDialog()); };
         links.Children.Add(folderLink);
 
         var keptPlaces = session.KeptPlaces;
         var keptDetail = LocaleFormats.List(keptPlaces.Select(place => WindowsPath.GetFileName(place.Value)).ToList(), session.Language);
         var keptLink = LinkRow("folder-minus", L.P("不整理的文件和文件夹"),
             keptPlaces.Count == 0 ? L.P("放在这里的，任何整理方式都不会动") : keptDetail);
-        keptLink.Tapped += (_, _) => { App.Window!.ShowOverlay(new Dialogs.KeptPlacesDialog()); };
+        keptLink.Tapped += (_, _) => { App.Window!.ShowOverlay(new KeptPlacesDialog()); };
         links.Children.Add(keptLink);
         page.Children.Add(Appear(links, 10));
 
@@ -136,7 +136,7 @@ public sealed partial class OrganizingPage : Page
         if (extra > 0) condition += $" +{extra}";
 
         var action = L.P(RawValueEnumConverter<RuleActionKind>.Raw(rule.ActionKind));
-        if (rule.ActionKind is RuleActionKind.Move or RuleActionKind.MoveAndRename or RuleActionKind.Copy or RuleActionKind.Rename)
+        if (RuleSummary.TakesValue(rule.ActionKind))
         {
             var v = rule.ActionValue.Trim();
             if (v.Length > 0) action += " " + v;

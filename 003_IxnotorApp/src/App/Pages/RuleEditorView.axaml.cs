@@ -213,18 +213,18 @@ public sealed class RuleEditorView : Grid
 	static IEnumerable<Template> Templates()
 	{
 		yield return new(L.P("PDF 归档"), L.P("扩展名 pdf -> 文档/PDF"),
-			Preset(L.P("PDF 归档"), RuleConditionKind.Extension, "pdf", RuleActionKind.MoveToFolder, L.P("文档/PDF")));
+			Preset(L.P("PDF 归档"), RuleConditionKind.FileExtension, "pdf", RuleActionKind.MoveToFolder, L.P("文档/PDF")));
 		yield return new(L.P("安装包归档"), "exe / msi -> " + L.P("归档/安装包"),
-			Preset(L.P("安装包归档"), RuleConditionKind.Extension, "exe", RuleActionKind.CopyToFolder,
+			Preset(L.P("安装包归档"), RuleConditionKind.FileExtension, "exe", RuleActionKind.CopyToFolder,
 				L.P("归档/安装包"),
-				[new() { Kind = RuleConditionKind.Extension, Value = "msi" }]));
+				[new() { Kind = RuleConditionKind.FileExtension, Value = "msi" }]));
 		yield return new(L.P("大文件复查"), L.P("大于 500 MB -> 待复查标签"),
-			Preset(L.P("大文件复查"), RuleConditionKind.FileSize, "500", RuleActionKind.AddTag,
+			Preset(L.P("大文件复查"), RuleConditionKind.LargerThanMB, "500", RuleActionKind.AssignLocalTag,
 				L.P("待复查")) with
 			{ AllowsBackgroundExecution = false });
 		yield return new(L.P("重复文件复查"), L.P("重复文件 -> 待复查标签"),
-			Preset(L.P("重复文件复查"), RuleConditionKind.DuplicateCandidate, "", RuleActionKind.AddTag,
-				L.P("待复查"), strategy: RuleConflictStrategy.CreateReviewDryRun) with
+			Preset(L.P("重复文件复查"), RuleConditionKind.IsDuplicateFile, "", RuleActionKind.AssignLocalTag,
+				L.P("待复查"), strategy: RuleConflictStrategy.StopAfterMatch) with
 			{ AllowsBackgroundExecution = false });
 	}
 	// A rule wears its own name; the condition summary takes the subtitle.
@@ -414,9 +414,9 @@ public sealed class RuleEditorView : Grid
 		var issues = new List<(string, string, string, string)>(
 			from issue in RuleHealth.Structural(rule)
 			let words = Words(issue)
-			select (issue.Severity == RuleHealthSeverity.Error ? "alert-triangle" : "info-circle",
+			select (issue.Severity == RuleHealthSeverity.Danger ? "alert-triangle" : "info-circle",
 			words.Heading, words.Detail,
-			issue.Severity == RuleHealthSeverity.Error ? "IxnotorDanger" : "IxnotorWarning"));
+			issue.Severity == RuleHealthSeverity.Danger ? "IxnotorDanger" : "IxnotorWarning"));
 		if (_reach is { } reach && reach.Id == rule.Id)
 		{
 			if (rule.IsEnabled &&
@@ -494,19 +494,19 @@ public sealed class RuleEditorView : Grid
 		{
 			RuleHealthCode.EmptyName => (L.P("规则名称为空"),
 				L.P("补充名称后更容易在 Dry Run、日志和菜单栏中识别这条规则。")),
-			RuleHealthCode.EmptyConditionValue => (L.F("%@ 条件缺少值", kind()),
+			RuleHealthCode.ConditionMissingValue => (L.F("%@ 条件缺少值", kind()),
 				L.P("空条件不会命中文件，补全后再执行整理。")),
 			RuleHealthCode.InvalidRegex => (L.P("正则表达式无效"),
 				L.F("无法解析：%@。这些值不会命中文件。", issue.Values ?? "")),
-			RuleHealthCode.InvalidNumericValue => (L.F("%@ 需要数字", kind()),
+			RuleHealthCode.NeedsNumber => (L.F("%@ 需要数字", kind()),
 				L.P("请输入纯数字，例如 30 或 500。")),
-			RuleHealthCode.EmptyConditionGroup =>
+			RuleHealthCode.EmptyGroup =>
 				(L.F("条件组 %d 为空", issue.Number),
 				L.P("空条件组永远不会满足，请添加条件或移除该条件组。")),
-			RuleHealthCode.EmptyActionTarget =>
+			RuleHealthCode.UnsafeAction =>
 				(L.F("%@目标为空", step()),
 				L.P("移动或复制动作需要明确目标文件夹。")),
-			RuleHealthCode.EmptyScriptBody =>
+			RuleHealthCode.EmptyAction =>
 				(L.F("%@缺少自动化内容", step()),
 				L.P("请填写脚本内容或快捷指令名称。")),
 			_ => (L.P("后台允许高风险动作"),
@@ -542,13 +542,13 @@ public sealed class RuleEditorView : Grid
 		};
 		add.Children.Add(AddButton(L.P("添加条件"),
 			() => Edit(rule.Id, r => RuleEditing.WithConditions(r,
-				[.. RuleEditing.Conditions(r), new() { Kind = RuleConditionKind.FileName }]))));
+				[.. RuleEditing.Conditions(r), new() { Kind = RuleConditionKind.NameContains }]))));
 		add.Children.Add(AddButton(L.P("添加条件组"),
 			() => Edit(rule.Id, r => r with { ConditionGroups =
 				[.. r.ConditionGroups, new RuleConditionGroup()] })));
 		add.Children.Add(AddButton(L.P("添加此规则排除"),
 			() => Edit(rule.Id, r => r with { Exclusions =
-				[.. r.Exclusions, new ExclusionRule { Kind = ExclusionKind.Name }] })));
+				[.. r.Exclusions, new ExclusionRule { Kind = ExclusionKind.NameContains }] })));
 		section.Children.Add(add);
 		if (rule.Exclusions.Count > 0)
 		{
@@ -731,7 +731,7 @@ public sealed class RuleEditorView : Grid
 					Conditions =
 					[
 						.. ConditionList(r, g),
-						new RuleCondition { Kind = RuleConditionKind.FileName },
+						new RuleCondition { Kind = RuleConditionKind.NameContains },
 					],
 				}),
 		}));
@@ -1108,7 +1108,7 @@ public sealed class RuleEditorView : Grid
 	internal static OrganizationRule Preset(string name, RuleConditionKind kind, string value,
 		RuleActionKind action, string target,
 		IReadOnlyList<RuleCondition>? more = null,
-		RuleConflictStrategy strategy = RuleConflictStrategy.PreventOverwrite) => RuleEditing.NewRule(name, target) with
+		RuleConflictStrategy strategy = RuleConflictStrategy.StopAfterMatch) => RuleEditing.NewRule(name, target) with
 	{
 		ConditionKind = kind,
 		ConditionValue = value,

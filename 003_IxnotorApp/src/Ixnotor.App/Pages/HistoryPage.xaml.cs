@@ -64,7 +64,7 @@ public sealed partial class HistoryPage : Page
             var group = new StackPanel { Spacing = 8 };
             group.Children.Add(new TextBlock
             {
-                Text = LocaleFormats.DayTitle(day.Day, today, session.Language),
+                Text = LocaleFormats.DayTitle(day.Date, today, session.Language),
                 Style = Theme.TextStyle("IxnotorLabel"),
             });
 
@@ -220,7 +220,7 @@ public sealed partial class HistoryPage : Page
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
         var row = 0;
-        void Add(UIElement element, int column)
+        void Add(FrameworkElement element, int column)
         {
             while (grid.RowDefinitions.Count <= row)
                 grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });

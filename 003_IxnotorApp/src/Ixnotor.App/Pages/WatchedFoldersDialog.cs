@@ -106,7 +106,7 @@ public sealed class WatchedFoldersDialog : OverlayPanel
             Session.UpdateFolder(path, f => f with { TidiesInBackground = on });
             status.Text = L.P(on ? "自动整理" : "只手动整理");
             status.Foreground = Theme.Brush(this, on ? "IxnotorSecondaryText" : "IxnotorSubtleText");
-        }, labeledBy: L.P("后台自动整理"));
+        }, name: L.P("后台自动整理"));
         toggle.IsEnabled = folder.IsEnabled;
         ToolTipService.SetToolTip(toggle, L.P("后台自动整理"));
         Grid.SetColumn(toggle, 3);

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Ixnotor.App.Localization;
 using Ixnotor.App.Pages;
 using Ixnotor.App.Tray;
 using Ixnotor.Core.Localization;
@@ -126,7 +125,7 @@ internal static class ScreenshotTour
                 window.CloseOverlay();
 
                 // 规则编辑器截「Invoices」示例规则，能滚动时再截一张底部。
-                window.OpenRuleEditor(EditorSample().Id, isNew: false);
+                window.OpenRuleEditor(EditorSample().Id, newRule: false);
                 await Settle(1200);
                 await Capture(root, outputFolder, $"{prefix}-{suffix}-2d-rule-editor.png");
                 if (Descendant<ScrollViewer>(root, viewer => viewer.ScrollableHeight > 0) is { } editorScroll)
@@ -284,32 +283,32 @@ internal static class ScreenshotTour
         {
             Name = "Invoices",
             IsEnabled = false,
-            ConditionKind = RuleConditionKind.Extensions,
+            ConditionKind = RuleConditionKind.FileExtension,
             ConditionValue = "pdf, ofd",
             AdditionalConditions =
             [
-                new RuleCondition { Kind = RuleConditionKind.Name, Value = "invoice, 发票" },
+                new RuleCondition { Kind = RuleConditionKind.NameContains, Value = "invoice, 发票" },
             ],
             ConditionGroups =
             [
                 // 副组满足任一条件即可。
                 new RuleConditionGroup
                 {
-                    MatchMode = RuleMatchMode.AnyCondition,
+                    MatchMode = RuleMatchMode.Any,
                     Conditions =
                     [
-                        new RuleCondition { Kind = RuleConditionKind.FileSizeAtLeastMegabytes, Value = "1" },
+                        new RuleCondition { Kind = RuleConditionKind.LargerThanMB, Value = "1" },
                         new RuleCondition { Kind = RuleConditionKind.ModifiedWithinDays, Value = "30", IsNegated = true },
                     ],
                 },
             ],
-            Exclusions = [new ExclusionRule { Kind = ExclusionKind.Contains, Value = "draft" }],
-            ActionKind = RuleActionKind.CreateFolder,
+            Exclusions = [new ExclusionRule { Kind = ExclusionKind.NameContains, Value = "draft" }],
+            ActionKind = RuleActionKind.MoveToFolder,
             ActionValue = "Documents/Invoices",
             ActionSteps =
             [
-                new RuleActionStep { Kind = RuleActionKind.RenameWithPattern, Value = "{date}-{name}.{ext}" },
-                new RuleActionStep { Kind = RuleActionKind.AddTag, Value = "Work" },
+                new RuleActionStep { Kind = RuleActionKind.RenameWithTemplate, Value = "{date}-{name}.{ext}" },
+                new RuleActionStep { Kind = RuleActionKind.AssignLocalTag, Value = "Work" },
             ],
         };
         session.AddRule(sample);
@@ -329,7 +328,7 @@ internal static class ScreenshotTour
         await Settle(1200);
         await Capture(root, outputFolder, $"{prefix}-2-organizing.png");
 
-        window.OpenRuleEditor(EditorSample().Id, isNew: false);
+        window.OpenRuleEditor(EditorSample().Id, newRule: false);
         await Settle(1200);
         await Capture(root, outputFolder, $"{prefix}-2d-rule-editor.png");
 
@@ -458,7 +457,7 @@ internal static class ScreenshotTour
             RobotArrangesIcons = true,
             RobotArrangeConfirmed = true,
             RobotResident = true,
-            RobotSkin = RobotSkin.RuleBinder,
+            RobotSkin = RobotSkin.Graphite,
         });
 
         await Settle(2000);
@@ -477,7 +476,7 @@ internal static class ScreenshotTour
         Describe(lines, "before", DesktopIcons.Read());
         lines.Add($"plans {session.PlanSelection([candidates]).Count}");
 
-        Task arrange = DesktopRobot.LaunchAsync(extraPass: false, skipIfFresh: false);
+        Task arrange = DesktopRobot.LaunchAsync(extraPass: false, arrangeOnly: false);
         for (int i = 1; i <= 6 && !arrange.IsCompleted; i++)
         {
             await Settle(i == 1 ? 2200 : 1700);

@@ -37,7 +37,7 @@ public sealed class TablerIcon : UserControl
         if (Symbol is not null && TablerIcons.All.TryGetValue(Symbol, out var parts))
             foreach (var p in parts)
             {
-                var path = new Path { Data = (Geometry)XamlBindingHelper.ConvertValue(typeof(Geometry), p.Data) };
+                var path = new Microsoft.UI.Xaml.Shapes.Path { Data = (Geometry)XamlBindingHelper.ConvertValue(typeof(Geometry), p.Data) };
                 if (p.Filled) path.Fill = Foreground;
                 else { path.Stroke = Foreground; path.StrokeThickness = 2; path.StrokeStartLineCap = PenLineCap.Round; path.StrokeEndLineCap = PenLineCap.Round; path.StrokeLineJoin = PenLineJoin.Round; }
                 canvas.Children.Add(path);

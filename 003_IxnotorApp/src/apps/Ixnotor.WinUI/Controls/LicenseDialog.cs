@@ -30,7 +30,7 @@ public sealed class LicenseDialog : OverlayPanel
     /// <summary>已激活；過期不算。</summary>
     private static bool IsActivated =>
         Session.IsLicensed ||
-        (Session.License.HasActivatedRecord && Session.License.Status != LicenseStatus.Expired);
+        (Session.License.HasActivatedRecord && Session.License.Status != LicenseStatus.Invalid);
 
     protected override void BuildBody(StackPanel body)
     {

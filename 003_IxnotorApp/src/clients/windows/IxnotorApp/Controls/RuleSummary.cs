@@ -32,7 +32,7 @@ public static class RuleSummary
     private static string PrimaryCondition(OrganizationRule rule)
     {
         var raw = rule.ConditionValue.Trim();
-        if (rule.ConditionKind == RuleConditionKind.FileTypeIs)
+        if (rule.ConditionKind == RuleConditionKind.Category)
         {
             raw = string.Join(", ", raw.Split(new[] { ',', '，', ';', '；', '|' }, System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries)
                 .Select(item => L.P(item)));
@@ -42,21 +42,21 @@ public static class RuleSummary
         var name = L.P(Raw(rule.ConditionKind));
         var desc = rule.ConditionKind switch
         {
-            RuleConditionKind.ExtensionIs or RuleConditionKind.FilenameExact
-                or RuleConditionKind.FileTypeIs or RuleConditionKind.FileFormIs
-                or RuleConditionKind.FileHasTag or RuleConditionKind.FileHasFinderTag
+            RuleConditionKind.FileExtension or RuleConditionKind.NameEquals
+                or RuleConditionKind.Category or RuleConditionKind.SourceApplication
+                or RuleConditionKind.LocalTag or RuleConditionKind.FinderTag
                 => L.F("%@是“%@”", name, value),
-            RuleConditionKind.FilenameContains or RuleConditionKind.FilePathContains
-                or RuleConditionKind.FileContentContains => L.F("%@包含“%@”", name, value),
-            RuleConditionKind.FilenameBeginsWith => L.F("文件名以“%@”开头", value),
-            RuleConditionKind.FilenameEndsWith => L.F("文件名以“%@”结尾", value),
-            RuleConditionKind.FilenameMatchesRegex => L.F("文件名匹配“%@”", value),
-            RuleConditionKind.FileSizeMBGreaterThan => L.F("大小超过 %@ MB", value),
-            RuleConditionKind.FileSizeMBLessThan => L.F("大小小于 %@ MB", value),
-            RuleConditionKind.FileModifiedWithinDays => L.F("最近 %@ 天内修改", value),
-            RuleConditionKind.FileNotModifiedWithinDays => L.F("超过 %@ 天未修改", value),
-            RuleConditionKind.FileCreatedWithinDays => L.F("最近 %@ 天内创建", value),
-            RuleConditionKind.FileCreatedOlderThanDays => L.F("%@ 天前创建", value),
+            RuleConditionKind.NameContains or RuleConditionKind.FolderPathContains
+                or RuleConditionKind.ContentContains => L.F("%@包含“%@”", name, value),
+            RuleConditionKind.NameBeginsWith => L.F("文件名以“%@”开头", value),
+            RuleConditionKind.NameEndsWith => L.F("文件名以“%@”结尾", value),
+            RuleConditionKind.NameMatchesRegex => L.F("文件名匹配“%@”", value),
+            RuleConditionKind.LargerThanMB => L.F("大小超过 %@ MB", value),
+            RuleConditionKind.SmallerThanMB => L.F("大小小于 %@ MB", value),
+            RuleConditionKind.ModifiedWithinDays => L.F("最近 %@ 天内修改", value),
+            RuleConditionKind.ModifiedBeforeDays => L.F("超过 %@ 天未修改", value),
+            RuleConditionKind.CreatedWithinDays => L.F("最近 %@ 天内创建", value),
+            RuleConditionKind.CreatedBeforeDays => L.F("%@ 天前创建", value),
             _ => L.P("重复文件"),
         };
         return rule.IsConditionNegated ? L.F("不满足：%@", desc) : desc;
@@ -73,7 +73,7 @@ public static class RuleSummary
 
     public static bool TakesValue(RuleActionKind kind) => kind switch
     {
-        RuleActionKind.RenameWithDate or RuleActionKind.MoveToTrash or RuleActionKind.PermanentlyDelete => false,
+        RuleActionKind.RenameWithDate or RuleActionKind.MoveToTrash or RuleActionKind.DeletePermanently => false,
         _ => true,
     };
 
@@ -81,8 +81,8 @@ public static class RuleSummary
     // inline existence check.
     public static bool PicksFolder(RuleActionKind kind) => kind switch
     {
-        RuleActionKind.MoveToFolder or RuleActionKind.CopyToFolder or RuleActionKind.ArchiveFiles
-            or RuleActionKind.CompressZip => true,
+        RuleActionKind.MoveToFolder or RuleActionKind.CopyToFolder or RuleActionKind.ArchiveToFolder
+            or RuleActionKind.CompressToArchive => true,
         _ => false,
     };
 
@@ -102,8 +102,8 @@ public static class RuleSummary
     // examples.
     public static string Placeholder(ExclusionKind kind) => L.P(kind switch
     {
-        ExclusionKind.AnyFile => "例如 dmg, zip, tmp",
-        ExclusionKind.FilenameExact => "例如 .DS_Store, cache, temp",
+        ExclusionKind.FileExtension => "例如 dmg, zip, tmp",
+        ExclusionKind.NameContains => "例如 .DS_Store, cache, temp",
         _ => "完整目录路径，例如 /Users/me/Archive",
     });
 
@@ -111,71 +111,71 @@ public static class RuleSummary
     {
         RuleActionKind.MoveToFolder => "目标文件夹，例如 文档/PDF",
         RuleActionKind.CopyToFolder => "复制到文件夹，例如 备份/图片",
-        RuleActionKind.ArchiveFiles => "归档文件夹，留空使用“归档”",
+        RuleActionKind.ArchiveToFolder => "归档文件夹，留空使用“归档”",
         RuleActionKind.RenameWithDate => "按日期重命名，无需额外参数",
-        RuleActionKind.RenameFile => "模板，例如 {date}-{name}.{ext}",
-        RuleActionKind.CompressZip => "压缩包保存文件夹，留空使用 归档/压缩包",
+        RuleActionKind.RenameWithTemplate => "模板，例如 {date}-{name}.{ext}",
+        RuleActionKind.CompressToArchive => "压缩包保存文件夹，留空使用 归档/压缩包",
         RuleActionKind.MoveToTrash => "无需参数，执行时放入系统废纸篓",
-        RuleActionKind.PermanentlyDelete => "无需参数，执行时永久删除",
-        RuleActionKind.TagWith => "标签名称，例如 待复查",
-        RuleActionKind.SetFinderTagV2 => "Finder 标签名称，例如 截图",
+        RuleActionKind.DeletePermanently => "无需参数，执行时永久删除",
+        RuleActionKind.AssignLocalTag => "标签名称，例如 待复查",
+        RuleActionKind.AssignFinderTag => "Finder 标签名称，例如 截图",
         RuleActionKind.RunShellScript => "Shell 命令，可使用 $IXNOTOR_FILE_PATH",
         RuleActionKind.RunAppleScript => "AppleScript，可使用 on run argv",
-        RuleActionKind.RunJavaScript => "JXA 脚本，可使用 function run(argv)",
+        RuleActionKind.RunJavaScriptAutomation => "JXA 脚本，可使用 function run(argv)",
         _ => "快捷指令名称或标识符",
     });
 
     public static string Placeholder(RuleConditionKind kind) => L.P(kind switch
     {
-        RuleConditionKind.ExtensionIs => "例如 pdf, docx, md",
-        RuleConditionKind.FilenameExact => "例如 Ixnotor 整理报告.pdf",
-        RuleConditionKind.FilenameContains => "例如 截图, 发票, 合同",
-        RuleConditionKind.FilenameBeginsWith => "例如 Screenshot, IMG_, 屏幕录制",
-        RuleConditionKind.FilenameEndsWith => "例如 final.pdf, @2x.png, backup",
-        RuleConditionKind.FilenameMatchesRegex => "每行或逗号分隔一个正则，例如 ^IMG_.*",
-        RuleConditionKind.FileSizeMBGreaterThan or RuleConditionKind.FileSizeMBLessThan => "文件大小（MB）",
-        RuleConditionKind.FileTypeIs => "例如 图片, 文档",
-        RuleConditionKind.FileFormIs => "例如 CleanShot X, Shottr, 系统截图",
-        RuleConditionKind.FileHasTag => "例如 待复查, 重要, 已归档",
-        RuleConditionKind.FileHasFinderTag => "例如 Red, Work, 客户",
-        RuleConditionKind.FileModifiedWithinDays => "最近多少天",
-        RuleConditionKind.FileNotModifiedWithinDays => "超过多少天未修改",
-        RuleConditionKind.FileCreatedWithinDays => "最近多少天创建",
-        RuleConditionKind.FileCreatedOlderThanDays => "创建超过多少天",
-        RuleConditionKind.FilePathContains => "例如 Downloads, Desktop, 客户资料",
-        RuleConditionKind.FileContentContains => "例如 合同编号, invoice, TODO",
+        RuleConditionKind.FileExtension => "例如 pdf, docx, md",
+        RuleConditionKind.NameEquals => "例如 Ixnotor 整理报告.pdf",
+        RuleConditionKind.NameContains => "例如 截图, 发票, 合同",
+        RuleConditionKind.NameBeginsWith => "例如 Screenshot, IMG_, 屏幕录制",
+        RuleConditionKind.NameEndsWith => "例如 final.pdf, @2x.png, backup",
+        RuleConditionKind.NameMatchesRegex => "每行或逗号分隔一个正则，例如 ^IMG_.*",
+        RuleConditionKind.LargerThanMB or RuleConditionKind.SmallerThanMB => "文件大小（MB）",
+        RuleConditionKind.Category => "例如 图片, 文档",
+        RuleConditionKind.SourceApplication => "例如 CleanShot X, Shottr, 系统截图",
+        RuleConditionKind.LocalTag => "例如 待复查, 重要, 已归档",
+        RuleConditionKind.FinderTag => "例如 Red, Work, 客户",
+        RuleConditionKind.ModifiedWithinDays => "最近多少天",
+        RuleConditionKind.ModifiedBeforeDays => "超过多少天未修改",
+        RuleConditionKind.CreatedWithinDays => "最近多少天创建",
+        RuleConditionKind.CreatedBeforeDays => "创建超过多少天",
+        RuleConditionKind.FolderPathContains => "例如 Downloads, Desktop, 客户资料",
+        RuleConditionKind.ContentContains => "例如 合同编号, invoice, TODO",
         _ => "无需填写，命中重复文件检测结果",
     });
 
     public static string Positive(RuleConditionKind kind) => kind switch
     {
-        RuleConditionKind.ExtensionIs or RuleConditionKind.FilenameExact or RuleConditionKind.FileTypeIs
-            or RuleConditionKind.FileFormIs or RuleConditionKind.FileHasTag or RuleConditionKind.FileHasFinderTag => "IS",
-        RuleConditionKind.FilenameContains or RuleConditionKind.FilePathContains
-            or RuleConditionKind.FileContentContains => "CONTAINS",
-        RuleConditionKind.FilenameBeginsWith => "BEGINS WITH",
-        RuleConditionKind.FilenameEndsWith => "ENDS WITH",
-        RuleConditionKind.FilenameMatchesRegex => "MATCHES",
-        RuleConditionKind.FileSizeMBGreaterThan => "IS GREATER THAN",
-        RuleConditionKind.FileSizeMBLessThan => "IS LESS THAN",
-        RuleConditionKind.FileModifiedWithinDays or RuleConditionKind.FileCreatedWithinDays => "IS WITHIN",
-        RuleConditionKind.FileNotModifiedWithinDays or RuleConditionKind.FileCreatedOlderThanDays => "IS MORE THAN",
+        RuleConditionKind.FileExtension or RuleConditionKind.NameEquals or RuleConditionKind.Category
+            or RuleConditionKind.SourceApplication or RuleConditionKind.LocalTag or RuleConditionKind.FinderTag => "IS",
+        RuleConditionKind.NameContains or RuleConditionKind.FolderPathContains
+            or RuleConditionKind.ContentContains => "CONTAINS",
+        RuleConditionKind.NameBeginsWith => "BEGINS WITH",
+        RuleConditionKind.NameEndsWith => "ENDS WITH",
+        RuleConditionKind.NameMatchesRegex => "MATCHES",
+        RuleConditionKind.LargerThanMB => "IS GREATER THAN",
+        RuleConditionKind.SmallerThanMB => "IS LESS THAN",
+        RuleConditionKind.ModifiedWithinDays or RuleConditionKind.CreatedWithinDays => "IS WITHIN",
+        RuleConditionKind.ModifiedBeforeDays or RuleConditionKind.CreatedBeforeDays => "IS MORE THAN",
         _ => "IS",
     };
 
     public static string Negative(RuleConditionKind kind) => kind switch
     {
-        RuleConditionKind.ExtensionIs or RuleConditionKind.FilenameExact or RuleConditionKind.FileTypeIs
-            or RuleConditionKind.FileFormIs or RuleConditionKind.FileHasTag or RuleConditionKind.FileHasFinderTag => "IS NOT",
-        RuleConditionKind.FilenameContains or RuleConditionKind.FilePathContains
-            or RuleConditionKind.FileContentContains => "DOES NOT CONTAIN",
-        RuleConditionKind.FilenameBeginsWith => "DOES NOT BEGIN WITH",
-        RuleConditionKind.FilenameEndsWith => "DOES NOT END WITH",
-        RuleConditionKind.FilenameMatchesRegex => "DOES NOT MATCH",
-        RuleConditionKind.FileSizeMBGreaterThan => "IS NOT GREATER THAN",
-        RuleConditionKind.FileSizeMBLessThan => "IS NOT LESS THAN",
-        RuleConditionKind.FileModifiedWithinDays or RuleConditionKind.FileCreatedWithinDays => "IS NOT WITHIN",
-        RuleConditionKind.FileNotModifiedWithinDays or RuleConditionKind.FileCreatedOlderThanDays => "IS NOT MORE THAN",
+        RuleConditionKind.FileExtension or RuleConditionKind.NameEquals or RuleConditionKind.Category
+            or RuleConditionKind.SourceApplication or RuleConditionKind.LocalTag or RuleConditionKind.FinderTag => "IS NOT",
+        RuleConditionKind.NameContains or RuleConditionKind.FolderPathContains
+            or RuleConditionKind.ContentContains => "DOES NOT CONTAIN",
+        RuleConditionKind.NameBeginsWith => "DOES NOT BEGIN WITH",
+        RuleConditionKind.NameEndsWith => "DOES NOT END WITH",
+        RuleConditionKind.NameMatchesRegex => "DOES NOT MATCH",
+        RuleConditionKind.LargerThanMB => "IS NOT GREATER THAN",
+        RuleConditionKind.SmallerThanMB => "IS NOT LESS THAN",
+        RuleConditionKind.ModifiedWithinDays or RuleConditionKind.CreatedWithinDays => "IS NOT WITHIN",
+        RuleConditionKind.ModifiedBeforeDays or RuleConditionKind.CreatedBeforeDays => "IS NOT MORE THAN",
         _ => "IS NOT",
     };
 }

@@ -239,14 +239,14 @@ public partial class App : Application {
         if (IxnotorUrl.Parse(text) is not { } url || Session is not { } session)
             { Window?.ShowFromTray(); return; }
         switch (url.Command) {
-            case IxnotorUrl.Action.Tidy:
-            case IxnotorUrl.Action.Assign:
+            case IxnotorUrl.Action.Organize:
+            case IxnotorUrl.Action.Scan:
                 if (url.Paths.Count > 0) {
                     HandleArguments(url.Paths.SelectMany(path => new[] { "--tidy", path }).ToList());
                     return;
                 }
                 break;
-            case IxnotorUrl.Action.Watch:
+            case IxnotorUrl.Action.Monitor:
                 if (url.Paths.Count > 0) {
                     foreach (var folder in url.Paths.Where(System.IO.Directory.Exists)) session.AddFolder(folder);
                     Window?.ShowFromTray(1);

@@ -21,7 +21,7 @@ namespace Ixnotor.App.Controls;
 
 public sealed class SettingsDialog : OverlayPanel
 {
-    private static readonly IxnotorLanguage[] Languages;
+    private static readonly IxnotorLanguage[] Languages = Enum.GetValues<IxnotorLanguage>();
     private static readonly ScheduledScan[] Scans;
     private readonly Action _languageChanged;
     private Tab _tab;
@@ -94,7 +94,7 @@ public sealed class SettingsDialog : OverlayPanel
         var license = Session.License;
         var status = Session.IsLicensed ? L.P("已激活") :
             license.Status == LicenseStatus.Invalid ? L.P("许可证无效") :
-            license.Status == LicenseStatus.Released ? L.P("已释放") :
+            license.Status == LicenseStatus.Deactivated ? L.P("已释放") :
             Session.IsTrialExpired ? L.P("试用已结束") : L.F("试用剩余 %d 天", Session.TrialDaysRemaining);
         stack.Children.Add(Row(status, license.Message ?? "", Buttons.Secondary(this, L.P("管理"), (_, _) => App.Window?.ShowLicense(), 28)));
 
@@ -128,9 +128,9 @@ public sealed class SettingsDialog : OverlayPanel
         // 重复只对定时整理有意义，关掉定时整理时跟着一起藏。
         var repeat = Row(L.P("重复"), L.P("哪些天到点出动。"),
             Segmented.Make(this, [
-                (RobotDays.Daily, L.P("每天")),
+                (RobotDays.EveryDay, L.P("每天")),
                 (RobotDays.Weekdays, L.P("工作日")),
-                (RobotDays.Weekend, L.P("周末"))], s.RobotScheduleDays, days => Session.UpdateSettings(st => st with { RobotScheduleDays = days }), 10, L.P("重复")));
+                (RobotDays.Weekends, L.P("周末"))], s.RobotScheduleDays, days => Session.UpdateSettings(st => st with { RobotScheduleDays = days }), 10, L.P("重复")));
         repeat.Visibility = s.RobotScheduleEnabled ? Visibility.Visible : Visibility.Collapsed;
 
         // 出动时间用 24 小时制的时间选择器，按一天里的分钟数存。
@@ -167,7 +167,7 @@ public sealed class SettingsDialog : OverlayPanel
         stack.Children.Add(Row(L.P("机器人速度"), L.P("机器人在桌面上移动的快慢。整理时也可以在控制台上用滑块调。"),
             Segmented.Make(this, [
                 (RobotSpeed.Slow, L.P("慢速")),
-                (RobotSpeed.Standard, L.P("标准")),
+                (RobotSpeed.Normal, L.P("标准")),
                 (RobotSpeed.Fast, L.P("快速"))], s.RobotSpeed, speed => Session.UpdateSettings(st => st with { RobotSpeed = speed }), 10, L.P("机器人速度"))));
 
         stack.Children.Add(Row(L.P("控制台显示实时桌面画面"),
@@ -356,7 +356,7 @@ public sealed class SettingsDialog : OverlayPanel
     private static string NativeName(IxnotorLanguage language) => language switch
     {
         IxnotorLanguage.English => "English",
-        IxnotorLanguage.ChineseSimplified => "中文",
+        IxnotorLanguage.SimplifiedChinese => "中文",
         IxnotorLanguage.Japanese => "日本語",
         IxnotorLanguage.Korean => "한국어",
         IxnotorLanguage.French => "Français",
