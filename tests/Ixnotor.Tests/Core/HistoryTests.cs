@@ -3,8 +3,8 @@ using Ixnotor.Core.History;
 using Ixnotor.Core.Localization;
 using Ixnotor.Core.Models;
 using Ixnotor.Core.Rules;
-using static Ixnotor.Core.Models.RuleActionKind;
 using Xunit;
+using static Ixnotor.Core.Models.RuleActionKind;
 
 namespace Ixnotor.Tests.Core;
 

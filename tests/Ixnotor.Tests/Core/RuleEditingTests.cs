@@ -1,11 +1,11 @@
 using Ixnotor.Core.Localization;
 using Ixnotor.Core.Models;
 using Ixnotor.Core.Rules;
+using Xunit;
 using static Ixnotor.Core.Models.RuleActionKind;
 using static Ixnotor.Core.Models.RuleConditionKind;
 using static Ixnotor.Core.Rules.RuleHealthCode;
 using static Ixnotor.Tests.Core.Given;
-using Xunit;
 
 namespace Ixnotor.Tests.Core;
 

@@ -3,10 +3,10 @@ using Ixnotor.Core.Localization;
 using Ixnotor.Core.Models;
 using Ixnotor.Core.Preview;
 using Ixnotor.Core.Rules;
+using Xunit;
 using static Ixnotor.Core.Models.RuleActionKind;
 using static Ixnotor.Core.Models.RuleConditionKind;
 using static Ixnotor.Tests.Core.Given;
-using Xunit;
 
 namespace Ixnotor.Tests.Core;
 
