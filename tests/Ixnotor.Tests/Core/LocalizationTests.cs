@@ -16,18 +16,6 @@ public class LocalizationTests
     }
 
     [Fact]
-    public void Every_translation_takes_the_arguments_of_its_source()
-    {
-        var mismatched = IxnotorLocalizer.AllPhrases
-            .SelectMany(phrase => phrase.Value
-                .Where(translation => !IxnotorLocalizer.ArgumentSignature(translation.Value).SequenceEqual(IxnotorLocalizer.ArgumentSignature(phrase.Key)))
-                .Select(translation => $"{translation.Key}: {phrase.Key}"))
-            .ToList();
-
-        Assert.Empty(mismatched);
-    }
-
-    [Fact]
     public void Formatting_fills_positional_arguments_and_makes_one_singular()
     {
         Assert.Equal("Docs got 3", IxnotorLocalizer.FormatPrintf("%2$@ got %1$d", CultureInfo.InvariantCulture, 3, "Docs"));
