@@ -100,6 +100,7 @@ public sealed partial class MainWindow : Window
         if (!App.Session!.Settings.OnboardingCompleted)
             ShowOnboarding();
 
+        SettingsButton.Content = new TablerIcon { Symbol = "settings", Size = 16, Foreground = ThemeBrush("IxnotorSecondaryText") };
         SettingsButton.Click += (_, _) => ShowSettings(false);
         TrialButton.Click += (_, _) => ShowLicense();
         App.Session.Changed += () => App.OnUi(UpdateTrialChrome);

@@ -232,6 +232,10 @@ public sealed class SessionTests : IDisposable
         OperationLog undone = Assert.Single(again.History());
         Assert.False(undone.CanUndo);
         Assert.True(undone.CanRedo);
+
+        // Windows has no Finder tags: the plan fails instead of being logged as done.
+        TidyResult refused = await again.TidyAsync([plan with { Id = Guid.NewGuid(), ActionKind = RuleActionKind.AssignFinderTag }]);
+        Assert.Equal((0, 1, false), (refused.Counts.Completed, refused.Counts.Failed, Assert.Single(refused.Logs).CanUndo));
     }
 
     [Fact]

@@ -24,6 +24,6 @@ public static class UndoPlanner
 
     public static bool IsReversible(RuleActionKind kind)
     {
-        return kind is not RuleActionKind.DeletePermanently;
+        return kind is not (RuleActionKind.DeletePermanently or RuleActionKind.AssignFinderTag);
     }
 }

@@ -114,7 +114,6 @@ public sealed class OrganizationExecutor
                 return source;
             // Tags are written by the session's tag book once the run is logged; the file itself stays.
             case RuleActionKind.AssignLocalTag:
-            case RuleActionKind.AssignFinderTag:
                 return source;
             case RuleActionKind.RunShellScript:
                 throw new NotSupportedException("PowerShell actions are not available in this version yet.");

@@ -19,8 +19,13 @@ public sealed class LicenseRejectedException : Exception
 
 public sealed class DodoLicenseService : ILicenseService
 {
-    // IXNOTOR_LICENSE_API (an absolute URL ending in '/') points the app at another licence server, e.g. stubs/LicenseServer.
+    // Debug builds only: IXNOTOR_LICENSE_API (an absolute URL ending in '/') points the app at another licence server,
+    // e.g. stubs/LicenseServer. A Release build always talks to the licence server.
+#if DEBUG
     private static readonly Uri Base = new(Environment.GetEnvironmentVariable("IXNOTOR_LICENSE_API") is { Length: > 0 } api ? api : "https://live.dodopayments.com/");
+#else
+    private static readonly Uri Base = new("https://live.dodopayments.com/");
+#endif
     private readonly HttpClient _http;
 
     public DodoLicenseService(HttpClient? http = null)
