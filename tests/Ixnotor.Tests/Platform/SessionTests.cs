@@ -2,6 +2,7 @@ using Ixnotor.Core.Files;
 using Ixnotor.Core.History;
 using Ixnotor.Core.Localization;
 using Ixnotor.Core.Models;
+using Ixnotor.Core.Preview;
 using Ixnotor.Core.Rules;
 using Ixnotor.Platform.Session;
 using Xunit;
@@ -144,6 +145,29 @@ public sealed class SessionTests : IDisposable
         Assert.Equal(RuleConditionKind.FileExtension, created.ConditionKind);
         Assert.Equal("xyz", created.ConditionValue);
         Assert.Equal(["abc"], session.Settings.IgnoredUncoveredExtensions);
+    }
+
+    [Fact]
+    public async Task A_session_in_English_plans_previews_names_and_logs_in_English()
+    {
+        using var session = Open();
+        session.UpdateSettings(settings => settings with { Language = IxnotorLanguage.English });
+        session.AddFolder(Downloads);
+        string[] names = ["a.pdf", "b.png", "c.zip", "d.mp3", "e.docx", "f.exe", "notes.xyz"];
+        IReadOnlyList<OrganizationPlan> plans = session.BuildPlans(names.Select(name => FileRecord.At(
+            Downloads + @"\" + name, Downloads, FileClassifier.Category(WindowsPath.GetExtension(name)), 10, DateTimeOffset.UtcNow)).ToList());
+        TidyPreview preview = Assert.Single(session.Previews(plans));
+        session.CreateRuleFor("xyz");
+        session.ImportRules(session.ExportRules());
+        await session.TidyAsync([plans[0] with { ActionKind = RuleActionKind.AssignLocalTag, DestinationPath = plans[0].SourcePath, ActionValue = "work" }]);
+
+        Assert.Contains(plans, plan => plan.DestinationPath == Downloads + @"\Other\notes.xyz" && plan.Note == "Smart suggestion");
+        Assert.Contains(preview.Tiles, tile => tile.Name.EndsWith(" other places"));
+        Assert.Contains(session.Rules, rule => rule.Name == "Tidy XYZ files (imported)");
+        Assert.Equal("Tidied 1 file", Assert.Single(session.HistoryBatches()).Summary(session.Language));
+        string[] texts = [.. plans.Select(plan => plan.DestinationPath + plan.Note), .. preview.Tiles.Select(tile => tile.Name),
+            .. preview.Groups.Select(group => group.Name), .. session.Rules.Select(rule => rule.Name)];
+        Assert.DoesNotContain(texts, text => text.Any(c => c is >= '\u4e00' and <= '\u9fff'));
     }
 
     [Fact]

@@ -83,7 +83,8 @@ public static partial class IxnotorLocalizer
             return overridden;
         }
 
-        if (!Table.Value.Phrases.TryGetValue(source, out var translations))
+        // 中文即源文本，不落到英文
+        if (language.Code() == "zh-Hans" || !Table.Value.Phrases.TryGetValue(source, out var translations))
         {
             return source;
         }

@@ -480,7 +480,7 @@ public sealed class RuleEngine
             .Replace("{date}", datePrefix, StringComparison.Ordinal)
             .Replace("{name}", stem, StringComparison.Ordinal)
             .Replace("{ext}", file.Extension, StringComparison.Ordinal)
-            .Replace("{category}", RawValueEnumConverter<FileCategory>.Raw(file.Category), StringComparison.Ordinal);
+            .Replace("{category}", Localized(RawValueEnumConverter<FileCategory>.Raw(file.Category)), StringComparison.Ordinal);
         var baseComponent = WindowsPath.SanitizeFileName(useTemplate);
         var safeStem = stem.Length == 0 ? file.Name : stem;
         var safeBase = baseComponent.Length == 0 ? safeStem : baseComponent;
