@@ -10,7 +10,7 @@ using Ixnotor.Platform.Session;
 namespace Ixnotor.App.Robot;
 
 /// <summary>放机器人整理桌面：从停靠处出发，按 RobotRoutePlanner 排好的行程把桌面上要整理的文件一趟趟吸走
-/// （每吸一件走一步分步整理，整趟算一批，可一次撤销），回到停靠处把这一趟的货抛向去处；
+/// （每吸一件就把这个文件的各步整理做完，整趟算一批，可一次撤销），回到停靠处把这一趟的货抛向去处；
 /// 之后（或只排列时）按 DesktopGrid 把桌面剩下的图标一个个摆进格子。</summary>
 public static class DesktopRobot
 {
@@ -43,7 +43,7 @@ public static class DesktopRobot
         {
             var layout = StageLayout.Current();
             RobotDock.Refresh();
-            stage = new RobotStage(layout, settings.RobotSkin, RobotPace.Of(settings.RobotSpeed));
+            stage = new RobotStage(layout, settings.RobotSkin);
             RobotStage.Cue(RobotSound.Start);
             if (!arrangeOnly) tidied = await TidyAsync(session, stage, layout, extraPass, callBack.Token);
             if ((arrangeOnly || settings.RobotArrangesIcons) && !callBack.IsCancellationRequested)
@@ -97,7 +97,8 @@ public static class DesktopRobot
         Task.Run(() => session.PlanSelection([KnownFolders.Desktop]).Where(plan => !plan.IsExecutionBlocked).ToList());
 
     /// <summary>按行程一趟趟去收：到图标旁吸起来（同时执行这一件的整理），收满一趟回停靠处，把货抛向去处——
-    /// 去处在桌面的某个文件夹里就抛到那个文件夹的图标上，否则抛进控制台。</summary>
+    /// 去处在桌面的某个文件夹里就抛到那个文件夹的图标上，否则抛进控制台。
+    /// 规则里追加的动作是同一个文件的后几步：跟着第一步在同一处接着做，货抛向最后一步的去处。</summary>
     private static async Task CollectAsync(IxnotorSession session, IxnotorSession.SteppedTidy run, List<OrganizationPlan> plans,
         RobotStage stage, StageLayout.Layout layout, CancellationToken token)
     {
@@ -108,7 +109,8 @@ public static class DesktopRobot
         var glass = layout.Art.Screen;
         var inbox = new Point2(frame.X + (glass.X + glass.Width / 2) * layout.Art.Scale, frame.Y + (glass.Y + glass.Height / 2) * layout.Art.Scale);
         var desktop = KnownFolders.Desktop;
-        var targets = plans.Select(plan => icons.TryGetValue(plan.SourcePath, out var icon) ? Center(snapshot!, icon) : layout.Dock).ToList();
+        var files = plans.GroupBy(plan => plan.File.Id).Select(steps => steps.ToList()).ToList();
+        var targets = files.Select(steps => icons.TryGetValue(steps[0].SourcePath, out var icon) ? Center(snapshot!, icon) : layout.Dock).ToList();
 
         foreach (var trip in RobotRoutePlanner.Plan(layout.Dock, targets, Capacity).Trips)
         {
@@ -116,13 +118,26 @@ public static class DesktopRobot
             foreach (var index in trip)
             {
                 if (token.IsCancellationRequested) break;
-                var plan = plans[index];
-                var taken = await stage.PickUpAsync(plan.SourcePath, targets[index], iconSize,
-                    async () => await session.ApplyStepAsync(run, plan) is { Outcome: OperationLogOutcome.Completed });
+                var steps = files[index];
+                string? landed = null;
+                var taken = await stage.PickUpAsync(steps[0].SourcePath, targets[index], iconSize, async () =>
+                {
+                    // 每一步从上一步真正落下的地方做起（撞名改过名的也是）；哪一步没成就停在那里。
+                    var at = steps[0].SourcePath;
+                    foreach (var step in steps)
+                    {
+                        var plan = PlanProjection.Rebased(step, at);
+                        if (await session.ApplyStepAsync(run, plan) is not { Outcome: OperationLogOutcome.Completed } log) break;
+                        landed = log.DestinationPath;
+                        at = PlanProjection.OutputPath(plan with { DestinationPath = landed });
+                    }
+                    return landed is not null;
+                });
                 RobotStage.Cue(taken ? RobotSound.Pickup : RobotSound.Confused);
                 if (!taken) continue;
-                var holder = RobotDelivery.HoldingFolder(plan.DestinationPath, desktop);
-                load.Add((plan.SourcePath, layout.Dock,
+                RobotDock.ShowScreen();
+                var holder = RobotDelivery.HoldingFolder(landed!, desktop);
+                load.Add((steps[0].SourcePath, layout.Dock,
                     holder is not null && icons.TryGetValue(holder, out var folder) ? Center(snapshot!, folder) : inbox));
             }
             if (load.Count == 0) continue;
@@ -157,6 +172,7 @@ public static class DesktopRobot
             await stage.DriveAsync(RobotMotion.Standoff(stage.Position, from[index], snapshot.IconSize, _ => true));
             await stage.DeliverAsync([(move.Id, from[index], to)], snapshot.IconSize);
             arranged += DesktopIcons.Move([(icons[move.Id].Path, move.X, move.Y)]);
+            RobotDock.ShowScreen();
         }
         return arranged;
     }

@@ -16,20 +16,21 @@ internal sealed class RobotStage
     private const double BodySize = 64, Reach = 46;
 
     private readonly RobotWindow _window;
-    private readonly RobotPace _pace;
     private readonly FrameworkElement _body;
     private readonly RotateTransform _turn = new() { CenterX = BodySize / 2, CenterY = BodySize / 2 };
     private double _side = 1;
 
-    public RobotStage(DesktopRobot.StageLayout.Layout layout, RobotSkin skin, RobotPace pace)
+    public RobotStage(DesktopRobot.StageLayout.Layout layout, RobotSkin skin)
     {
         _window = new RobotWindow(layout.Area, clickThrough: true);
-        _pace = pace;
         _body = RobotWindow.Picture(skin, "RobotBody", BodySize, BodySize);
         _body.RenderTransform = _turn;
         _window.Stage.Children.Add(_body);
         Move(layout.Dock);
     }
+
+    /// <summary>每一段都按设置里此刻的速度走：控制台上的滑块一拨，下一段就换了。</summary>
+    private static RobotPace Pace => RobotPace.Of(App.Session.Settings.RobotSpeed);
 
     public Point2 Position { get; private set; }
     public Box Area => _window.Frame;
@@ -43,8 +44,8 @@ internal sealed class RobotStage
         if (distance < 1) return;
         await TurnAsync(RobotMotion.Bearing(Position, to));
         var from = Position;
-        var duration = _pace.Duration(distance);
-        var ramp = _pace.Ramp(duration);
+        var duration = Pace.Duration(distance);
+        var ramp = Pace.Ramp(duration);
         await Animate(duration, t => Move(RobotMotion.Lerp(from, to, RobotMotion.Progress(t, ramp))));
     }
 
@@ -53,7 +54,7 @@ internal sealed class RobotStage
         var start = _turn.Angle;
         var delta = RobotMotion.TurnDelta(start, bearing);
         return Math.Abs(delta) < 1 ? Task.CompletedTask
-            : Animate(_pace.TurnDuration(delta), t => _turn.Angle = start + delta * t);
+            : Animate(Pace.TurnDuration(delta), t => _turn.Angle = start + delta * t);
     }
 
     /// <summary>开到图标旁、对准它，吸嘴拽住不放，同时做 step（这一步整理）；成了就吸进机身，没成就松手弹回原处。</summary>

@@ -38,6 +38,7 @@ public static partial class DesktopIcons {
   // View folder flags: the desktop's grid. Off is free placement.
   const uint FWF_SNAPTOGRID = 0x00080000;
   const uint SPI_GETWORKAREA = 48;
+  const uint SPI_GETDESKWALLPAPER = 0x0073;
 
   [DllImport("shlwapi.dll", CharSet = CharSet.Unicode)]
   static extern int StrRetToBufW(ref STRRET strret, nint pidl, [Out] char[] buffer, int size);
@@ -90,6 +91,14 @@ public static partial class DesktopIcons {
     uint action,
     uint param,
     ref RECT value,
+    uint winIni
+  );
+
+  [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+  static extern bool SystemParametersInfoW(
+    uint action,
+    uint param,
+    [Out] char[] value,
     uint winIni
   );
 
@@ -253,6 +262,22 @@ public static partial class DesktopIcons {
     }
 
     return (r.left, r.top, r.right - r.left, r.bottom - r.top);
+  }
+
+  /// <summary>The desktop's list view window, the one the icons live in; no other window is part of it.</summary>
+  /// <returns>Zero when it can't be found.</returns>
+  public static nint ListView() => FindListView(0);
+
+  /// <summary>The current wallpaper's file.</summary>
+  /// <returns>Null when there is no wallpaper or the call fails.</returns>
+  public static string? Wallpaper() {
+    char[] buffer = new char[260];
+    if (!SystemParametersInfoW(SPI_GETDESKWALLPAPER, (uint)buffer.Length, buffer, 0)) {
+      return null;
+    }
+
+    string path = new string(buffer).TrimEnd('\0');
+    return path.Length == 0 ? null : path;
   }
 
   /// <summary>
