@@ -44,8 +44,9 @@ internal sealed class RobotStage
         if (distance < 1) return;
         await TurnAsync(RobotMotion.Bearing(Position, to));
         var from = Position;
-        var duration = Pace.Duration(distance);
-        var ramp = Pace.Ramp(duration);
+        var pace = Pace;
+        var duration = pace.Duration(distance);
+        var ramp = pace.Ramp(duration);
         await Animate(duration, t => Move(RobotMotion.Lerp(from, to, RobotMotion.Progress(t, ramp))));
     }
 
