@@ -61,6 +61,14 @@ public class RulePlanningTests
     }
 
     [Fact]
+    public void A_category_condition_matches_the_category_named_in_the_engine_language()
+    {
+        var plans = Plans([File("holiday.jpg"), File("report.pdf")], [Rule(Category, "images", MoveToFolder, "Pictures")]);
+
+        Assert.Equal(["holiday.jpg"], plans.Where(plan => plan.Rule is not null).Select(plan => plan.File.Name));
+    }
+
+    [Fact]
     public void A_tag_plan_is_kept_although_the_file_stays_put()
     {
         var plan = Assert.Single(Plans([File("invoice-7.pdf")], [Rule(NameContains, "invoice", AssignLocalTag, "Finance")]));

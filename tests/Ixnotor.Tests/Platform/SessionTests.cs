@@ -171,6 +171,18 @@ public sealed class SessionTests : IDisposable
     }
 
     [Fact]
+    public void Built_in_rules_start_in_Chinese_and_follow_a_switch_to_English()
+    {
+        new AppSettings { Language = IxnotorLanguage.SimplifiedChinese }.Save(Path.Combine(_data, "settings.json"));
+        using var session = Open();
+        OrganizationRule screenshots() => session.Rules.Single(rule => rule.PresetId == "screenshots");
+
+        Assert.Equal(("截图归入图片", "图片/截图"), (screenshots().Name, screenshots().ActionValue));
+        session.UpdateSettings(settings => settings with { Language = IxnotorLanguage.English });
+        Assert.Equal(("Screenshots to Images", "Images/Screenshots"), (screenshots().Name, screenshots().ActionValue));
+    }
+
+    [Fact]
     public void Exported_rules_and_kept_places_import_as_new_copies()
     {
         string exported;

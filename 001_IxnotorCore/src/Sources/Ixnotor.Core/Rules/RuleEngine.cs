@@ -284,7 +284,8 @@ public sealed class RuleEngine
             RuleConditionKind.NameBeginsWith => file.Name.StartsWith(value, StringComparison.CurrentCultureIgnoreCase),
             RuleConditionKind.NameEndsWith => file.Name.EndsWith(value, StringComparison.CurrentCultureIgnoreCase),
             RuleConditionKind.NameMatchesRegex => TryRegex(value) is { } expression && MatchesRegex(expression, file.Name),
-            RuleConditionKind.Category => string.Equals(RawValueEnumConverter<FileCategory>.Raw(file.Category), value, StringComparison.CurrentCultureIgnoreCase),
+            RuleConditionKind.Category => RawValueEnumConverter<FileCategory>.Raw(file.Category) is var raw
+                && (string.Equals(raw, value, StringComparison.CurrentCultureIgnoreCase) || string.Equals(Localized(raw), value, StringComparison.CurrentCultureIgnoreCase)),
             RuleConditionKind.SourceApplication => file.SourceApplication is { } source && ContainsIgnoringCase(source, value),
             RuleConditionKind.LocalTag => _tagsByPath.TryGetValue(context.Path, out var tags) && tags.Any(tag => ContainsIgnoringCase(tag, value)),
             RuleConditionKind.FinderTag => file.FinderTags.Any(tag => ContainsIgnoringCase(tag, value)),
