@@ -48,6 +48,15 @@ public class HistoryTests
         history[0] = UndoTransactions.AfterUndo(history[0], step.To);
         var after = HistoryBatch.Build(history, UndoTransactions.LatestUndo(history));
         Assert.Equal([(false, true), (true, false)], after.Select(batch => (batch.CanUndo, batch.IsUndone)));
+
+        // A batch without a snapshot is undone as one, and redone as one.
+        Guid unsnapped = Guid.NewGuid();
+        List<OperationLog> undone =
+        [
+            UndoTransactions.AfterUndo(Done(@"C:\D\e.pdf", @"C:\D\Docs\e.pdf", unsnapped) with { SnapshotId = null }, @"C:\D\e.pdf"),
+            UndoTransactions.AfterUndo(Done(@"C:\D\f.pdf", @"C:\D\Docs\f.pdf", unsnapped) with { SnapshotId = null }, @"C:\D\f.pdf"),
+        ];
+        Assert.Equal(undone.Select(log => log.Id), UndoTransactions.LatestRedo(undone).Select(log => log.Id));
     }
 
     [Theory]

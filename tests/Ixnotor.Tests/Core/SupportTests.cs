@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Ixnotor.Tests.Core;
 
-// The About dialog's diagnostics, the ixnotor:// entry point and the robot's schedule.
+// The About dialog's diagnostics, the ixnotor:// entry point, the robot's schedule and SVG path data.
 public class SupportTests
 {
     [Fact]
@@ -58,5 +58,13 @@ public class SupportTests
 
         var lateNight = new RobotSchedule(23 * 60 + 30, RobotDays.EveryDay);
         Assert.Equal(new DateTime(2026, 12, 11, 23, 30, 0), lateNight.DueSlot(new DateTime(2026, 12, 12, 0, 10, 0), null));
+    }
+
+    [Fact]
+    public void Svg_path_data_that_opens_or_goes_on_with_a_line_starts_its_figure_where_the_line_begins()
+    {
+        var figures = SvgPath.Parse("L 10 0 L 10 10 Z L 0 5");
+
+        Assert.Equal([new Point2(0, 0), new Point2(0, 0)], figures.Select(figure => figure.Start));
     }
 }

@@ -128,13 +128,11 @@ public static partial class NoteText
         {
             text = text[..colon];
         }
-        else
+
+        int period = text.IndexOf(". ", StringComparison.Ordinal);
+        if (period >= 0)
         {
-            int period = text.IndexOf(". ", StringComparison.Ordinal);
-            if (period >= 0)
-            {
-                text = text[..period];
-            }
+            text = text[..period];
         }
 
         var trimmed = text.Trim().TrimEnd('.', '。');

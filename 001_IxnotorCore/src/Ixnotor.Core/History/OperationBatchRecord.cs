@@ -31,6 +31,7 @@ public sealed record OperationBatchRecord
     {
         if (interrupted) return OperationBatchStatus.Interrupted;
         if (aborted) return completed > 0 ? OperationBatchStatus.PartialFailed : OperationBatchStatus.Failed;
-        return failed <= 0 ? OperationBatchStatus.Completed : OperationBatchStatus.PartialFailed;
+        if (failed <= 0) return OperationBatchStatus.Completed;
+        return completed > 0 ? OperationBatchStatus.PartialFailed : OperationBatchStatus.Failed;
     }
 }

@@ -37,6 +37,13 @@ public static class UndoTransactions
     {
         var next = logs.FirstOrDefault(log => log.CanRedo);
         if (next is null) return Array.Empty<OperationLog>();
+
+        if (next.ExecutionBatchId is { } batchId)
+        {
+            var batch = logs.Where(log => log.ExecutionBatchId == batchId && log.CanRedo).ToList();
+            if (batch.Count > 0) return batch;
+        }
+
         if (next.SnapshotId is not { } snapshotId) return [next];
         return logs.Where(log => log.SnapshotId == snapshotId && log.CanRedo).ToList();
     }

@@ -78,17 +78,26 @@ public static class SvgPath
                     current = start;
                     break;
                 case 'L':
-                    current = Point(current);
-                    Add(new Line(current));
+                {
+                    Point2 to = Point(current);
+                    Add(new Line(to));
+                    current = to;
                     break;
+                }
                 case 'H':
-                    current = new((relative ? current.X : 0) + reader.Number(), current.Y);
-                    Add(new Line(current));
+                {
+                    Point2 to = new((relative ? current.X : 0) + reader.Number(), current.Y);
+                    Add(new Line(to));
+                    current = to;
                     break;
+                }
                 case 'V':
-                    current = new(current.X, (relative ? current.Y : 0) + reader.Number());
-                    Add(new Line(current));
+                {
+                    Point2 to = new(current.X, (relative ? current.Y : 0) + reader.Number());
+                    Add(new Line(to));
+                    current = to;
                     break;
+                }
                 case 'C':
                 {
                     Point2 c1 = Point(current), c2 = Point(current), to = Point(current);

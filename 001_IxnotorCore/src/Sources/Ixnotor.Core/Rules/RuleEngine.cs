@@ -609,7 +609,7 @@ public sealed class RuleEngine
                 continue;
             // An absolute/UNC destination is independent of every source
             // folder, so it is added once.
-            var destinationRoots = WindowsPath.IsRooted(fixedPrefix.Trim())
+            var destinationRoots = WindowsPath.IsFullyQualified(fixedPrefix.Trim())
                 ? roots.Take(1)
                 : roots;
 
