@@ -36,7 +36,7 @@ public static partial class DesktopIcons {
   const uint SHGDN_FORPARSING = 0x8000; // full parsing path; distinguishes desktop twins
   const uint SVSI_POSITIONITEM = 0x0080;
   // View folder flags: the desktop's grid. Off is free placement.
-  const uint FWF_SNAPTOGRID = 0x00080000;
+  const uint FWF_SNAPTOGRID = 0x00000004;
   const uint SPI_GETWORKAREA = 48;
   const uint SPI_GETDESKWALLPAPER = 0x0073;
 

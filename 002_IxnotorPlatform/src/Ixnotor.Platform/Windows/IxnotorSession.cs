@@ -353,8 +353,9 @@ public sealed partial class IxnotorSession : IDisposable
     public void Keep(string path)
     {
         string normalized = LongPath.Of(path);
-        if (KeptPlaces.Any(kept => WindowsPath.AreEqual(kept.Value, normalized))) return;
+        if (KeptPlaces.Any(kept => kept.IsEnabled && WindowsPath.AreEqual(kept.Value, normalized))) return;
         UpdateRules(Rules, Exclusions
+            .Where(exclusion => exclusion.Kind != ExclusionKind.FolderPath || !WindowsPath.AreEqual(exclusion.Value, normalized))
             .Append(new ExclusionRule { Kind = ExclusionKind.FolderPath, Value = normalized })
             .ToList());
     }
