@@ -16,7 +16,7 @@ public static class CrashLog
             var version = typeof(CrashLog).Assembly.GetName().Version?.ToString() ?? "?";
             var entry = $"{DateTimeOffset.Now:O}\n" +
                         $"Ixnotor {version} · {Environment.OSVersion} · {source}\n{message}\n{exception}\n";
-            File.WriteAllText(Path.Combine(Folder, $"crash-{DateTime.Now:yyyyMMdd-HHmmss}.txt"), entry);
+            File.WriteAllText(Path.Combine(Folder, $"crash-{DateTime.Now:yyyyMMdd-HHmmss-fff}.txt"), entry);
             foreach (var old in new DirectoryInfo(Folder).GetFiles("crash-*.txt")
                 .OrderByDescending(f => f.Name).Skip(10))
                 old.Delete();

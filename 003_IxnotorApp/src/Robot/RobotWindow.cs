@@ -46,6 +46,7 @@ internal sealed class RobotWindow : Window
         // 模糊区域放在窗口外：DWM 按像素的透明度合成，背景那层不再是黑底。
         var behind = new BlurBehind { Flags = 3, Enable = 1, Region = CreateRectRgn(-2, -2, -1, -1) };
         DwmEnableBlurBehindWindow(hwnd, ref behind);
+        DeleteObject(behind.Region);
         AppWindow.MoveAndResize(new RectInt32((int)bounds.X, (int)bounds.Y, (int)Math.Ceiling(bounds.Width), (int)Math.Ceiling(bounds.Height)));
         AppWindow.Show(false);
     }
@@ -101,6 +102,7 @@ internal sealed class RobotWindow : Window
     [DllImport("user32.dll")] private static extern uint GetDpiForWindow(nint hwnd);
     [DllImport("user32.dll")] private static extern uint GetDpiForSystem();
     [DllImport("gdi32.dll")] private static extern nint CreateRectRgn(int left, int top, int right, int bottom);
+    [DllImport("gdi32.dll")] private static extern bool DeleteObject(nint handle);
     [DllImport("dwmapi.dll")] private static extern int DwmEnableBlurBehindWindow(nint hwnd, ref BlurBehind behind);
     [DllImport("CoreMessaging.dll")] private static extern int CreateDispatcherQueueController(QueueOptions options, out nint controller);
 }

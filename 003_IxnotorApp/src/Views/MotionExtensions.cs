@@ -41,10 +41,13 @@ public static class Motion {
 		story.Children.Add(opacity);
 		story.Children.Add(rise);
 		if (element is Microsoft.UI.Xaml.FrameworkElement framework && framework.IsLoaded == false) {
-			framework.Loaded += (object _, Microsoft.UI.Xaml.RoutedEventArgs _) => {
+			Microsoft.UI.Xaml.RoutedEventHandler? begin = null;
+			begin = (object _, Microsoft.UI.Xaml.RoutedEventArgs _) => {
+				framework.Loaded -= begin;
 				story.Begin();
 			}
 			;
+			framework.Loaded += begin;
 		} else {
 			story.Begin();
 		}

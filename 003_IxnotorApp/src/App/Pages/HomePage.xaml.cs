@@ -181,7 +181,7 @@ public sealed partial class HomePage : Page
         show.Width = show.Height = 28;
         ToolTipService.SetToolTip(show, L.P("在访达中显示"));
         AutomationProperties.SetName(show, L.P("在访达中显示"));
-        show.Click += (_, _) => Process.Start("explorer.exe", "/select,\"" + item.Path + "\"");
+        show.Click += (_, _) => Process.Start("explorer.exe", "/select,\"" + item.Path + "\"")?.Dispose();
         Grid.SetColumn(show, 3);
         row.Children.Add(show);
 
@@ -297,14 +297,16 @@ public sealed partial class HomePage : Page
         Content = _root;
         _root.SizeChanged += (_, e) => PlaceActions(e.NewSize.Height);
         ActualThemeChanged += (_, _) => Render();
+        Action<TidyResult> rescan = tidied => App.OnUi(() =>
+        {
+            if (_state == State.Pending || _state == State.AllTidy) _ = CheckAsync();
+        });
         Loaded += async (_, _) =>
         {
-            App.Session.BackgroundTidied += tidied => App.OnUi(() =>
-            {
-                if (_state == State.Pending || _state == State.AllTidy) _ = CheckAsync();
-            });
+            App.Session.BackgroundTidied += rescan;
             await CheckAsync();
         };
+        Unloaded += (_, _) => App.Session.BackgroundTidied -= rescan;
     }
 
     private static IxnotorSession Session => App.Session;

@@ -67,6 +67,7 @@ public sealed class RuleEditorView : Grid
 	void Save(Action change)
 	{
 		_saving = true;
+		_reach = null;
 		try { change(); }
 		finally { _saving = false; }
 	}
@@ -76,12 +77,13 @@ public sealed class RuleEditorView : Grid
 		Save(() => Session.UpdateRule(id, change));
 		Render();
 	}
-	// Switches apply immediately — a view they won't change isn't worth a
-	// re-render.
+	// Switches apply immediately; the hints, health notes and switches that
+	// read their flags are drawn again.
 	void Toggle(Guid id, Func<OrganizationRule, OrganizationRule> change)
 	{
 		FlushText();
 		Save(() => Session.UpdateRule(id, change));
+		Render();
 	}
 
 	// Typing saves on a short timer instead of per key.

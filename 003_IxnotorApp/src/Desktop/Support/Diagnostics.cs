@@ -41,7 +41,11 @@ internal static class DiskImageWatcher
 
     private static async Task LookAsync()
     {
-        if (_busy || App.Session?.Settings.AutoEjectDiskImages != true)
+        if (_busy)
+        {
+            return;
+        }
+        if (App.Session?.Settings.AutoEjectDiskImages != true)
         {
             FirstSeen.Clear();
             return;

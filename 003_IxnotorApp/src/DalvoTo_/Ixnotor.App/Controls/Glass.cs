@@ -131,7 +131,7 @@ public static class Glass
     {
         resources["SystemAccentColor"] = Hex(0xFFC9CCD2);
         resources["SystemAccentColorLight1"] = Hex(0xFFD5D7DC);
-        resources["SystemAccentColorLight2"] = Hex(0xFFC9CCD2);
+        resources["SystemAccentColorLight2"] = Hex(0xFFDFE0E4);
         resources["SystemAccentColorLight3"] = Hex(0xFFE9EAED);
         resources["SystemAccentColorDark1"] = Hex(0xFFA9ADB5);
         resources["SystemAccentColorDark2"] = Hex(0xFF8A8F99);

@@ -128,11 +128,12 @@ public sealed class AboutDialog : OverlayPanel
             var target = file.Path;
             var text = await Task.Run(Report);
             await File.WriteAllTextAsync(target, text);
-            System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + file.Path + "\"");
+            System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + file.Path + "\"")?.Dispose();
         }
         catch (Exception ex)
         {
             CrashLog.Write("diagnostics", ex);
+            App.Tray?.ShowBubble(L.F("导出诊断失败：%@", ex.Message.Split('\n')[0]));
         }
     }
 
