@@ -30,8 +30,7 @@ public sealed record OperationBatchRecord
         int completed, int failed, bool interrupted = false, bool aborted = false)
     {
         if (interrupted) return OperationBatchStatus.Interrupted;
-        if (aborted) return completed > 0 ? OperationBatchStatus.PartialFailed : OperationBatchStatus.Failed;
-        if (failed <= 0) return OperationBatchStatus.Completed;
+        if (!aborted && failed <= 0) return OperationBatchStatus.Completed;
         return completed > 0 ? OperationBatchStatus.PartialFailed : OperationBatchStatus.Failed;
     }
 }
