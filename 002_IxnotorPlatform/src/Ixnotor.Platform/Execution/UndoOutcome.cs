@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Ixnotor.Platform.Execution;
 
 public sealed record UndoOutcome(IReadOnlyList<(Guid ActionId, string Message)> Results, Exception? FirstError);
