@@ -1,3 +1,3 @@
 namespace Ixnotor.Platform.Execution;
 
-public sealed record UndoOutcome(IReadOnlyList<(Guid ActionId, string Message)> Results, Exception? FirstError);
+public sealed record UndoOutcome(IReadOnlyList<(Guid OperationId, string LandedAt)> Results, Exception? FirstError);

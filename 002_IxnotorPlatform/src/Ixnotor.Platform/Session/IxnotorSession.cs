@@ -876,13 +876,13 @@ public sealed partial class IxnotorSession : IDisposable
             {
                 outcome = await Task.Run(() => OrganizationExecutor.Undo(transaction)).ConfigureAwait(false);
                 Dictionary<Guid, OperationLog> byId = transaction.ToDictionary(log => log.Id);
-                _ledger.Save(outcome.Results.Select(result => UndoTransactions.AfterUndo(byId[result.Item1], result.Item2)));
+                _ledger.Save(outcome.Results.Select(result => UndoTransactions.AfterUndo(byId[result.OperationId], result.LandedAt)));
                 UpdateLocalTags(book => book.ApplyUndo(
-                    outcome.Results.Select(result => (byId[result.Item1], result.Item2))));
+                    outcome.Results.Select(result => (byId[result.OperationId], result.LandedAt))));
             }
             finally
             {
-                _suppressor.End(touched, outcome.Results.Select(result => result.Item2));
+                _suppressor.End(touched, outcome.Results.Select(result => result.LandedAt));
             }
 
             Changed?.Invoke();
