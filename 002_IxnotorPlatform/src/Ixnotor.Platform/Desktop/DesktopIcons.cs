@@ -114,8 +114,7 @@ public static partial class DesktopIcons {
       iview.ItemCount(SVGIO_ALLVIEW, out var count);
       // The view's own folder, so names come from the same enumeration the
       // ItemCount above counted.
-      Guid folderGuid = typeof(IShellFolder).GUID;
-      var shellFolder = (IShellFolder)iview.GetFolder(folderGuid);
+      var shellFolder = (IShellFolder)iview.GetFolder(typeof(IShellFolder).GUID);
       var cell = new POINT();
       iview.GetSpacing(ref cell);
 
@@ -123,10 +122,9 @@ public static partial class DesktopIcons {
       for (int i = 0; i < count; ++i) {
         iview.Item(i, out var pidl);
         try {
-          iview.GetItemPosition(pidl, out var list);
+          iview.GetItemPosition(pidl, out var local);
           // The point comes back list-local; callers work in screen
           // coordinates.
-          POINT local = list;
           if (listView != nint.Zero) {
             ClientToScreen(listView, ref local);
           }
@@ -207,8 +205,7 @@ public static partial class DesktopIcons {
 
       iview.ItemCount(SVGIO_ALLVIEW, out var count);
       // Same folder the population came from; see the note in Read.
-      Guid folderGuid = typeof(IShellFolder).GUID;
-      var shellFolder = (IShellFolder)iview.GetFolder(folderGuid);
+      var shellFolder = (IShellFolder)iview.GetFolder(typeof(IShellFolder).GUID);
       var points = new List<POINT>();
       for (int i = 0; i < count && allocated.Count < wanted.Count; ++i) {
         iview.Item(i, out var pidl);
@@ -333,10 +330,10 @@ public static partial class DesktopIcons {
     listView = nint.Zero;
     var shellWindows = (IShellWindows)new ShellWindows();
 
-    object? hole = 0;
+    object? location = 0;
     object? none = new();
     object shell = shellWindows.FindWindowSW(
-      ref hole,
+      ref location,
       ref none,
       SWC_DESKTOP,
       out int hwnd,
@@ -347,11 +344,11 @@ public static partial class DesktopIcons {
       return null;
     }
 
-    Guid stopLevel = SID_STopLevelBrowser;
+    Guid topLevelBrowser = SID_STopLevelBrowser;
     Guid shellBrowser = typeof(IShellBrowser).GUID;
     object browserObject;
     provider.QueryService(
-      ref stopLevel,
+      ref topLevelBrowser,
       ref shellBrowser,
       out browserObject
     );
