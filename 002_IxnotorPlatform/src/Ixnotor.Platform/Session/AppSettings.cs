@@ -82,7 +82,7 @@ public sealed record AppSettings
     public bool RobotScheduleEnabled { get; init; }
 
     /// <summary>The scheduled tidy's time of day (minutes after midnight, local) and the days.</summary>
-    public int RobotScheduleMinute { get; init; } = 18 * 60;
+    public int RobotScheduleMinute { get; init; } = RobotSchedule.DefaultMinuteOfDay;
     public RobotDays RobotScheduleDays { get; init; }
 
     /// <summary>The moment of the last schedule-driven (not anytime) tidy, used so the same

@@ -847,7 +847,7 @@ public sealed partial class IxnotorSession : IDisposable
 
     // MARK: History
 
-    public List<OperationLog> History() => _ledger.LoadRecent(10000, 2000);
+    public List<OperationLog> History() => _ledger.LoadRecent(UndoTransactions.MaximumLoadedLogCount, UndoTransactions.MaximumNonCompletedLogCount);
 
     public IReadOnlyList<HistoryBatch> HistoryBatches()
     {
