@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace Ixnotor.Platform.Session;
 
-/// <summary>Racks/home's scheduled background-scan interval.</summary>
+/// <summary>The scheduled background-scan interval.</summary>
 [JsonConverter(typeof(JsonStringEnumConverter<ScheduledScan>))]
 public enum ScheduledScan {
   /// <summary>No background scans.</summary>
