@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.UI.Xaml.Markup;
-using Ixnotor.App.ViewModels;
 using Windows.UI;
 
 namespace Ixnotor.App.Controls;

@@ -1,6 +1,6 @@
 // Icon path data from the npm package @tabler/icons 3.54.0 (https://tabler.io/icons), MIT licence.
 // Copyright (c) 2020-2026 Paweł Kuna. Only the icons the app uses; "-filled" names come from the filled set.
-namespace Ixnotor.App.ViewModels;
+namespace Ixnotor.App.Controls;
 
 /// <summary>Tabler icons by name: each one's SVG paths on a 24×24 grid, stroked (outline) or filled.</summary>
 public static class TablerIcons
