@@ -155,20 +155,20 @@ public sealed class DominoBar : UserControl
             var eased = DominoMotion.Ease(build);
             var restHeight = DominoMotion.Height(s, n) * thickness;
             var builtHeight = s == n - 1 ? slot - 2 : 2 * slot - 2;
-            var height3 = restHeight + (builtHeight - restHeight) * eased;
+            var blockHeight = restHeight + (builtHeight - restHeight) * eased;
             var width = density + (hold - density) * eased;
             var tilt = 90 - DominoMotion.RestTilt(s) * (1 - eased);
             var setback = s % 2 == 0 ? 0.0 : hold + 1.2;
             var hop = DominoMotion.Hop(build) * (6 + 9 * emphasis);
             var block = _blocks[s];
             block.Width = width;
-            block.Height = Math.Max(1, height3);
+            block.Height = Math.Max(1, blockHeight);
             block.Fill = new SolidColorBrush(build > 0 ? Mix(resting, tip, eased) : Mix(fallen, resting, fall));
             Canvas.SetLeft(block, s * slot + density - width);
-            Canvas.SetTop(block, nearTop - setback * eased - hop - height3);
+            Canvas.SetTop(block, nearTop - setback * eased - hop - blockHeight);
             var transform = (CompositeTransform)block.RenderTransform;
             transform.CenterX = width;
-            transform.CenterY = height3;
+            transform.CenterY = blockHeight;
             transform.Rotation = tilt * fall;
         }
     }

@@ -168,7 +168,7 @@ public sealed partial class TidyStage : UserControl
 
         for (int index = 0; index < _tiles.Count; index++)
         {
-            var (element, art, countText, tile) = _tiles[index];
+            var (element, full, countText, tile) = _tiles[index];
             var frame = _tileFrames[index];
             var arriving = Enumerable.Range(0, _chips.Count).Where(chip => _chips[chip].Chip.Tile == index).ToList();
             double materialise = arriving.Count == 0 ? _progress : arriving.Average(chip =>
@@ -181,7 +181,7 @@ public sealed partial class TidyStage : UserControl
             Canvas.SetLeft(element, frame.X);
             Canvas.SetTop(element, frame.Y);
             element.Opacity = .8 + .2 * TidyMotion.Clamp(_progress / .4);
-            art.Opacity = TidyMotion.Clamp(materialise * 2.5);
+            full.Opacity = TidyMotion.Clamp(materialise * 2.5);
             var scale = (Microsoft.UI.Xaml.Media.ScaleTransform)element.RenderTransform;
             scale.CenterX = frame.Width / 2;
             scale.CenterY = frame.Height - 42; // on the cabinet's aperture
@@ -201,9 +201,9 @@ public sealed partial class TidyStage : UserControl
             double landingY = target.Y + 8;
             Canvas.SetLeft(element, TidyMotion.Lerp(origin.X, landingX, progress));
             Canvas.SetTop(element, TidyMotion.Lerp(origin.Y, landingY, progress));
-            var art = (Microsoft.UI.Xaml.Media.CompositeTransform)element.RenderTransform;
-            art.Rotation = TidyStageLayout.Tilt(chip.Seed) * (1 - progress);
-            art.ScaleX = art.ScaleY = TidyMotion.Lerp(1, .35, progress);
+            var transform = (Microsoft.UI.Xaml.Media.CompositeTransform)element.RenderTransform;
+            transform.Rotation = TidyStageLayout.Tilt(chip.Seed) * (1 - progress);
+            transform.ScaleX = transform.ScaleY = TidyMotion.Lerp(1, .35, progress);
             element.Opacity = progress >= .999
                 ? 0
                 : TidyMotion.FlightOpacity(progress)
