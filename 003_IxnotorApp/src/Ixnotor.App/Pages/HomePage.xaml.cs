@@ -863,19 +863,19 @@ public sealed partial class HomePage : Page
             var label = new TextBlock { Style = Theme.TextStyle("IxnotorLabel"), HorizontalAlignment = HorizontalAlignment.Center, MaxLines = 1 };
             label.Inlines.Add(new Run { Text = FolderTitle(preview.FolderPath) + " ", Foreground = Theme.Brush(this, included ? "IxnotorAccent" : "IxnotorSubtleText") });
             label.Inlines.Add(new Run { Text = preview.Count.ToString(), Foreground = Theme.Brush(this, "IxnotorSubtleText") });
-            var pick_ = new Button { Content = new StackPanel { Spacing = 6, Children = { pile, label } }, Background = new SolidColorBrush(Colors.Transparent), BorderThickness = new Thickness(0), Padding = new Thickness(4) };
+            var button = new Button { Content = new StackPanel { Spacing = 6, Children = { pile, label } }, Background = new SolidColorBrush(Colors.Transparent), BorderThickness = new Thickness(0), Padding = new Thickness(4) };
             foreach (var state in new[] { "PointerOver", "Pressed" })
             {
-                pick_.Resources["ButtonBackground" + state] = new SolidColorBrush(Colors.Transparent);
-                pick_.Resources["ButtonBorderBrush" + state] = new SolidColorBrush(Colors.Transparent);
+                button.Resources["ButtonBackground" + state] = new SolidColorBrush(Colors.Transparent);
+                button.Resources["ButtonBorderBrush" + state] = new SolidColorBrush(Colors.Transparent);
             }
             var scale = (ScaleTransform)pile.RenderTransform;
-            pick_.PointerEntered += (_, _) => scale.ScaleX = scale.ScaleY = 1.06;
-            pick_.PointerExited += (_, _) => scale.ScaleX = scale.ScaleY = 1;
-            AutomationProperties.SetName(pick_, $"{FolderTitle(preview.FolderPath)}, {preview.Count}");
+            button.PointerEntered += (_, _) => scale.ScaleX = scale.ScaleY = 1.06;
+            button.PointerExited += (_, _) => scale.ScaleX = scale.ScaleY = 1;
+            AutomationProperties.SetName(button, $"{FolderTitle(preview.FolderPath)}, {preview.Count}");
             string folder = preview.FolderPath;
-            pick_.Click += (_, _) => pick(folder);
-            row.Children.Add(pick_);
+            button.Click += (_, _) => pick(folder);
+            row.Children.Add(button);
         }
         return row;
     }
@@ -956,9 +956,9 @@ public sealed partial class HomePage : Page
         var menu = new MenuFlyout { Placement = FlyoutPlacementMode.BottomEdgeAlignedLeft };
         foreach (var item in items)
         {
-            var first = new MenuFlyoutItem { Text = item.Title };
-            first.Click += (_, _) => item.Action();
-            menu.Items.Add(first);
+            var menuItem = new MenuFlyoutItem { Text = item.Title };
+            menuItem.Click += (_, _) => item.Action();
+            menu.Items.Add(menuItem);
         }
         var button = new Button
         {
