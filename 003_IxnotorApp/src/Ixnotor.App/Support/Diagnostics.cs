@@ -153,7 +153,7 @@ public static class Telemetry
 /// <summary>A marker file that exists while the app runs; finding it at launch means the last session did not end cleanly.</summary>
 public static class LaunchMarker
 {
-    private static string Path_ => System.IO.Path.Combine(
+    private static string MarkerPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ixnotor", "running.marker");
 
     /// <summary>Whether the last session ended with the mark still standing, reboots included.</summary>
@@ -161,10 +161,10 @@ public static class LaunchMarker
     {
         try
         {
-            var unftended = File.Exists(Path_);
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path_)!);
-            File.WriteAllText(Path_, DateTimeOffset.Now.ToString("O"));
-            return unftended;
+            var unclean = File.Exists(MarkerPath);
+            Directory.CreateDirectory(Path.GetDirectoryName(MarkerPath)!);
+            File.WriteAllText(MarkerPath, DateTimeOffset.Now.ToString("O"));
+            return unclean;
         }
         catch
         {
@@ -175,6 +175,6 @@ public static class LaunchMarker
     /// <summary>Removes the mark; a force-quit keeps it, which is the point.</summary>
     public static void End()
     {
-        try { File.Delete(Path_); } catch { }
+        try { File.Delete(MarkerPath); } catch { }
     }
 }
