@@ -44,10 +44,10 @@ public partial class App : Application {
         // Unhandled XAML exceptions go to the crash log; during a screenshot tour also to error.txt.
         UnhandledException += (_, args) => {
             CrashLog.Write("xaml", args.Exception, args.Message);
-            var home = ScreenshotTour.OutputFolder;
-            if (home is not null) {
-                Directory.CreateDirectory(home);
-                File.WriteAllText(Path.Combine(home, "error.txt"), $"{args.Message}\n{args.Exception}");
+            var folder = ScreenshotTour.OutputFolder;
+            if (folder is not null) {
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "error.txt"), $"{args.Message}\n{args.Exception}");
             }
         };
     }

@@ -1027,19 +1027,19 @@ public sealed class RuleEditorView : Grid
 	// pointer-over tint and the panel would flash on hover.
 	TextBox Field(string text, string placeholder, Action<string> changed)
 	{
-		var panel = Theme.Brush(this, "IxnotorControlFill");
+		var fill = Theme.Brush(this, "IxnotorControlFill");
 		var box = new TextBox { Text = text, PlaceholderText = placeholder };
 		box.MinHeight = 30;
 		box.FontFamily = Theme.Font;
 		box.FontSize = 13;
 		box.CornerRadius = new CornerRadius(8);
-		box.Background = panel;
+		box.Background = fill;
 		box.BorderThickness = new Thickness(0, 0, 0, 1);
 		// No rest-state border: the panel reads as a filled input without one.
 		box.BorderBrush = Clear;
 		box.VerticalAlignment = VerticalAlignment.Center;
 		foreach (var state in new[] { "", "PointerOver", "Focused" })
-			box.Resources["TextControlBackground" + state] = panel;
+			box.Resources["TextControlBackground" + state] = fill;
 		box.Resources["TextControlBorderBrush"] = Clear;
 		box.Resources["TextControlBorderBrushPointerOver"] = Clear;
 		box.Resources["TextControlBorderBrushFocused"] = Theme.Brush(this, "IxnotorAccent");
