@@ -433,8 +433,8 @@ internal static class ScreenshotTour
         }
 
         IxnotorSession session = App.Session;
-        string candidates = KnownFolders.Desktop;
-        List<string> lines = ["desktop " + candidates];
+        string desktop = KnownFolders.Desktop;
+        List<string> lines = ["desktop " + desktop];
         List<string> made = [];
         string[] names =
         [
@@ -443,7 +443,7 @@ internal static class ScreenshotTour
         ];
         foreach (string name in names)
         {
-            string path = Path.Combine(candidates, name);
+            string path = Path.Combine(desktop, name);
             // 已经存在的文件不重建，最后也不删。
             if (!File.Exists(path))
             {
@@ -463,18 +463,18 @@ internal static class ScreenshotTour
         await Settle(2000);
 
         // 把新放的文件和两个快捷方式打散到工作区的固定位置。
-        (int way, int top, int wide, int high) work = DesktopIcons.PrimaryWorkArea();
+        (int left, int top, int wide, int high) work = DesktopIcons.PrimaryWorkArea();
         (double x, double y)[] spots =
         [(0.45, 0.25), (0.7, 0.6), (0.3, 0.7), (0.6, 0.15), (0.5, 0.5), (0.25, 0.4), (0.8, 0.3), (0.4, 0.85)];
         List<(string Path, int X, int Y)> moves = made
             .Concat((DesktopIcons.Read()?.Icons.Where(icon => icon.Path.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase)).Take(2) ?? [])
                 .Select(icon => icon.Path))
-            .Select((path, i) => (path, work.way + (int)(work.wide * spots[i % spots.Length].x), work.top + (int)(work.high * spots[i % spots.Length].y)))
+            .Select((path, i) => (path, work.left + (int)(work.wide * spots[i % spots.Length].x), work.top + (int)(work.high * spots[i % spots.Length].y)))
             .ToList();
         lines.Add($"scattered {DesktopIcons.Move(moves)}");
         await Settle(800);
         Describe(lines, "before", DesktopIcons.Read());
-        lines.Add($"plans {session.PlanSelection([candidates]).Count}");
+        lines.Add($"plans {session.PlanSelection([desktop]).Count}");
 
         Task arrange = DesktopRobot.LaunchAsync(extraPass: false, arrangeOnly: false);
         for (int i = 1; i <= 6 && !arrange.IsCompleted; i++)
@@ -483,20 +483,20 @@ internal static class ScreenshotTour
             CaptureScreen(Path.Combine(folder, $"{prefix}-8-robot-{i}.png"));
         }
         Task finished = await Task.WhenAny(arrange, Task.Delay(60000));
-        bool done1 = finished == arrange;
-        lines.Add($"finished {done1}: {DesktopRobot.LastResult}");
+        bool completed = finished == arrange;
+        lines.Add($"finished {completed}: {DesktopRobot.LastResult}");
         await Settle(600);
         CaptureScreen(Path.Combine(folder, $"{prefix}-8-robot-9-done.png"));
         lines.Add($"parked {RobotDock.IsShown}");
         lines.AddRange(RobotDock.Describe());
 
         // 点一下停靠处，等 LastResult 换成新的结果再截图。
-        string? clicked2Before = DesktopRobot.LastResult;
+        string? resultBeforeClick = DesktopRobot.LastResult;
         Point2 dock = DesktopRobot.StageLayout.Current().Dock;
         SetCursorPos((int)dock.X, (int)dock.Y);
         mouse_event(MouseEventLeftDown, 0, 0, 0, IntPtr.Zero);
         mouse_event(MouseEventLeftUp, 0, 0, 0, IntPtr.Zero);
-        for (int i = 0; i < 60 && (DesktopRobot.LastResult is null || DesktopRobot.LastResult == clicked2Before); i++)
+        for (int i = 0; i < 60 && (DesktopRobot.LastResult is null || DesktopRobot.LastResult == resultBeforeClick); i++)
         {
             await Settle(250);
         }
@@ -510,7 +510,7 @@ internal static class ScreenshotTour
         }
 
         // 整理完成时撤销一次，免得下一轮把整理文件夹当文件收走。
-        if (done1)
+        if (completed)
         {
             UndoOutcome outcome = await session.UndoAsync(null);
             lines.Add($"undone {outcome.Results.Count}");
@@ -545,7 +545,7 @@ internal static class ScreenshotTour
         // 只在屏幕截图，不走 RenderTargetBitmap——那一份不含图标。
         try
         {
-            (int way, int top, int wide, int high) work = DesktopIcons.PrimaryWorkArea();
+            (int left, int top, int wide, int high) work = DesktopIcons.PrimaryWorkArea();
             int width = GetSystemMetrics(SmCxScreen);
             int height = GetSystemMetrics(SmCyScreen);
             using Bitmap bitmap = new(width > 0 ? width : work.wide, height > 0 ? height : work.high);
