@@ -216,8 +216,7 @@ public sealed partial class MainWindow : Window
             var outcome = await App.Session.UndoAsync(result.SnapshotId);
             if (outcome.Results.Count > 0)
                 Support.Telemetry.Record("first_tidy_undone");
-            var home = (ContentFrame.Content as Ixnotor.App.Pages.HomePage);
-            home?.ShowReverted(outcome.Results.Count);
+            (ContentFrame.Content as HomePage)?.ShowReverted(outcome.Results.Count);
         }, DismissUndoToast));
     }
 
@@ -230,7 +229,7 @@ public sealed partial class MainWindow : Window
         DismissUndoToast();
         ToastHost.Margin = new Thickness(28, 0, 28, _selected == 0 ? 84 : 24);
         var note = new NoteCard(title, null, NoteLead.Icon("info-circle"),
-            null, null, DismissUndoToast, 440, 14) { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom };
+            null, null, DismissUndoToast, NoteCard.WindowWidth, 14) { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom };
         ToastHost.Children.Add(note);
         var timer = DispatcherQueue.CreateTimer();
         timer.Interval = TimeSpan.FromSeconds(4);

@@ -207,7 +207,7 @@ internal static class ScreenshotTour
 
                     FrameworkElement bubble = tray.ShowBubbleForScreenshot(
                         theme,
-                        L.F("通知：后台整理了 %d 个文件", new object[] { 3 }),
+                        L.F("通知：后台整理了 %d 个文件", 3),
                         L.P("撤销"),
                         "2 → Screenshots, 1 → Documents",
                         NoteLead.FolderFull);
@@ -366,7 +366,7 @@ internal static class ScreenshotTour
 
             FrameworkElement bubble = tray.ShowBubbleForScreenshot(
                 ElementTheme.Dark,
-                L.F("通知：后台整理了 %d 个文件", new object[] { 3 }),
+                L.F("通知：后台整理了 %d 个文件", 3),
                 L.P("撤销"),
                 "2 → Screenshots, 1 → Documents",
                 NoteLead.FolderFull);

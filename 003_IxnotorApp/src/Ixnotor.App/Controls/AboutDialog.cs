@@ -125,9 +125,8 @@ public sealed class AboutDialog : OverlayPanel
         if (file is null) return;
         try
         {
-            var target = file.Path;
             var text = await Task.Run(Report);
-            await File.WriteAllTextAsync(target, text);
+            await File.WriteAllTextAsync(file.Path, text);
             System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + file.Path + "\"")?.Dispose();
         }
         catch (Exception ex)

@@ -485,8 +485,7 @@ public sealed partial class HomePage : Page
         double elapsed = Motion.AnimationsEnabled
             ? (DateTimeOffset.UtcNow - _animationStart).TotalMilliseconds / MinimumTidyDuration.TotalMilliseconds
             : 1;
-        double moving = Math.Min(_target, elapsed);
-        SetProgress(moving);
+        SetProgress(Math.Min(_target, elapsed));
         if (_progress >= 0.999 && _animationDone is { } done)
         {
             CompositionTarget.Rendering -= OnFollowFrame;
