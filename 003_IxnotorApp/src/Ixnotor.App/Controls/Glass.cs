@@ -194,21 +194,21 @@ public static class Glass
         private static byte[] NoiseTile()
         {
             if (_tile is not null) return _tile;
-            var seed = new byte[Tile * Tile * 4];
+            var pixels = new byte[Tile * Tile * 4];
             var random = new Random(7);
-            for (var index = 0; index < seed.Length; index += 4)
+            for (var index = 0; index < pixels.Length; index += 4)
             {
                 var wave = (random.NextDouble() * 2 - 1) * Strength;
                 // Positive waves are scaled over 231 and drawn as a white lift; negative ones
                 // are scaled over the ground level and drawn as ink alpha only.
                 var magnitude = (byte)Math.Round(wave >= 0 ? wave * 255.0 / 231 : -wave * 255.0 / GroundLevel);
                 var lift = wave >= 0 ? magnitude : (byte)0;
-                seed[index] = lift;
-                seed[index + 1] = lift;
-                seed[index + 2] = lift;
-                seed[index + 3] = magnitude;
+                pixels[index] = lift;
+                pixels[index + 1] = lift;
+                pixels[index + 2] = lift;
+                pixels[index + 3] = magnitude;
             }
-            return _tile = seed;
+            return _tile = pixels;
         }
 
         /// <summary>Re-generates the sheet only when the page outgrows it (grow-only).</summary>
