@@ -40,10 +40,10 @@ public sealed partial class MainWindow : Window
 
     private static readonly (string Label, Type Page)[] Sections =
     [
-        ("dashboard", typeof(Ixnotor.App.Pages.HomePage)),
-        ("整理", typeof(Ixnotor.App.Pages.OrganizingPage)),
-        ("历史", typeof(Ixnotor.App.Pages.HistoryPage)),
-        ("高级", typeof(Ixnotor.App.Pages.AdvancedPage)),
+        ("dashboard", typeof(HomePage)),
+        ("整理", typeof(OrganizingPage)),
+        ("历史", typeof(HistoryPage)),
+        ("高级", typeof(AdvancedPage)),
     ];
 
     private readonly List<Button> _sectionButtons = [];
@@ -61,13 +61,13 @@ public sealed partial class MainWindow : Window
         // The shell's own ground: one layer under the content from the top of the window.
         if (Content is Grid shell)
         {
-            var stage = Ixnotor.App.Controls.Glass.Ground();
+            var stage = Glass.Ground();
             Grid.SetRowSpan(stage, 3);
             shell.Children.Insert(0, stage);
         }
 
-        SectionPicker.Background = Ixnotor.App.Controls.Glass.GrooveFill;
-        SectionPicker.BorderBrush = Ixnotor.App.Controls.Glass.Hairline;
+        SectionPicker.Background = Glass.GrooveFill;
+        SectionPicker.BorderBrush = Glass.Hairline;
         SectionPicker.BorderThickness = new Thickness(1);
 
         AppWindow.SetIcon("Assets/AppIcon.png");
@@ -243,7 +243,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>One overlay at a time, so only one thing is ever answering the keyboard.</summary>
-    public void ShowOverlay(Ixnotor.App.Controls.OverlayPanel panel)
+    public void ShowOverlay(OverlayPanel panel)
     {
         OverlayHost.Children.Clear();
         OverlayHost.Children.Add(panel);
@@ -253,9 +253,9 @@ public sealed partial class MainWindow : Window
 
     public void RefreshTrialChrome() => UpdateTrialChrome();
 
-    public void ShowAbout() => ShowOverlay(new Ixnotor.App.Controls.AboutDialog());
+    public void ShowAbout() => ShowOverlay(new AboutDialog());
 
-    public void ShowLicense() => ShowOverlay(new Ixnotor.App.Controls.LicenseDialog());
+    public void ShowLicense() => ShowOverlay(new LicenseDialog());
 
     private void UpdateTrialChrome()
     {
@@ -288,25 +288,25 @@ public sealed partial class MainWindow : Window
             row.Children.Add(new TablerIcon { Symbol = "alert-triangle", Size = 16, Foreground = ThemeBrush("IxnotorWarning"), VerticalAlignment = VerticalAlignment.Center });
             var message = new TextBlock { Text = L.P("上次 Ixnotor 似乎意外退出了"), Style = Theme.TextStyle("IxnotorBody"),
                 FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
-            Microsoft.UI.Xaml.Controls.Grid.SetColumn(message, 1);
+            Grid.SetColumn(message, 1);
             row.Children.Add(message);
             var host = Content as FrameworkElement ?? AppTitleBar;
-            var reportBtn = Ixnotor.App.Controls.Buttons.Text(host, L.P("导出诊断"), (_, _) =>
+            var reportBtn = Buttons.Text(host, L.P("导出诊断"), (_, _) =>
             {
                 App.LastLaunchWasUnclean = false;
                 UpdateTrialChrome();
-                ShowOverlay(new Ixnotor.App.Controls.AboutDialog());
+                ShowOverlay(new AboutDialog());
             });
             reportBtn.Height = 30;
-            Microsoft.UI.Xaml.Controls.Grid.SetColumn(reportBtn, 2);
+            Grid.SetColumn(reportBtn, 2);
             row.Children.Add(reportBtn);
-            var dismissBtn = Ixnotor.App.Controls.Buttons.Text(host, L.P("忽略"), (_, _) =>
+            var dismissBtn = Buttons.Text(host, L.P("忽略"), (_, _) =>
             {
                 App.LastLaunchWasUnclean = false;
                 UpdateTrialChrome();
             });
             dismissBtn.Height = 30;
-            Microsoft.UI.Xaml.Controls.Grid.SetColumn(dismissBtn, 3);
+            Grid.SetColumn(dismissBtn, 3);
             row.Children.Add(dismissBtn);
             banners.Children.Add(row);
         }
@@ -321,14 +321,14 @@ public sealed partial class MainWindow : Window
             row.Children.Add(new TablerIcon { Symbol = "clock", Size = 16, Foreground = ThemeBrush("IxnotorWarning"), VerticalAlignment = VerticalAlignment.Center });
             var message = new TextBlock { Text = L.F("试用将在 %d 天后结束", daysLeft), Style = Theme.TextStyle("IxnotorBody"),
                 FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
-            Microsoft.UI.Xaml.Controls.Grid.SetColumn(message, 1);
+            Grid.SetColumn(message, 1);
             row.Children.Add(message);
             // A green button on a warning strip read as an answer to it; an unaccented one
             // promises nothing. The host's palette, so it follows the theme.
             var host = Content as FrameworkElement ?? AppTitleBar;
-            var buyBtn = Ixnotor.App.Controls.Buttons.Text(host, L.P("购买"), (_, _) => ShowLicense());
+            var buyBtn = Buttons.Text(host, L.P("购买"), (_, _) => ShowLicense());
             buyBtn.Height = 30;
-            Microsoft.UI.Xaml.Controls.Grid.SetColumn(buyBtn, 2);
+            Grid.SetColumn(buyBtn, 2);
             row.Children.Add(buyBtn);
             banners.Children.Add(row);
         }
@@ -339,8 +339,8 @@ public sealed partial class MainWindow : Window
 
     public void ShowSettings(bool robot = false)
     {
-        ShowOverlay(new Ixnotor.App.Controls.SettingsDialog(ApplyLanguage,
-            robot ? Ixnotor.App.Controls.SettingsDialog.Tab.Robot : Ixnotor.App.Controls.SettingsDialog.Tab.General));
+        ShowOverlay(new SettingsDialog(ApplyLanguage,
+            robot ? SettingsDialog.Tab.Robot : SettingsDialog.Tab.General));
     }
 
     /// <summary>Retranslates whatever the chrome shows and rebuilds the current page.</summary>
@@ -403,7 +403,7 @@ public sealed partial class MainWindow : Window
 
     public void ShowKeptPlaces()
     {
-        ShowOverlay(new Ixnotor.App.Pages.KeptPlacesDialog());
+        ShowOverlay(new KeptPlacesDialog());
     }
 
     private void Select(int index)
@@ -425,8 +425,8 @@ public sealed partial class MainWindow : Window
             bool active = i == _selected;
             var btn = _sectionButtons[i];
             // Ink once — the selected section is the one with a ground under it.
-            btn.Background = active ? Ixnotor.App.Controls.Glass.Fill : clear;
-            btn.BorderBrush = active ? Ixnotor.App.Controls.Glass.Rim : clear;
+            btn.Background = active ? Glass.Fill : clear;
+            btn.BorderBrush = active ? Glass.Rim : clear;
             btn.Foreground = ThemeBrush(active ? "IxnotorText" : "IxnotorSubtleText");
         }
     }

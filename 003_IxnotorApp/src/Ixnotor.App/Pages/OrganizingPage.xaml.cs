@@ -124,7 +124,7 @@ public sealed partial class OrganizingPage : Page
         links.Children.Add(keptLink);
         page.Children.Add(Appear(links, 10));
 
-        Content = Ixnotor.App.Controls.PageScroller.Wrap(page);
+        Content = PageScroller.Wrap(page);
     }
 
     static string Summary(OrganizationRule rule)
