@@ -476,14 +476,14 @@ internal static class ScreenshotTour
         Describe(lines, "before", DesktopIcons.Read());
         lines.Add($"plans {session.PlanSelection([desktop]).Count}");
 
-        Task arrange = DesktopRobot.LaunchAsync(extraPass: false, arrangeOnly: false);
-        for (int i = 1; i <= 6 && !arrange.IsCompleted; i++)
+        Task robotRun = DesktopRobot.LaunchAsync(extraPass: false, arrangeOnly: false);
+        for (int i = 1; i <= 6 && !robotRun.IsCompleted; i++)
         {
             await Settle(i == 1 ? 2200 : 1700);
             CaptureScreen(Path.Combine(folder, $"{prefix}-8-robot-{i}.png"));
         }
-        Task finished = await Task.WhenAny(arrange, Task.Delay(60000));
-        bool completed = finished == arrange;
+        Task finished = await Task.WhenAny(robotRun, Task.Delay(60000));
+        bool completed = finished == robotRun;
         lines.Add($"finished {completed}: {DesktopRobot.LastResult}");
         await Settle(600);
         CaptureScreen(Path.Combine(folder, $"{prefix}-8-robot-9-done.png"));
