@@ -49,7 +49,7 @@ public sealed record HistoryBatch(
                 var completedCount = succeeded.Count;
                 var failedCount = group.Count(log => log.Outcome == OperationLogOutcome.Failed);
                 var destinations = TopDestinations(succeeded);
-                var canUndo = succeeded.Count > 0
+                var isUndone = succeeded.Count > 0
                     && succeeded.All(log => !log.CanUndo)
                     && succeeded.Any(log => log.CanRedo);
                 return new HistoryBatch(
@@ -60,7 +60,7 @@ public sealed record HistoryBatch(
                     completedCount,
                     failedCount,
                     destinations,
-                    canUndo,
+                    isUndone,
                     group.Any(log => undoIds.Contains(log.Id)));
             })
             .ToList();
