@@ -164,7 +164,7 @@ public static partial class Leftovers
 
     public static Leftover? DuplicateCopy(string copy, string original, string root, DateTimeOffset now, ByteComparisonCache? cache)
     {
-        var settled = SettledFile(copy, now) is var s1 ? s1 : null;
+        var settled = SettledFile(copy, now);
         var source = SettledFile(original, now, readOnlyAllowed: true);
         if (settled is null || source is null || settled.Value.Size != source.Value.Size) return null;
         var key = $"{copy}\0{original}\0{settled.Value.Size}\0{settled.Value.ModifiedAt.UtcTicks}\0{source.Value.ModifiedAt.UtcTicks}";

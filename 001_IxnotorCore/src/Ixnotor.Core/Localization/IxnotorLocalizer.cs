@@ -94,8 +94,7 @@ public static partial class IxnotorLocalizer
 
     public static string Format(string source, IxnotorLanguage language, params object[] arguments)
     {
-        var localized = Singularized(FormatPrintf(Phrase(source, language), CultureFor(language), arguments), language);
-        return localized;
+        return Singularized(FormatPrintf(Phrase(source, language), CultureFor(language), arguments), language);
     }
 
     /// <summary>带名词的模板子串遇上单数（1 个文件/1 item）时按语种修正。</summary>

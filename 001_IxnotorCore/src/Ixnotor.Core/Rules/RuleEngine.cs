@@ -207,9 +207,7 @@ public sealed class RuleEngine
             })
             .ToList();
 
-        var topLevelResults_ = topLevelResults.Select(r => r.IsMatch);
-        var groupResults_ = groupResults.Select(r => r.IsMatch);
-        var parts = topLevelResults_.Concat(groupResults_).ToList();
+        var parts = topLevelResults.Select(r => r.IsMatch).Concat(groupResults.Select(r => r.IsMatch)).ToList();
         var isRuleMatch = compiledRule.Rule.MatchMode == RuleMatchMode.All
             ? parts.All(static matches => matches)
             : parts.Any(static matches => matches);
