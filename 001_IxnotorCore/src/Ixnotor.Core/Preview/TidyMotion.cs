@@ -141,10 +141,10 @@ public static class TidyStageLayout
 		var originX = (width - groupWidth) / 2;
 		var y = height - Margin - TileHeight;
 		return Enumerable.Range(0, count)
-			.Select(index => ((double)(originX + index * (tileWidth + TileGap)),
-				(double)y,
-				(double)tileWidth,
-				(double)TileHeight))
+			.Select(index => (originX + index * (tileWidth + TileGap),
+				y,
+				tileWidth,
+				TileHeight))
 			.ToList();
 	}
 

@@ -257,14 +257,14 @@ public sealed class RuleEngine
         bool? matches = condition.Kind switch
         {
             RuleConditionKind.NameMatchesRegex => compiled.Expressions.Any(expression => MatchesRegex(expression, file.Name)),
-            RuleConditionKind.LargerThanMB => TryNumber(values[0], out var size) ? file.SizeInMB > size : (bool?)null,
-            RuleConditionKind.SmallerThanMB => TryNumber(values[0], out var size) ? file.SizeInMB < size : (bool?)null,
-            RuleConditionKind.ModifiedWithinDays => TryDays(values[0], out var days) ? file.ModifiedAt >= now.AddDays(-days) : (bool?)null,
-            RuleConditionKind.ModifiedBeforeDays => TryDays(values[0], out var days) ? file.ModifiedAt < now.AddDays(-days) : (bool?)null,
+            RuleConditionKind.LargerThanMB => TryNumber(values[0], out var size) ? file.SizeInMB > size : null,
+            RuleConditionKind.SmallerThanMB => TryNumber(values[0], out var size) ? file.SizeInMB < size : null,
+            RuleConditionKind.ModifiedWithinDays => TryDays(values[0], out var days) ? file.ModifiedAt >= now.AddDays(-days) : null,
+            RuleConditionKind.ModifiedBeforeDays => TryDays(values[0], out var days) ? file.ModifiedAt < now.AddDays(-days) : null,
             RuleConditionKind.CreatedWithinDays => TryDays(values[0], out var days)
-                && file.CreatedAt is { } createdAt ? createdAt >= now.AddDays(-days) : (bool?)null,
+                && file.CreatedAt is { } createdAt ? createdAt >= now.AddDays(-days) : null,
             RuleConditionKind.CreatedBeforeDays => TryDays(values[0], out var days)
-                && file.CreatedAt is { } createdAt ? createdAt < now.AddDays(-days) : (bool?)null,
+                && file.CreatedAt is { } createdAt ? createdAt < now.AddDays(-days) : null,
             RuleConditionKind.IsDuplicateFile => false,
             _ => values.Any(value => MatchesTextValue(value, condition.Kind, file, context))
         };

@@ -63,7 +63,7 @@ public sealed record IxnotorUrl(IxnotorUrl.Action Command, IReadOnlyList<string>
     /// <summary>The index of the app section a name refers to, or null for none.</summary>
     public static int? SectionIndex(string? section) => section?.ToLowerInvariant() switch
     {
-        "dashboard" or "overview" or "home" => (int?)0,
+        "dashboard" or "overview" or "home" => 0,
         "howtotidy" or "rules" or "organizing" => 1,
         "logs" or "history" => 2,
         _ => null,
