@@ -256,7 +256,7 @@ public static class DominoMotion
 	/// <returns>How far this chip has fallen — zero while upright, one once it has reached its rest lean.</returns>
 	public static double Fallen(int index, int count, double progress)
 	{
-		var wave = Wave(index, count, progress, 0, 0.55 - FallSpan, FallSpan);
+		var wave = Wave(index, count, progress, 0, BuildStart - FallSpan, FallSpan);
 		return wave * wave;
 	}
 

@@ -29,7 +29,7 @@ public sealed record ConsoleArt(double ScreenWidth, double ScreenHeight, double 
         Math.Max(ScreenWidth, 1)), 84, 170);
 
     public double DeckTop => 36 + GlassHeight + 8 + DeckHeight - 104;
-    public double ImageHeight => 36 + GlassHeight + 8 + DeckHeight - 104 + BayImage + 10;
+    public double ImageHeight => DeckTop + BayImage + 10;
 
     public Box Screen => new(20, 40, GlassWidth, GlassHeight);
     public static Box StatusStrip { get; } = new(KeyWidth, 9, 206, 20);

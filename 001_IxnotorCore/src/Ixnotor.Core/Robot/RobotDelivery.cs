@@ -34,7 +34,7 @@ public static class RobotDelivery
 
     public static double Lift(double distance)
     {
-        return Math.Min(150, 50 + distance * LandingGap);
+        return Math.Min(150, 50 + distance * 0.12);
     }
 
     public static Point2 Position(Point2 from, Point2 to, double lift, double t)

@@ -7,7 +7,7 @@ public readonly record struct RobotPace(double Cruise, double TurnRate, double R
     {
         RobotSpeed.Slow => new RobotPace(200, 150, 0.45),
         RobotSpeed.Fast => new RobotPace(900, 620, 0.15),
-        _ => new RobotPace(420, 280, 0.3),
+        _ => new RobotPace(RobotMotion.Cruise, RobotMotion.TurnRate, RobotMotion.RampTime),
     };
 
     public double Duration(double distance) => Math.Max(0.12, distance / Math.Max(Cruise, 1) + RampTime);

@@ -397,7 +397,7 @@ public sealed class RuleEngine
                     expanded);
             }
             case RuleActionKind.MoveToTrash:
-                return PlanTo("shell:RecycleBinFolder\\" + file.Name);
+                return PlanTo(RecycleBinFolder + "\\" + file.Name);
             case RuleActionKind.AssignLocalTag:
             {
                 var value = actionValue.Trim();
