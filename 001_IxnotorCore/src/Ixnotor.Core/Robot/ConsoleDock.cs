@@ -102,22 +102,22 @@ public static class ConsolePlacement
 
         if (TryDock(home)) return best!;
 
-        var step2 = step * art.Scale;
+        var scaledStep = step * art.Scale;
         var anchors = new List<Point2>();
         foreach (var area in usable)
-            for (var y = area.Y; y <= area.Bottom; y += step2)
-                for (var x = area.X; x <= area.Right; x += step2)
+            for (var y = area.Y; y <= area.Bottom; y += scaledStep)
+                for (var x = area.X; x <= area.Right; x += scaledStep)
                     anchors.Add(new Point2(x, y));
 
         // A clean fit is the nearest one, so the robot does not walk across the desktop.
-        anchors.Sort((a, b) => Distance2(a, home).CompareTo(Distance2(b, home)));
+        anchors.Sort((a, b) => DistanceSquared(a, home).CompareTo(DistanceSquared(b, home)));
         foreach (var anchor in anchors)
             if (TryDock(anchor)) return best!;
 
         return best ?? new Result(home, false, Array.Empty<int>());
     }
 
-    static double Distance2(Point2 a, Point2 b) => (a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y);
+    static double DistanceSquared(Point2 a, Point2 b) => (a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y);
 
     /// <param name="Covered">The icons the console is still right over; empty is a clean fit.</param>
     public sealed record Result(Point2 Dock, bool BayOnRight, IReadOnlyList<int> Covered);

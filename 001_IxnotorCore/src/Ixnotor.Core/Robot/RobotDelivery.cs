@@ -22,8 +22,8 @@ public static class RobotDelivery
         if (!target.StartsWith(parent + "\\", WindowsPath.Comparison))
             return null;
         var rel = target[(parent.Length + 1)..];
-        var push = rel.IndexOf('\\');
-        return push > 0 && push != rel.Length - 1 ? parent + "\\" + rel[..push] : null;
+        var separator = rel.IndexOf('\\');
+        return separator > 0 && separator != rel.Length - 1 ? parent + "\\" + rel[..separator] : null;
     }
 
     /// <summary>起落弧的时长按直线距离折算 0.5 至 1 秒。</summary>

@@ -100,14 +100,14 @@ public static class PresetRestore
         IReadOnlyList<OrganizationRule> rules,
         IReadOnlyDictionary<IxnotorLanguage, IReadOnlyList<OrganizationRule>> shipped)
     {
-        var groups = shipped.Values
+        var unsuffixed = shipped.Values
             .SelectMany(starters => starters.Where(starter => starter.PresetId == "desktopByDate"))
             .Select(starter => starter.ActionValue)
             .Where(value => value.EndsWith("/{kind}", StringComparison.Ordinal))
             .Select(value => value[..^"/{kind}".Length])
             .ToHashSet(StringComparer.Ordinal);
         var index = rules.ToList().FindIndex(rule => rule.PresetId == "desktopByDate");
-        if (index < 0 || !groups.Contains(rules[index].ActionValue))
+        if (index < 0 || !unsuffixed.Contains(rules[index].ActionValue))
         {
             return null;
         }

@@ -475,18 +475,18 @@ public sealed class RuleEngine
         if (effectiveTemplate == "{date}-{name}.{ext}" && stem.StartsWith(datePrefix + "-", StringComparison.Ordinal))
             return file.Path;
 
-        var useTemplate = effectiveTemplate
+        var filledTemplate = effectiveTemplate
             .Replace("{date}", datePrefix, StringComparison.Ordinal)
             .Replace("{name}", stem, StringComparison.Ordinal)
             .Replace("{ext}", file.Extension, StringComparison.Ordinal)
             .Replace("{category}", Localized(RawValueEnumConverter<FileCategory>.Raw(file.Category)), StringComparison.Ordinal);
-        var baseComponent = WindowsPath.SanitizeFileName(useTemplate);
+        var baseComponent = WindowsPath.SanitizeFileName(filledTemplate);
         var safeStem = stem.Length == 0 ? file.Name : stem;
         var safeBase = baseComponent.Length == 0 ? safeStem : baseComponent;
-        var extensionSuffix = file.Extension.Length == 0 || safeBase.EndsWith("." + file.Extension, StringComparison.OrdinalIgnoreCase)
+        var fileName = file.Extension.Length == 0 || safeBase.EndsWith("." + file.Extension, StringComparison.OrdinalIgnoreCase)
             ? safeBase
             : safeBase + "." + file.Extension;
-        return WindowsPath.Combine(WindowsPath.GetDirectoryName(file.Path), extensionSuffix);
+        return WindowsPath.Combine(WindowsPath.GetDirectoryName(file.Path), fileName);
     }
 
     public DestinationConfinement Confinement(string configuredValue, string sourceFolder)
@@ -639,11 +639,11 @@ public sealed class RuleEngine
     public string ExpandedDestination(string value, FileRecord file)
     {
         if (!ContainsDestinationVariable(value)) return value;
-        var localized = System.TimeZoneInfo.ConvertTime(file.ArrivalDate, _clock.LocalTimeZone);
+        var localArrival = System.TimeZoneInfo.ConvertTime(file.ArrivalDate, _clock.LocalTimeZone);
         var kindSegment = FileClassifier.DocumentKind(file.Extension) is { } kind ? Localized(kind) : "";
         return FillingDestinationVariables(
             value,
-            localized,
+            localArrival,
             Localized(RawValueEnumConverter<FileCategory>.Raw(file.Category)),
             kindSegment);
     }
