@@ -128,21 +128,12 @@ public sealed class ProjectMarkers
         var json = document.RootElement;
         IReadOnlyList<string> List(string key)
         {
-            var values = new List<string>();
-            var property = json.GetProperty(key);
-            values.AddRange(property.EnumerateArray().Select(item => item.GetString()!));
-            return values;
+            return json.GetProperty(key).EnumerateArray().Select(item => item.GetString()!).ToList();
         }
         IReadOnlyDictionary<string, IReadOnlyList<string>> Map(string key) =>
             json.GetProperty(key).EnumerateObject().ToDictionary(
                 property => property.Name,
-                property =>
-                {
-                    var values = new List<string>();
-                    var array = property.Value;
-                    values.AddRange(array.EnumerateArray().Select(item => item.GetString()!));
-                    return (IReadOnlyList<string>)values;
-                },
+                property => (IReadOnlyList<string>)property.Value.EnumerateArray().Select(item => item.GetString()!).ToList(),
                 StringComparer.OrdinalIgnoreCase);
 
         var scores = json.GetProperty("scores");

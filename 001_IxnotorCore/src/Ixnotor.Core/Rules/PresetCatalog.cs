@@ -27,9 +27,7 @@ public static class PresetCatalog
     {
         get
         {
-            var list = new List<RulePreset>();
-            list.AddRange(All.Where(preset => preset.Id != DesktopByDateId));
-            return list;
+            return All.Where(preset => preset.Id != DesktopByDateId).ToList();
         }
     }
 
