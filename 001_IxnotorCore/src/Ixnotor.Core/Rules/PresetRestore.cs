@@ -101,12 +101,12 @@ public static class PresetRestore
         IReadOnlyDictionary<IxnotorLanguage, IReadOnlyList<OrganizationRule>> shipped)
     {
         var unsuffixed = shipped.Values
-            .SelectMany(starters => starters.Where(starter => starter.PresetId == "desktopByDate"))
+            .SelectMany(starters => starters.Where(starter => starter.PresetId == PresetCatalog.DesktopByDateId))
             .Select(starter => starter.ActionValue)
             .Where(value => value.EndsWith("/{kind}", StringComparison.Ordinal))
             .Select(value => value[..^"/{kind}".Length])
             .ToHashSet(StringComparer.Ordinal);
-        var index = rules.ToList().FindIndex(rule => rule.PresetId == "desktopByDate");
+        var index = rules.ToList().FindIndex(rule => rule.PresetId == PresetCatalog.DesktopByDateId);
         if (index < 0 || !unsuffixed.Contains(rules[index].ActionValue))
         {
             return null;
