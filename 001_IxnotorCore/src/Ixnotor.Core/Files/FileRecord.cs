@@ -12,11 +12,11 @@ public sealed record FileRecord
     /// <summary>
     /// Generated fresh for every new record. Stable identity across rescans
     /// (matching a file to the same file seen last time) is not the record's
-    /// concern — see ADR-0011.
+    /// concern.
     /// </summary>
     public Guid Id { get; init; } = Guid.NewGuid();
 
-    /// <summary>Full path, normalized to a canonical Windows form (ADR-0015).</summary>
+    /// <summary>Full path, normalized to a canonical Windows form.</summary>
     public required string Path { get; init; }
 
     /// <summary>File name including extension.</summary>
@@ -66,7 +66,7 @@ public sealed record FileRecord
     /// Where this file sits relative to a project, if anywhere — see
     /// <see cref="Files.ProjectContext"/>, and
     /// <see cref="ProjectContext.RequiresRuleProtection"/> for the actual gate
-    /// applied to rules (ADR-0016). A record that never sets this keeps
+    /// applied to rules. A record that never sets this keeps
     /// <see cref="ProjectContext.None"/>.
     /// </summary>
     public ProjectContext ProjectContext { get; init; } = ProjectContext.None;

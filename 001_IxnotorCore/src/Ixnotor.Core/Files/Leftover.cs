@@ -14,7 +14,7 @@ public sealed record Leftover(
     DateTimeOffset? ModifiedAt)
 {
     /// <summary>
-    /// Stable across resumptions (ADR-0014) so the app never counts the same
+    /// Stable across resumptions so the app never counts the same
     /// leftover twice: the normalized path, upper-cased.
     /// </summary>
     public string Id => WindowsPath.Normalize(Path).ToUpperInvariant();

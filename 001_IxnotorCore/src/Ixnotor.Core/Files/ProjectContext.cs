@@ -6,7 +6,7 @@ using Ixnotor.Core.Models;
 /// Where a file ended up in relation to a project. This is orthogonal to
 /// <see cref="FileRecord.Category"/>: a C# source file is in <c>Code</c> whether
 /// it's a throwaway demo or the product's own source. It only becomes
-/// protected project content once it's inside a project folder (ADR-0016).
+/// protected project content once it's inside a project folder.
 /// </summary>
 /// <param name="UncertainFolderPath">
 /// The shallowest folder the indexer was unsure about while walking upward. Only
