@@ -138,16 +138,16 @@ public sealed record TidyPreview(
         Func<RuleActionKind, string> actionName,
         Func<OrganizationPlan, bool>? isProtected = null)
     {
-        var withPlan = folderPlans.Where(plan => !plan.IsExecutionBlocked && isProtected?.Invoke(plan) != true).ToList();
-        var groups = MakeGroups(withPlan, folderPath, actionName);
+        var offered = folderPlans.Where(plan => !plan.IsExecutionBlocked && isProtected?.Invoke(plan) != true).ToList();
+        var groups = MakeGroups(offered, folderPath, actionName);
         var (tiles, chips) = MakeStage(groups, otherTileName);
         var name = WindowsPath.GetFileName(folderPath);
         return new TidyPreview(
             folderPath,
             name.Length == 0 ? folderPath : name,
             [folderPath],
-            withPlan,
-            folderPlans.Count - withPlan.Count,
+            offered,
+            folderPlans.Count - offered.Count,
             groups,
             tiles,
             chips)
@@ -156,7 +156,7 @@ public sealed record TidyPreview(
                 .Where(plan => plan.File.ProjectContext.Blocks(plan.ActionKind, plan.Rule?.AllowsProjectFiles ?? false)
                                && plan.File.ProjectContext.ProjectRootPath is not null)
                 .Select(plan => plan.File.ProjectContext.ProjectRootPath!)),
-            UncertainFolders = Unique(withPlan
+            UncertainFolders = Unique(offered
                 .Where(plan => plan.File.ProjectContext.HoldsBackUnattended(plan.ActionKind))
                 .Select(plan => plan.File.ProjectContext.UncertainFolderPath!)),
         };
