@@ -207,9 +207,7 @@ public sealed class RuleEngine
             })
             .ToList();
 
-        var topLevelResults_ = topLevelResults.Select(r => r.IsMatch);
-        var groupResults_ = groupResults.Select(r => r.IsMatch);
-        var parts = topLevelResults_.Concat(groupResults_).ToList();
+        var parts = topLevelResults.Select(r => r.IsMatch).Concat(groupResults.Select(r => r.IsMatch)).ToList();
         var isRuleMatch = compiledRule.Rule.MatchMode == RuleMatchMode.All
             ? parts.All(static matches => matches)
             : parts.Any(static matches => matches);
@@ -259,14 +257,14 @@ public sealed class RuleEngine
         bool? matches = condition.Kind switch
         {
             RuleConditionKind.NameMatchesRegex => compiled.Expressions.Any(expression => MatchesRegex(expression, file.Name)),
-            RuleConditionKind.LargerThanMB => TryNumber(values[0], out var size) ? file.SizeInMB > size : (bool?)null,
-            RuleConditionKind.SmallerThanMB => TryNumber(values[0], out var size) ? file.SizeInMB < size : (bool?)null,
-            RuleConditionKind.ModifiedWithinDays => TryDays(values[0], out var days) ? file.ModifiedAt >= now.AddDays(-days) : (bool?)null,
-            RuleConditionKind.ModifiedBeforeDays => TryDays(values[0], out var days) ? file.ModifiedAt < now.AddDays(-days) : (bool?)null,
+            RuleConditionKind.LargerThanMB => TryNumber(values[0], out var size) ? file.SizeInMB > size : null,
+            RuleConditionKind.SmallerThanMB => TryNumber(values[0], out var size) ? file.SizeInMB < size : null,
+            RuleConditionKind.ModifiedWithinDays => TryDays(values[0], out var days) ? file.ModifiedAt >= now.AddDays(-days) : null,
+            RuleConditionKind.ModifiedBeforeDays => TryDays(values[0], out var days) ? file.ModifiedAt < now.AddDays(-days) : null,
             RuleConditionKind.CreatedWithinDays => TryDays(values[0], out var days)
-                && file.CreatedAt is { } createdAt ? createdAt >= now.AddDays(-days) : (bool?)null,
+                && file.CreatedAt is { } createdAt ? createdAt >= now.AddDays(-days) : null,
             RuleConditionKind.CreatedBeforeDays => TryDays(values[0], out var days)
-                && file.CreatedAt is { } createdAt ? createdAt < now.AddDays(-days) : (bool?)null,
+                && file.CreatedAt is { } createdAt ? createdAt < now.AddDays(-days) : null,
             RuleConditionKind.IsDuplicateFile => false,
             _ => values.Any(value => MatchesTextValue(value, condition.Kind, file, context))
         };
@@ -399,7 +397,7 @@ public sealed class RuleEngine
                     expanded);
             }
             case RuleActionKind.MoveToTrash:
-                return PlanTo("shell:RecycleBinFolder\\" + file.Name);
+                return PlanTo(RecycleBinFolder + "\\" + file.Name);
             case RuleActionKind.AssignLocalTag:
             {
                 var value = actionValue.Trim();
@@ -477,18 +475,18 @@ public sealed class RuleEngine
         if (effectiveTemplate == "{date}-{name}.{ext}" && stem.StartsWith(datePrefix + "-", StringComparison.Ordinal))
             return file.Path;
 
-        var useTemplate = effectiveTemplate
+        var filledTemplate = effectiveTemplate
             .Replace("{date}", datePrefix, StringComparison.Ordinal)
             .Replace("{name}", stem, StringComparison.Ordinal)
             .Replace("{ext}", file.Extension, StringComparison.Ordinal)
             .Replace("{category}", Localized(RawValueEnumConverter<FileCategory>.Raw(file.Category)), StringComparison.Ordinal);
-        var baseComponent = WindowsPath.SanitizeFileName(useTemplate);
+        var baseComponent = WindowsPath.SanitizeFileName(filledTemplate);
         var safeStem = stem.Length == 0 ? file.Name : stem;
         var safeBase = baseComponent.Length == 0 ? safeStem : baseComponent;
-        var extensionSuffix = file.Extension.Length == 0 || safeBase.EndsWith("." + file.Extension, StringComparison.OrdinalIgnoreCase)
+        var fileName = file.Extension.Length == 0 || safeBase.EndsWith("." + file.Extension, StringComparison.OrdinalIgnoreCase)
             ? safeBase
             : safeBase + "." + file.Extension;
-        return WindowsPath.Combine(WindowsPath.GetDirectoryName(file.Path), extensionSuffix);
+        return WindowsPath.Combine(WindowsPath.GetDirectoryName(file.Path), fileName);
     }
 
     public DestinationConfinement Confinement(string configuredValue, string sourceFolder)
@@ -641,11 +639,11 @@ public sealed class RuleEngine
     public string ExpandedDestination(string value, FileRecord file)
     {
         if (!ContainsDestinationVariable(value)) return value;
-        var localized = System.TimeZoneInfo.ConvertTime(file.ArrivalDate, _clock.LocalTimeZone);
+        var localArrival = System.TimeZoneInfo.ConvertTime(file.ArrivalDate, _clock.LocalTimeZone);
         var kindSegment = FileClassifier.DocumentKind(file.Extension) is { } kind ? Localized(kind) : "";
         return FillingDestinationVariables(
             value,
-            localized,
+            localArrival,
             Localized(RawValueEnumConverter<FileCategory>.Raw(file.Category)),
             kindSegment);
     }
