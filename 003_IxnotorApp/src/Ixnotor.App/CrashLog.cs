@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Ixnotor.App;
 
-/// <summary>Schrijft crashrapporten naar de lokale logmap en bewaart alleen de tien nieuwste.</summary>
+/// <summary>Writes crash reports to the local log folder and keeps only the ten newest.</summary>
 public static class CrashLog
 {
     public static void Write(string source, Exception exception, string? message = null)

@@ -2,7 +2,7 @@ using Ixnotor.Core.Localization;
 
 namespace Ixnotor.App;
 
-/// <summary>Korte helpers voor lokalisatie in code-behind.</summary>
+/// <summary>Short helpers for localization in code-behind.</summary>
 public static class L
 {
     public static IxnotorLanguage Language => App.Session?.Language ?? IxnotorLocalizer.Resolve(IxnotorLanguage.System);
