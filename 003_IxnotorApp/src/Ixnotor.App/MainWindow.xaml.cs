@@ -187,11 +187,11 @@ public sealed partial class MainWindow : Window
 
     private static RectInt32 Rect(FrameworkElement element, double scale)
     {
-        var origin = element.TransformToVisual(null)
+        var bounds = element.TransformToVisual(null)
             .TransformBounds(new Windows.Foundation.Rect(0, 0, element.ActualWidth, element.ActualHeight));
         return new RectInt32(
-            (int)Math.Round(origin.X * scale), (int)Math.Round(origin.Y * scale),
-            (int)Math.Round(origin.Width * scale), (int)Math.Round(origin.Height * scale));
+            (int)Math.Round(bounds.X * scale), (int)Math.Round(bounds.Y * scale),
+            (int)Math.Round(bounds.Width * scale), (int)Math.Round(bounds.Height * scale));
     }
 
     private void LabelChrome()

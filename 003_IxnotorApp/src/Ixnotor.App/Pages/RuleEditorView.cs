@@ -28,7 +28,7 @@ public sealed class RuleEditorView : Grid
 	string? _status;
 	readonly DispatcherQueueTimer _typing;
 	Action? _pendingText;
-	(Guid Id, int Reach, int Stopped, int Measured)? _reach;
+	(Guid Id, int Reach, int Claimed, int Measured)? _reach;
 	Guid? _reachCounting;
 	const double GutterWidth = 48.0;
 
@@ -426,10 +426,10 @@ public sealed class RuleEditorView : Grid
 				issues.Add(("info-circle", L.P("当前没有命中文件"),
 					L.P("规则结构有效，但当前扫描结果中没有文件满足条件。"),
 					"IxnotorSubtleText"));
-			if (rule.IsEnabled && reach.Reach > reach.Stopped)
+			if (rule.IsEnabled && reach.Reach > reach.Claimed)
 				issues.Add(("alert-triangle", L.P("存在优先级拦截"),
 					L.F("有 %d 个文件命中更高优先级的停止规则，当前规则不会处理这些文件。",
-						reach.Reach - reach.Stopped), "IxnotorWarning"));
+						reach.Reach - reach.Claimed), "IxnotorWarning"));
 		}
 		else if (_reachCounting != rule.Id)
 		{
