@@ -486,7 +486,7 @@ public sealed class RuleEditorView : Grid
 	}
 
 	// The structural facts, in the editor's own terms: what is missing
-	// and where, never the engine's terse "empty_condition_value".
+	// and where, never the engine's terse RuleHealthCode names.
 	static (string Heading, string Detail) Words(RuleHealthIssue issue)
 	{
 		string step() => issue.StepCount > 1
