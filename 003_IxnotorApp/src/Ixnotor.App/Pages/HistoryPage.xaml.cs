@@ -104,11 +104,10 @@ public sealed partial class HistoryPage : Page
         });
         line.Children.Add(time);
 
-        var text = Summary(batch, culture);
         var note = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
         note.Children.Add(new TextBlock
         {
-            Text = text,
+            Text = Summary(batch, culture),
             Style = Theme.TextStyle("IxnotorBody"),
             Foreground = Theme.Brush(this, batch.IsUndone ? "IxnotorSubtleText" : "IxnotorText"),
             TextTrimming = TextTrimming.CharacterEllipsis,

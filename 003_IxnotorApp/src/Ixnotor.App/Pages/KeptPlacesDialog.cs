@@ -63,10 +63,9 @@ public sealed class KeptPlacesDialog : OverlayPanel
             };
             ToolTipService.SetToolTip(remove, L.P("移除"));
             AutomationProperties.SetName(remove, L.P("移除"));
-            var guid = place.Id;
             remove.Click += (_, _) =>
             {
-                App.Session.StopKeeping(guid);
+                App.Session.StopKeeping(place.Id);
                 Fill();
             };
             Grid.SetColumn(remove, 2);
