@@ -163,7 +163,7 @@ public sealed partial class MainWindow : Window
         SettingsButton.Margin = new Thickness(0, 0, caption + 8, 0);
         TrialButton.Margin = new Thickness(0, 0,
             SettingsButton.Margin.Right + 44, 0);
-        var passthrough = new System.Collections.Generic.List<Windows.Graphics.RectInt32>
+        var passthrough = new List<RectInt32>
         {
             Rect(SectionPicker, scale),
             Rect(SettingsButton, scale),

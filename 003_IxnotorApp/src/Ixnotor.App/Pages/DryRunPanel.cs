@@ -75,14 +75,14 @@ public sealed class DryRunPanel : OverlayPanel
             {
                 list.Children.Add(Lead("… " + L.F("%d 项", _plans.Count - ShownRows)));
             }
-            body.Children.Add(new ScrollViewer { Content = list, MaxHeight = 320, VerticalScrollBarVisibility = Microsoft.UI.Xaml.Controls.ScrollBarVisibility.Auto });
+            body.Children.Add(new ScrollViewer { Content = list, MaxHeight = 320, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         }
         if (blocked > 0)
         {
             body.Children.Add(Lead(L.P("项目保护开启时，项目目录内文件只会进入 Dry Run，不会被实际执行。")));
         }
 
-        var actions = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Right, Spacing = 8, Margin = new Thickness(0, 4, 0, 0) };
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8, Margin = new Thickness(0, 4, 0, 0) };
         actions.Children.Add(Buttons.Text(this, L.P("完成"), (_, _) => Close()));
         var primary = App.Session.HasEntitlement
             ? Buttons.Primary(this, L.P("确认执行"), async (_, _) => await RunAsync(executable))
@@ -98,7 +98,7 @@ public sealed class DryRunPanel : OverlayPanel
         var row = new Grid { ColumnSpacing = 10, Padding = new Thickness(0, 4, 0, 4) };
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(18) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        row.Children.Add(new TablerIcon { Symbol = plan.IsExecutionBlocked ? "shield-half-filled" : "file", Size = 15, Foreground = Theme.Brush(this, plan.IsExecutionBlocked ? "IxnotorWarning" : "IxnotorSecondaryText"), VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Top, Margin = new Thickness(0, 2, 0, 0) });
+        row.Children.Add(new TablerIcon { Symbol = plan.IsExecutionBlocked ? "shield-half-filled" : "file", Size = 15, Foreground = Theme.Brush(this, plan.IsExecutionBlocked ? "IxnotorWarning" : "IxnotorSecondaryText"), VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 2, 0, 0) });
         var text = new StackPanel { Spacing = 1 };
         text.Children.Add(new TextBlock { Text = Ixnotor.Core.Files.WindowsPath.GetFileName(plan.SourcePath), Style = Theme.TextStyle("IxnotorBody"), Foreground = Theme.Brush(this, "IxnotorText"), TextTrimming = TextTrimming.CharacterEllipsis });
         var directory = Path.GetDirectoryName(plan.SourcePath) ?? "";

@@ -40,7 +40,7 @@ public sealed class KeptPlacesDialog : OverlayPanel
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(20) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            bool file = System.IO.File.Exists(place.Value);
+            bool file = File.Exists(place.Value);
             row.Children.Add(new TablerIcon
             {
                 Symbol = file ? "file" : "folder",

@@ -33,14 +33,14 @@ public sealed partial class OrganizingPage : Page
         if (!_quiet) App.OnUi(Render);
     }
 
-    void Quietly(System.Action change)
+    void Quietly(Action change)
     {
         _quiet = true;
         try { change(); }
         finally { _quiet = false; }
     }
 
-    static void OpenEditor(System.Guid? rule = null, bool newRule = false) => App.Window?.OpenRuleEditor(rule, newRule);
+    static void OpenEditor(Guid? rule = null, bool newRule = false) => App.Window?.OpenRuleEditor(rule, newRule);
 
     void Render()
     {
@@ -74,7 +74,7 @@ public sealed partial class OrganizingPage : Page
             var stored = PresetCatalog.IndexOfRule(session.Rules, preset.Id);
             var rule = stored >= 0 ? session.Rules[stored] : null;
             var raw = rule?.ActionValue ?? session.PresetStarter(preset.Id)?.ActionValue ?? "";
-            raw = RuleEngine.DisplayedDestination(raw, session.Language, System.DateTimeOffset.Now);
+            raw = RuleEngine.DisplayedDestination(raw, session.Language, DateTimeOffset.Now);
             var detail = raw.Length == 0 ? L.P(preset.MatchSource) : L.P(preset.MatchSource) + " → " + raw;
             bool isOn = rule?.IsEnabled ?? false;
 
@@ -145,7 +145,7 @@ public sealed partial class OrganizingPage : Page
         return condition + " → " + action;
     }
 
-    void OpensEditor(Grid row, System.Guid ruleId)
+    void OpensEditor(Grid row, Guid ruleId)
     {
         row.Tapped += (_, args) =>
         {
@@ -153,7 +153,7 @@ public sealed partial class OrganizingPage : Page
             while (source != null && source != row)
             {
                 if (source is ToggleSwitch) return;
-                source = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetParent(source);
+                source = VisualTreeHelper.GetParent(source);
             }
             OpenEditor(ruleId);
         };
@@ -184,7 +184,7 @@ public sealed partial class OrganizingPage : Page
         return button;
     }
 
-    Grid SwitchRow(string icon, string title, string detail, bool isOn, System.Action<bool> changed, bool opens = false)
+    Grid SwitchRow(string icon, string title, string detail, bool isOn, Action<bool> changed, bool opens = false)
     {
         var row = BaseRow(icon, title, detail, opens);
         var toggle = Switches.Make(this, isOn, changed, title);
@@ -246,6 +246,6 @@ public sealed partial class OrganizingPage : Page
         return row;
     }
 
-    static void AutomationName(Microsoft.UI.Xaml.DependencyObject element, string name)
+    static void AutomationName(DependencyObject element, string name)
         => Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(element, name);
 }
