@@ -132,7 +132,7 @@ public sealed class DominoBar : UserControl
         Draw();
     }
 
-    /// <summary> Emphasis changes thickness and height and hold; motion owns transform and color. </summary>
+    /// <summary> Emphasis changes thickness and height and width; motion owns transform and color. </summary>
     private void Draw()
     {
         if (_blocks.Count == 0) return;
@@ -140,11 +140,11 @@ public sealed class DominoBar : UserControl
         var slot = ActualWidth / n;                // each slot's width
         var emphasis = _emphasis;
         var thickness = 0.45 + 0.55 * emphasis;
-        var density = 2.4 + 0.8 * emphasis;
-        var hold = 3.2 + 1.8 * emphasis;
+        var restWidth = 2.4 + 0.8 * emphasis;
+        var builtWidth = 3.2 + 1.8 * emphasis;
         var height = RestHeight + 24 * emphasis;
-        var restCenter = (FullHeight - height) / 2;
-        var nearTop = restCenter + height - (2 + 3 * emphasis);
+        var bandTop = (FullHeight - height) / 2;
+        var baseline = bandTop + height - (2 + 3 * emphasis);
         var fallen = Theme.Color(this, "IxnotorBar");
         var resting = Theme.Color(this, "IxnotorSubtleText");
         var tip = Theme.Color(this, "IxnotorAccent");
@@ -156,16 +156,16 @@ public sealed class DominoBar : UserControl
             var restHeight = DominoMotion.Height(s, n) * thickness;
             var builtHeight = s == n - 1 ? slot - 2 : 2 * slot - 2;
             var blockHeight = restHeight + (builtHeight - restHeight) * eased;
-            var width = density + (hold - density) * eased;
+            var width = restWidth + (builtWidth - restWidth) * eased;
             var tilt = 90 - DominoMotion.RestTilt(s) * (1 - eased);
-            var setback = s % 2 == 0 ? 0.0 : hold + 1.2;
+            var setback = s % 2 == 0 ? 0.0 : builtWidth + 1.2;
             var hop = DominoMotion.Hop(build) * (6 + 9 * emphasis);
             var block = _blocks[s];
             block.Width = width;
             block.Height = Math.Max(1, blockHeight);
             block.Fill = new SolidColorBrush(build > 0 ? Mix(resting, tip, eased) : Mix(fallen, resting, fall));
-            Canvas.SetLeft(block, s * slot + density - width);
-            Canvas.SetTop(block, nearTop - setback * eased - hop - blockHeight);
+            Canvas.SetLeft(block, s * slot + restWidth - width);
+            Canvas.SetTop(block, baseline - setback * eased - hop - blockHeight);
             var transform = (CompositeTransform)block.RenderTransform;
             transform.CenterX = width;
             transform.CenterY = blockHeight;
