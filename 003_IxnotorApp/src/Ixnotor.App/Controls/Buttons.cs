@@ -10,7 +10,7 @@ namespace Ixnotor.App.Controls;
 /// <summary> Three sanctioned button weights, applied hard: primary | secondary | text. </summary>
 public static class Buttons
 {
-    /// <summary> Pearl fill with T900 text — the single most important action. </summary>
+    /// <summary> Pearl fill with accent text — the single most important action. </summary>
     public static Button Primary(FrameworkElement scope, string text, RoutedEventHandler click)
     {
         var button = Make(scope, text, click, "IxnotorAccent", "IxnotorAccentText",

@@ -45,8 +45,8 @@ public abstract class OverlayPanel : Grid
         Loaded += (_, _) => Rebuild();
     }
 
-    // The header's centre column: CleanupReview drops the destination
-    // quick-edit in here.
+    // The header's centre column: SettingsDialog drops its tab switch
+    // in here.
     protected virtual FrameworkElement? MakeHeaderCenter() => null;
 
     protected virtual double PanelWidth => 580;
@@ -62,7 +62,7 @@ public abstract class OverlayPanel : Grid
     // A second line under the title, shown in the icon header only.
     protected virtual string? Subtitle => null;
 
-    // Minimal manager surfaces drop the redundant in-panel "Tag Manager"
+    // Minimal surfaces drop the redundant in-panel
     // heading: the menu item has already said what this window is. The
     // header keeps its close button and any center column.
     protected virtual bool ShowsTitle => true;
@@ -140,8 +140,7 @@ public abstract class OverlayPanel : Grid
             CharacterSpacing = -17,
             Foreground = Theme.Brush(this, "IxnotorText"),
             VerticalAlignment = VerticalAlignment.Center,
-            // One line only: a long Subtitle once grew the header past 48px
-            // and squeezed the TagRail out of the panel.
+            // One line only: a long Subtitle once grew the header past 48px.
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         // Icon modals (welcome, rule editor): a badge plus a two-line
@@ -196,7 +195,7 @@ public abstract class OverlayPanel : Grid
             grid.Children.Add(heading);
         }
 
-        // IconButton's metrics (minimal tagger title refs: 28×28, glyph 14). The
+        // Compact headers take 28×28 (glyph 14). The
         // Fluent Border + a text ×
         // hover rectangle read as a badge floating below the chrome at this
         // smaller chrome size.
@@ -208,7 +207,7 @@ public abstract class OverlayPanel : Grid
             Padding = new Thickness(0),
             Background = new SolidColorBrush(Colors.Transparent),
             BorderThickness = new Thickness(0),
-            // The list row's IxnotorHover is a backdrop-~4% value; used as
+            // The list row's hover brush is a backdrop-~4% value; used as
             // a solid behind a 30px button it painted a light disc that
             // bled past the panel corner.
             // No focus ring for a mouse-opened panel (Command-Pal pattern).

@@ -77,7 +77,7 @@ public static class RuleSummary
         _ => true,
     };
 
-    // Actions whose value is a folder: NFolderField's 选择 button and its
+    // Actions whose value is a folder: the rule editor's 选择 button and its
     // inline existence check.
     public static bool PicksFolder(RuleActionKind kind) => kind switch
     {
