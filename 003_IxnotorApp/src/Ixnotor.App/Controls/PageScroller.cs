@@ -25,7 +25,7 @@ public static class PageScroller
             frame.Children.Add(footer);
         }
 
-        var content = new ScrollViewer
+        var scroller = new ScrollViewer
         {
             Content = frame,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
@@ -34,12 +34,12 @@ public static class PageScroller
         };
 
         // The frame tracks the viewport: exactly as wide, at least as tall.
-        content.SizeChanged += (_, args) =>
+        scroller.SizeChanged += (_, args) =>
         {
             frame.Width = args.NewSize.Width;
             frame.MinHeight = args.NewSize.Height;
         };
 
-        return content;
+        return scroller;
     }
 }
