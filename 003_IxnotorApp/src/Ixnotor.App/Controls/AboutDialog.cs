@@ -83,7 +83,7 @@ public sealed class AboutDialog : OverlayPanel
                     Style = Theme.TextStyle("IxnotorBody"),
                     Foreground = Theme.Brush(this, "IxnotorText"),
                 },
-                NavigateUri = new System.Uri(url),
+                NavigateUri = new Uri(url),
                 Padding = new Thickness(0),
                 MinHeight = 0,
             };
@@ -120,7 +120,7 @@ public sealed class AboutDialog : OverlayPanel
             SuggestedFileName = $"{L.P("Ixnotor 诊断")} {DateTime.Now:yyyy-MM-dd}",
         };
         saver.FileTypeChoices.Add(L.P("文本"), new List<string> { ".txt" });
-        InitializeWithWindow.Initialize(saver, WinRT.Interop.WindowNative.GetWindowHandle(App.Window));
+        InitializeWithWindow.Initialize(saver, WindowNative.GetWindowHandle(App.Window));
         var file = await saver.PickSaveFileAsync();
         if (file is null) return;
         try
@@ -141,7 +141,7 @@ public sealed class AboutDialog : OverlayPanel
         var session = App.Session;
         var license = session.License;
         var history = session.History();
-        var crashNames = System.IO.Directory.Exists(CrashLog.Folder)
+        var crashNames = Directory.Exists(CrashLog.Folder)
             ? new DirectoryInfo(CrashLog.Folder).GetFiles("crash-*.txt")
                 .OrderByDescending(f => f.Name).Take(5).Select(f => f.FullName).ToList()
             : new List<string>();
@@ -165,10 +165,10 @@ public sealed class AboutDialog : OverlayPanel
             ("onboarding completed", session.Settings.OnboardingCompleted ? "yes" : "no"),
         };
         var folders = session.Settings.Folders
-            .Select(f => new Core.Support.DiagnosticsReport.Folder(f.Path, f.IsEnabled, f.TidiesInBackground))
+            .Select(f => new DiagnosticsReport.Folder(f.Path, f.IsEnabled, f.TidiesInBackground))
             .ToList();
         var rules = session.Rules.Select(rule =>
-            new Core.Support.DiagnosticsReport.Rule(rule.Name, rule.IsEnabled,
+            new DiagnosticsReport.Rule(rule.Name, rule.IsEnabled,
                 rule.AllConditionKinds.Select(k => k.ToString())
                     .Concat(rule.ConditionGroups.Count > 0 ? new[] { $"{rule.ConditionGroups.Count} group(s)" } : Array.Empty<string>())
                     .ToList(),
@@ -181,11 +181,11 @@ public sealed class AboutDialog : OverlayPanel
             .OrderBy(g => g.Key)
             .ToList();
         var ops = history.OrderByDescending(log => log.CreatedAt).Take(50)
-            .Select(log => new Core.Support.DiagnosticsReport.Operation(log.CreatedAt,
+            .Select(log => new DiagnosticsReport.Operation(log.CreatedAt,
                 log.Outcome.ToString(), log.ExecutionOrigin.ToString(), log.ActionKind.ToString(),
                 log.RuleName, Path.GetExtension(log.SourcePath).TrimStart('.'), log.ErrorMessage))
             .ToList();
-        return Core.Support.DiagnosticsReport.Text(new Core.Support.DiagnosticsReport.Input(
+        return DiagnosticsReport.Text(new DiagnosticsReport.Input(
             generated, appVersion, os, lang,
             unclean, licText, trial,
             settings, folders, rules, exclusions,

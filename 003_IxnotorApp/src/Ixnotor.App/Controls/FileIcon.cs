@@ -17,7 +17,7 @@ public sealed class FileIcon : UserControl
     private static readonly Dictionary<string, BitmapImage> Cache = new(StringComparer.OrdinalIgnoreCase);
     private readonly Grid _root = new();
     private readonly TablerIcon _fallback = new();
-    private readonly Image _image = new() { Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform };
+    private readonly Image _image = new() { Stretch = Stretch.Uniform };
     private string? _path;
 
     public FileIcon()

@@ -61,7 +61,7 @@ public static class Glass
     /// </summary>
     public static Image Icon(string name, double size = 64) => new()
     {
-        Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri($"ms-appx:///Assets/Glass/{name}.png")),
+        Source = new BitmapImage(new Uri($"ms-appx:///Assets/Glass/{name}.png")),
         Width = size,
         Height = size,
         Stretch = Stretch.Uniform,
@@ -110,7 +110,7 @@ public static class Glass
     public static void StyleCheckBox(CheckBox box)
     {
         var resources = box.Resources;
-        var white = new SolidColorBrush(Microsoft.UI.Colors.White);
+        var white = new SolidColorBrush(Colors.White);
         var off = new SolidColorBrush(Hex(0x3DFFFFFF));
         foreach (var state in new[] { "", "PointerOver", "Pressed", "Disabled" })
         {

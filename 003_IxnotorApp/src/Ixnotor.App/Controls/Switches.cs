@@ -14,8 +14,8 @@ public static class Switches
         var toggle = new ToggleSwitch
         {
             IsOn = isOn, OnContent = "", OffContent = "",
-            MinWidth = 0, Margin = new Microsoft.UI.Xaml.Thickness(0, -3, -12, -3),
-            VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center,
+            MinWidth = 0, Margin = new Thickness(0, -3, -12, -3),
+            VerticalAlignment = VerticalAlignment.Center,
         };
         toggle.Toggled += (_, _) => changed(toggle.IsOn);
         AutomationProperties.SetName(toggle, name);

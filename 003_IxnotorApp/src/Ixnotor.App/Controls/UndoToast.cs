@@ -79,9 +79,9 @@ public sealed class UndoToast : Grid
     /// Unloaded.
     private sealed class DispatcherQueueTimerHolder
     {
-        private readonly Microsoft.UI.Dispatching.DispatcherQueueTimer _timer;
+        private readonly DispatcherQueueTimer _timer;
 
-        public DispatcherQueueTimerHolder(Microsoft.UI.Dispatching.DispatcherQueue queue, Action tick)
+        public DispatcherQueueTimerHolder(DispatcherQueue queue, Action tick)
         {
             _timer = queue.CreateTimer();
             _timer.Interval = TimeSpan.FromMilliseconds(100);
