@@ -40,8 +40,7 @@ public static class Segmented
             button.Resources["ButtonBackgroundPressed"] = Theme.Brush(scope, "IxnotorControlFill");
             button.Resources["ButtonBorderBrushPointerOver"] = Theme.Brush(scope, "IxnotorHairline");
             AutomationProperties.SetName(button, label);
-            var captured = value;
-            button.Click += (_, _) => { Refresh(captured); changed(captured); };
+            button.Click += (_, _) => { Refresh(value); changed(value); };
             segments.Add((value, button, text));
             row.Children.Add(button);
         }

@@ -338,13 +338,12 @@ public sealed class SettingsDialog : OverlayPanel
         foreach (var (value, title) in options)
         {
             var item = new ToggleMenuFlyoutItem { Text = title, IsChecked = EqualityComparer<T>.Default.Equals(value, current) };
-            var choice = value;
             item.Click += (_, _) =>
             {
-                current = choice;
+                current = value;
                 text.Text = title;
                 foreach (var sibling in menu.Items.OfType<ToggleMenuFlyoutItem>()) sibling.IsChecked = sibling == item;
-                changed(choice);
+                changed(value);
             };
             menu.Items.Add(item);
         }

@@ -144,9 +144,8 @@ public sealed partial class TidyStage : UserControl
             };
             if (Keep is { } keep)
             {
-                string path = chip.Path;
                 var item = new MenuFlyoutItem { Text = KeepTitle };
-                item.Click += (_, _) => keep(path);
+                item.Click += (_, _) => keep(chip.Path);
                 cell.Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(
                     Microsoft.UI.Colors.Transparent); // keeps the cell hit-testable
                 cell.ContextFlyout = new MenuFlyout
