@@ -11,7 +11,7 @@ namespace Ixnotor.App.Controls;
 /// directly on one Canvas.
 public sealed partial class TidyStage : UserControl
 {
-    /// The per-folder stagger step of the prototype's materialising reveal.
+    /// The spread of the chips' staggered starts in the prototype's materialising reveal.
     private const double ChipStagger = 0.7;
 
     /// One Canvas: folder tiles first, then the chip cells. Z order among
