@@ -22,7 +22,7 @@ public sealed record FileRecord
     /// <summary>File name including extension.</summary>
     public required string Name { get; init; }
 
-    /// <summary>Extension including the leading dot, e.g. <c>.png</c>. Empty for extensionless files.</summary>
+    /// <summary>Extension without the leading dot, e.g. <c>png</c>. Empty for extensionless files.</summary>
     public required string Extension { get; init; }
 
     /// <summary>Category the extension maps to at scan time.</summary>

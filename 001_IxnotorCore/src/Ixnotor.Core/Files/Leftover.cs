@@ -1,7 +1,7 @@
 namespace Ixnotor.Core.Files;
 
 /// <summary>
-/// Something Ixnotor left behind in its own quarantine folder and never cleaned
+/// Something left behind in a scanned folder and never cleaned
 /// up. What kind it is is <see cref="Kind"/>'s business, not a name in
 /// <see cref="Path"/> for anything reading this to guess from.
 /// </summary>

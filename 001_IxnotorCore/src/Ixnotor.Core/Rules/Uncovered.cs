@@ -34,7 +34,7 @@ public static class Uncovered
             counts[extension] = counts.GetValueOrDefault(extension) + 1;
         }
 
-        // A group with nothing in it can never say which rule would take it.
+        // A group without an extension can never say which rule would take it.
         return counts
             .Select(pair => new UncoveredGroup(pair.Key, pair.Value))
             .OrderByDescending(group => group.Count)
@@ -43,7 +43,7 @@ public static class Uncovered
             .ToList();
     }
 
-    /// <returns>The rule that would pick this file: a visible one first, then a hiding one.</returns>
+    /// <returns>The rule that would pick this file: an enabled one first, then a disabled one.</returns>
     public static OrganizationRule? ExistingRule(string extension, IEnumerable<OrganizationRule> rules, RuleEngine engine)
     {
         var sample = Sample(extension);
