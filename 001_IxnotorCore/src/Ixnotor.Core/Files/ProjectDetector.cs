@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 
@@ -32,7 +33,7 @@ public static class ProjectDetector
     /// <summary>工程判定构成条件——隐藏件、特定名、相对路径、扩展名、清单证据、弱关联。</summary>
     public static int Score(IProjectFolderProbe folder)
     {
-        var markers = ProjectDetector.Markers;
+        var markers = Markers;
         if (markers.StrongHiddenNames.Any(folder.Exists) || markers.StrongRelativePaths.Any(folder.Exists)) return markers.StrongScore;
 
         var names = folder.VisibleNames;
@@ -121,7 +122,7 @@ public sealed class ProjectMarkers
 
     internal static ProjectMarkers Load()
     {
-        using var stream = System.Reflection.Assembly.GetExecutingAssembly()
+        using var stream = Assembly.GetExecutingAssembly()
             .GetManifestResourceStream("Ixnotor.Core.project-markers.json")
             ?? throw new InvalidOperationException("project-markers.json is not embedded");
         using var document = JsonDocument.Parse(stream);

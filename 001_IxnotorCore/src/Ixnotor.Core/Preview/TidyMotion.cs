@@ -204,7 +204,7 @@ public static class StableNumber
 	/// <param name="reference">The largest value this counter will ever hold, e.g. the batch's total, which is known before the first file lands.</param>
 	/// <param name="culture">Which culture's digit grouping to use; defaults to the current culture, as <c>value.ToString("N0")</c> would.</param>
 	/// <returns>The padded string.</returns>
-	public static string Padded(int value, int reference, System.Globalization.CultureInfo? culture = null)
+	public static string Padded(int value, int reference, CultureInfo? culture = null)
 	{
 		culture ??= CultureInfo.CurrentCulture;
 		var formatted = value.ToString("N0", culture);

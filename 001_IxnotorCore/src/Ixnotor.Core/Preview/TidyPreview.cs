@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using Ixnotor.Core.Files;
 using Ixnotor.Core.Models;
@@ -198,7 +199,7 @@ public sealed record TidyPreview(
     /// <summary>Largest groups first, then by name.</summary>
     private static List<Group> SortGroups(IEnumerable<Group> groups) =>
         groups.OrderByDescending(group => group.Plans.Count)
-            .ThenBy(group => group.Name, StringComparer.Create(System.Globalization.CultureInfo.CurrentCulture, System.Globalization.CompareOptions.IgnoreCase))
+            .ThenBy(group => group.Name, StringComparer.Create(CultureInfo.CurrentCulture, CompareOptions.IgnoreCase))
             .ToList();
 
     /// <summary>Groups by where plans land; plans that stay in their source folder group by action instead.</summary>

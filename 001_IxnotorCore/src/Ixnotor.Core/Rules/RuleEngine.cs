@@ -639,7 +639,7 @@ public sealed class RuleEngine
     public string ExpandedDestination(string value, FileRecord file)
     {
         if (!ContainsDestinationVariable(value)) return value;
-        var localArrival = System.TimeZoneInfo.ConvertTime(file.ArrivalDate, _clock.LocalTimeZone);
+        var localArrival = TimeZoneInfo.ConvertTime(file.ArrivalDate, _clock.LocalTimeZone);
         var kindSegment = FileClassifier.DocumentKind(file.Extension) is { } kind ? Localized(kind) : "";
         return FillingDestinationVariables(
             value,

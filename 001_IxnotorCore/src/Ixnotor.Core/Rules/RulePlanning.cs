@@ -1,13 +1,18 @@
+using System.Text.Json.Serialization;
+using Ixnotor.Core.Files;
+using Ixnotor.Core.Localization;
+using Ixnotor.Core.Models;
+
 namespace Ixnotor.Core.Rules;
 
 public enum ConflictKind { ReservedByEarlierPlan, DestinationExistsOnDisk }
 
 /// <summary>目标已存在时的冲突策略。</summary>
-[System.Text.Json.Serialization.JsonConverter(typeof(Ixnotor.Core.Models.RawValueEnumConverter<ConflictStrategy>))]
+[JsonConverter(typeof(RawValueEnumConverter<ConflictStrategy>))]
 public enum ConflictStrategy
 {
-    [Ixnotor.Core.Models.RawValue("自动改名")] AutoRename,
-    [Ixnotor.Core.Models.RawValue("跳过")] Skip
+    [RawValue("自动改名")] AutoRename,
+    [RawValue("跳过")] Skip
 }
 
 /// <summary>整理计划来源。</summary>
@@ -17,11 +22,11 @@ public enum OrganizationPlanOrigin { Manual, ForegroundOnly }
 public sealed record OrganizationPlan
 {
     public Guid Id { get; init; } = Guid.NewGuid();
-    public required Ixnotor.Core.Files.FileRecord File { get; init; }
-    public Ixnotor.Core.Models.OrganizationRule? Rule { get; init; }
+    public required FileRecord File { get; init; }
+    public OrganizationRule? Rule { get; init; }
     public required string SourcePath { get; init; }
     public required string DestinationPath { get; init; }
-    public Ixnotor.Core.Models.RuleActionKind ActionKind { get; init; }
+    public RuleActionKind ActionKind { get; init; }
     public string ActionValue { get; init; } = "";
     public string Note { get; init; } = "";
     public OrganizationPlanOrigin Origin { get; init; } = OrganizationPlanOrigin.Manual;
@@ -34,14 +39,14 @@ public sealed record OrganizationPlan
 public sealed record PlanConflict(Guid PlanId, string FileName, string OriginalDestination, string ResolvedDestination, ConflictKind Kind)
 {
     /// <summary>跳过或改名时写进日志的一句话。</summary>
-    public string LocalizedDetail(ConflictStrategy strategy, Ixnotor.Core.Localization.IxnotorLanguage language) => strategy == ConflictStrategy.Skip
-        ? Ixnotor.Core.Localization.IxnotorLocalizer.Format("目标已存在，已跳过：%@", language, OriginalDestination)
-        : Ixnotor.Core.Localization.IxnotorLocalizer.Format("目标已存在，已改名为：%@", language, ResolvedDestination);
+    public string LocalizedDetail(ConflictStrategy strategy, IxnotorLanguage language) => strategy == ConflictStrategy.Skip
+        ? IxnotorLocalizer.Format("目标已存在，已跳过：%@", language, OriginalDestination)
+        : IxnotorLocalizer.Format("目标已存在，已改名为：%@", language, ResolvedDestination);
 }
 
 /// <summary>规则匹配说明：每个条件与条件组的结果。</summary>
-public sealed record RuleMatchExplanation(Ixnotor.Core.Models.RuleMatchMode MatchMode, IReadOnlyList<RuleConditionMatchResult> Conditions, IReadOnlyList<RuleConditionGroupMatchResult> Groups, bool IsMatch);
+public sealed record RuleMatchExplanation(RuleMatchMode MatchMode, IReadOnlyList<RuleConditionMatchResult> Conditions, IReadOnlyList<RuleConditionGroupMatchResult> Groups, bool IsMatch);
 
-public sealed record RuleConditionMatchResult(int Index, Ixnotor.Core.Models.RuleCondition Condition, bool IsMatch);
+public sealed record RuleConditionMatchResult(int Index, RuleCondition Condition, bool IsMatch);
 
-public sealed record RuleConditionGroupMatchResult(int Index, Ixnotor.Core.Models.RuleMatchMode MatchMode, IReadOnlyList<RuleConditionMatchResult> Conditions, bool IsMatch);
+public sealed record RuleConditionGroupMatchResult(int Index, RuleMatchMode MatchMode, IReadOnlyList<RuleConditionMatchResult> Conditions, bool IsMatch);
