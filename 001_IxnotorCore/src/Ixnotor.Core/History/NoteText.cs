@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using Ixnotor.Core.Localization;
+using Ixnotor.Core.Rules;
 
 namespace Ixnotor.Core.History;
 
@@ -98,7 +99,7 @@ public static partial class NoteText
     /// `$Recycle.Bin`.
     /// </summary>
     public static bool IsInRecycleBin(string path) =>
-        path.StartsWith(@"shell:RecycleBinFolder", StringComparison.OrdinalIgnoreCase)
+        path.StartsWith(RuleEngine.RecycleBinFolder, StringComparison.OrdinalIgnoreCase)
         || path.Replace('/', '\\').Contains(@"\$Recycle.Bin\", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
