@@ -83,12 +83,12 @@ public static class ConsolePlacement
             {
                 var frame = art.Frame(dock, onRight);
                 var covered = new List<int>();
-                var lifted = frame with { Height = frame.Height + lane };
-                if (!usable.Any(area => area.Contains(lifted))) continue;
+                var withLane = frame with { Height = frame.Height + lane };
+                if (!usable.Any(area => area.Contains(withLane))) continue;
 
                 for (var i = 0; i < footprints.Length; i++)
                 {
-                    if (footprints[i].Intersects(lifted)) covered.Add(i);
+                    if (footprints[i].Intersects(withLane)) covered.Add(i);
                     // A candidate covering as many icons as the best so far cannot win.
                     if (covered.Count >= (best?.Covered.Count ?? int.MaxValue)) { covered = null!; break; }
                 }
