@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 namespace Ixnotor.Core.Robot;
 
 public readonly record struct GridMove(string Id, int X, int Y);
