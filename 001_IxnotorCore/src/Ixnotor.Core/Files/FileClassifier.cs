@@ -1,7 +1,7 @@
 using Ixnotor.Core.Models;
 namespace Ixnotor.Core.Files;
 
-/// <summary>桌面样本整理里用到的文件判断规则。</summary>
+/// <summary>扫描与整理时用到的文件判断规则。</summary>
 public static class FileClassifier
 {
     public static readonly IReadOnlySet<string> SkippedDirectoryNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)

@@ -56,7 +56,7 @@ public static partial class IxnotorLocalizer
 
     public static string Text(string key, IxnotorLanguage language)
     {
-        // Windows 侧文案微调优先（keyOverrides 段）
+        // Windows 侧文案微调优先（读 windows-overrides.json 的 keys 段）
         if (Table.Value.KeyOverrides.TryGetValue(key, out var windowsOverride) &&
             (windowsOverride.GetValueOrDefault(Code(language)) ?? windowsOverride.GetValueOrDefault("en")) is { } overridden)
         {
