@@ -60,14 +60,14 @@ public static class PresetCatalog
             return list;
         }
 
-        if (!enabled || starter() is not { } preset)
+        if (!enabled || starter() is not { } starterRule)
         {
             return list;
         }
 
         var position = All.ToList().FindIndex(item => item.Id == presetId);
         var insertAt = list.FindIndex(other => All.ToList().FindIndex(item => item.Id == other.PresetId) > position);
-        list.Insert(insertAt < 0 ? list.Count : insertAt, preset with { IsEnabled = true, PresetId = presetId });
+        list.Insert(insertAt < 0 ? list.Count : insertAt, starterRule with { IsEnabled = true, PresetId = presetId });
         return list;
     }
 
