@@ -703,7 +703,7 @@ public sealed partial class IxnotorSession : IDisposable
                 FolderPath = item.RootPath
             },
             SourcePath = item.Path,
-            DestinationPath = "shell:RecycleBinFolder\\" + item.Name,
+            DestinationPath = RuleEngine.RecycleBinFolder + "\\" + item.Name,
             ActionKind = RuleActionKind.MoveToTrash,
             Note = note
         };
