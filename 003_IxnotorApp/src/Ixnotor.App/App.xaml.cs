@@ -248,7 +248,7 @@ public partial class App : Application {
                 break;
             case IxnotorUrl.Action.Monitor:
                 if (url.Paths.Count > 0) {
-                    foreach (var folder in url.Paths.Where(System.IO.Directory.Exists)) session.AddFolder(folder);
+                    foreach (var folder in url.Paths.Where(Directory.Exists)) session.AddFolder(folder);
                     Window?.ShowFromTray(1);
                     return;
                 }

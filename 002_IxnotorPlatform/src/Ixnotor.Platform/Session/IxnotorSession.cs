@@ -30,7 +30,7 @@ public sealed partial class IxnotorSession : IDisposable
     private readonly SessionPaths _paths;
     private readonly OperationLedger _ledger;
     private readonly FileScanner _scanner;
-    private readonly Ixnotor.Core.History.LocalTagBook _tags;
+    private readonly LocalTagBook _tags;
     private readonly FolderWatcher _watcher;
     private readonly TimeProvider _clock;
     private readonly ILicenseService _licenses;
@@ -85,7 +85,7 @@ public sealed partial class IxnotorSession : IDisposable
 
         // Rules saved by an older build gain the document-kind folder from the shipped presets.
         IReadOnlyList<OrganizationRule>? refreshed =
-            Ixnotor.Core.Rules.PresetRestore.WithDocumentKindFolder(Rules, ShippedPresets());
+            PresetRestore.WithDocumentKindFolder(Rules, ShippedPresets());
         if (refreshed is not null)
         {
             Rules = refreshed;
@@ -110,7 +110,7 @@ public sealed partial class IxnotorSession : IDisposable
 
     // MARK: Settings and rules
 
-    public Ixnotor.Core.Localization.IxnotorLanguage Language => IxnotorLocalizer.Resolve(Settings.Language);
+    public IxnotorLanguage Language => IxnotorLocalizer.Resolve(Settings.Language);
 
     /// <summary>Watched folders that aren't paused.</summary>
     public IEnumerable<WatchedFolder> EnabledFolders => Settings.Folders.Where(folder => folder.IsEnabled);
@@ -204,10 +204,10 @@ public sealed partial class IxnotorSession : IDisposable
     private bool RelocalizeBuiltInRules()
     {
         List<string> roots = Settings.Folders.Select(folder => folder.Path).ToList();
-        IReadOnlyList<OrganizationRule>? relocalized = Ixnotor.Core.Rules.PresetRestore.Relocalized(
+        IReadOnlyList<OrganizationRule>? relocalized = PresetRestore.Relocalized(
             Rules, ShippedPresets(), Language, destination =>
             {
-                string folder = Ixnotor.Core.Rules.PresetRestore.FixedFolder(destination);
+                string folder = PresetRestore.FixedFolder(destination);
                 if (folder.Length == 0) return false;
                 if (Path.IsPathRooted(folder)) return Directory.Exists(folder);
                 return roots.Any(root => Directory.Exists(Path.Combine(root, folder.Replace('/', '\\'))));
@@ -580,8 +580,8 @@ public sealed partial class IxnotorSession : IDisposable
     {
         OrganizationRule? builtIn = BuiltInVersion(rule);
         return builtIn is not null &&
-               Ixnotor.Core.Rules.PresetRestore.IsModified(rule, builtIn) &&
-               Ixnotor.Core.Rules.PresetRestore.ShippedLanguage(rule, ShippedPresets()) is null;
+               PresetRestore.IsModified(rule, builtIn) &&
+               PresetRestore.ShippedLanguage(rule, ShippedPresets()) is null;
     }
 
     public void RestoreDefault(Guid ruleId)
@@ -590,7 +590,7 @@ public sealed partial class IxnotorSession : IDisposable
         if (rule is null) return;
         OrganizationRule? starter = BuiltInVersion(rule);
         if (starter is null) return;
-        UpdateRule(ruleId, _ => Ixnotor.Core.Rules.PresetRestore.Restored(rule, starter));
+        UpdateRule(ruleId, _ => PresetRestore.Restored(rule, starter));
     }
 
     public IReadOnlyList<TidyPreview> Previews(IReadOnlyList<OrganizationPlan> plans) =>
