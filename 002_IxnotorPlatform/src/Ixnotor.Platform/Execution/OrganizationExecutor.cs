@@ -155,10 +155,10 @@ public sealed class OrganizationExecutor
         {
             case UndoStepKind.MoveBack:
                 RequireFile(step.From);
-                var restoredName = FreePath(step.To);
-                Directory.CreateDirectory(WindowsPath.GetDirectoryName(restoredName));
-                File.Move(step.From, restoredName, overwrite: false);
-                return restoredName;
+                var restoredPath = FreePath(step.To);
+                Directory.CreateDirectory(WindowsPath.GetDirectoryName(restoredPath));
+                File.Move(step.From, restoredPath, overwrite: false);
+                return restoredPath;
             case UndoStepKind.RestoreFromRecycleBin:
                 return RecycleBin.Restore(step.From, step.To);
             case UndoStepKind.RecycleCopy:

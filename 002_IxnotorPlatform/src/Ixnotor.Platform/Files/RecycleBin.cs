@@ -175,8 +175,8 @@ public static class RecycleBin
         {
             if (data.Length < 28)
                 return null;
-            int characters = Math.Min(BitConverter.ToInt32(data, 24) * 2, data.Length - 28);
-            originalPath = Encoding.Unicode.GetString(data, 28, characters).TrimEnd('\0');
+            int byteCount = Math.Min(BitConverter.ToInt32(data, 24) * 2, data.Length - 28);
+            originalPath = Encoding.Unicode.GetString(data, 28, byteCount).TrimEnd('\0');
         }
         else
         {
