@@ -611,7 +611,7 @@ internal static class ScreenshotTour
         RenderTargetBitmap bitmap = new();
         await bitmap.RenderAsync(root);
         byte[] pixels = (await bitmap.GetPixelsAsync()).ToArray();
-        double scale = 96.0 * (root.XamlRoot?.RasterizationScale ?? 1);
+        double dpi = 96.0 * (root.XamlRoot?.RasterizationScale ?? 1);
         await using FileStream output = File.Create(Path.Combine(folder, file));
         BitmapEncoder encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, output.AsRandomAccessStream());
         encoder.SetPixelData(
@@ -619,8 +619,8 @@ internal static class ScreenshotTour
             Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied,
             (uint)bitmap.PixelWidth,
             (uint)bitmap.PixelHeight,
-            scale,
-            scale,
+            dpi,
+            dpi,
             pixels);
         await encoder.FlushAsync();
     }

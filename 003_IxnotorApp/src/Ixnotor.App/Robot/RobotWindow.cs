@@ -71,14 +71,14 @@ internal sealed class RobotWindow : Window
     private sealed class ClearBackdrop : SystemBackdrop
     {
         private static Windows.UI.Composition.Compositor? _compositor;
-        private static nint _queue;
+        private static nint _queueController;
 
         protected override void OnTargetConnected(ICompositionSupportsSystemBackdrop target, XamlRoot root)
         {
             base.OnTargetConnected(target, root);
             // 系统合成器要求本线程有 Windows.System 的 DispatcherQueue。
             if (_compositor is null && Windows.System.DispatcherQueue.GetForCurrentThread() is null)
-                CreateDispatcherQueueController(new QueueOptions { Size = Marshal.SizeOf<QueueOptions>(), ThreadType = 2, Apartment = 2 }, out _queue);
+                CreateDispatcherQueueController(new QueueOptions { Size = Marshal.SizeOf<QueueOptions>(), ThreadType = 2, Apartment = 2 }, out _queueController);
             _compositor ??= new Windows.UI.Composition.Compositor();
             target.SystemBackdrop = _compositor.CreateColorBrush(Windows.UI.Color.FromArgb(0, 0, 0, 0));
         }
