@@ -7,9 +7,9 @@ using Ixnotor.Core.Localization;
 
 namespace Ixnotor.App;
 
-// Owl colors live in XAML theme dictionaries, the same keys in both the Light
+// Ixnotor's colors live in XAML theme dictionaries, the same keys in both the Light
 // and the Dark dictionary. XAML only resolves {ThemeResource} against ancestor
-// context, so surfaces paint their owl colors in C# via the scope's actual
+// context, so surfaces paint their colors in C# via the scope's actual
 // theme, falling back to the application resources.
 public static class Theme
 {

@@ -29,10 +29,9 @@ public sealed record AppSettings
     public bool BackgroundAutomationEnabled { get; init; } = true;
     public bool OnboardingCompleted { get; init; }
 
-    /// <summary>Folders directly on the Desktop that, when the proposal is drawn open, you've
-    /// said are not project folders: full names, case-insensitive, and (from the settings page)
-    /// volume-agnostic; see <see cref="DesktopProposal"/>. Saved when you check "don't ask
-    /// again" on a group of them.</summary>
+    /// <summary>Folders you've said are not project folders: full names, case-insensitive, and
+    /// (from the settings page) volume-agnostic. Saved when you say that a folder whose files
+    /// were skipped as a project's is not a project.</summary>
     public IReadOnlyList<string> NotProjectFolders { get; init; } = [];
 
     public LicenseState License { get; init; } = LicenseState.Inactive;
@@ -50,8 +49,8 @@ public sealed record AppSettings
     /// session that loses its window position (it just stays as it last was).</summary>
     public bool RobotHasRun { get; init; }
 
-    /// <summary>Should a robot-led tidy also sort your desktop's loose files into Location
-    /// folders? A robot-only option (the tray's folder tidying never touches the desktop). Off
+    /// <summary>Should a robot-led tidy also line your desktop's icons up in the grid
+    /// afterwards? A robot-only option (the tray's folder tidying never touches the desktop). Off
     /// by default: nothing is rearranged until you ask.</summary>
     public bool RobotArrangesIcons { get; init; }
     public bool RobotArrangeConfirmed { get; init; }
