@@ -91,10 +91,8 @@ public sealed record AppSettings
     [System.Text.Json.Serialization.JsonIgnore]
     public RobotSchedule RobotSchedule => new(RobotScheduleMinute, RobotScheduleDays);
 
-    /// <summary>Per-folder: file types your rules don't cover that you've agreed to pass by
-    /// (kept as-is and out of the review). Copy and Move only; Cleanup's Ignore covers it
-    /// (it never prompts). Downloads fills it per folder; Desktop keys off the per-folder
-    /// <see cref="NotProjectFolders"/> decision instead, so its list stays empty.</summary>
+    /// <summary>File types your rules don't cover that you've agreed to pass by
+    /// (kept as-is and out of the review).</summary>
     public IReadOnlyList<string> IgnoredUncoveredExtensions { get; init; } = [];
 
     /// <summary>Per-folder: leftover names (.localized, DS_Store, ...) you've left behind and don't
