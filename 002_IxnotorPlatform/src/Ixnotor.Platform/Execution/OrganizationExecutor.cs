@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using Ixnotor.Core.Files;
 using Ixnotor.Core.History;
 using Ixnotor.Core.Localization;
@@ -99,9 +100,9 @@ public sealed class OrganizationExecutor
                 RequireFile(source);
                 var compressedDestination = FreePath(plan.DestinationPath);
                 Directory.CreateDirectory(WindowsPath.GetDirectoryName(compressedDestination));
-                using (var archive = System.IO.Compression.ZipFile.Open(compressedDestination, System.IO.Compression.ZipArchiveMode.Create))
+                using (var archive = ZipFile.Open(compressedDestination, ZipArchiveMode.Create))
                 {
-                    System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(archive, source, WindowsPath.GetFileName(source), System.IO.Compression.CompressionLevel.Optimal);
+                    archive.CreateEntryFromFile(source, WindowsPath.GetFileName(source), CompressionLevel.Optimal);
                 }
 
                 return compressedDestination;

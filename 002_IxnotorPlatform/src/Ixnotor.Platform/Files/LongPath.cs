@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Ixnotor.Core.Files;
 
 namespace Ixnotor.Platform.Files;
 
@@ -6,12 +7,12 @@ public static partial class LongPath
 {
     public static string Of(string path)
     {
-        var normalized = Ixnotor.Core.Files.WindowsPath.Normalize(path);
+        var normalized = WindowsPath.Normalize(path);
         if (!OperatingSystem.IsWindows()) return normalized;
         var buffer = new char[1024];
         var length = GetLongPathNameW(normalized, buffer, (uint)buffer.Length);
         if (length == 0 || length >= buffer.Length) return normalized;
-        return Ixnotor.Core.Files.WindowsPath.Normalize(new string(buffer, 0, (int)length));
+        return WindowsPath.Normalize(new string(buffer, 0, (int)length));
     }
 
     [LibraryImport("kernel32.dll", EntryPoint = "GetLongPathNameW", StringMarshalling = StringMarshalling.Utf16)]
