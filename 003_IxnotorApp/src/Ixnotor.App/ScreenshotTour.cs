@@ -48,8 +48,7 @@ internal static class ScreenshotTour
 
     public static IxnotorSession CreateSession(string presetsFolder)
     {
-        string temp = Path.GetTempPath();
-        string target = Path.Combine(temp, $"ixnotor-screenshots-{Language}-{(DemoFolder is null ? "empty" : "demo")}");
+        string target = Path.Combine(Path.GetTempPath(), $"ixnotor-screenshots-{Language}-{(DemoFolder is null ? "empty" : "demo")}");
         if (Directory.Exists(target))
         {
             Directory.Delete(target, recursive: true);

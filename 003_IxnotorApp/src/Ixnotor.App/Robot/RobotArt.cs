@@ -87,10 +87,10 @@ public static class RobotArt
                 }
                 if (DesktopIcons.Read() is { } snapshot)
                 {
-                    float x = (float)(width / area.Width), y = (float)(height / area.Height);
+                    float scaleX = (float)(width / area.Width), scaleY = (float)(height / area.Height);
                     using var mark = new SolidBrush(Color.FromArgb(200, 255, 255, 255));
                     foreach (var icon in snapshot.Icons)
-                        graphics.FillRectangle(mark, (float)(icon.X - area.X) * x, (float)(icon.Y - area.Y) * y, snapshot.IconSize * x, snapshot.IconSize * y);
+                        graphics.FillRectangle(mark, (float)(icon.X - area.X) * scaleX, (float)(icon.Y - area.Y) * scaleY, snapshot.IconSize * scaleX, snapshot.IconSize * scaleY);
                 }
             }
         }
