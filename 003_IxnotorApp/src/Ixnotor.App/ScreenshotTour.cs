@@ -614,8 +614,8 @@ internal static class ScreenshotTour
         await using FileStream output = File.Create(Path.Combine(folder, file));
         BitmapEncoder encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, output.AsRandomAccessStream());
         encoder.SetPixelData(
-            Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
-            Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied,
+            BitmapPixelFormat.Bgra8,
+            BitmapAlphaMode.Premultiplied,
             (uint)bitmap.PixelWidth,
             (uint)bitmap.PixelHeight,
             dpi,
