@@ -34,17 +34,17 @@ public static class ZoneIdentifier
 
     public static string? Parse(string content)
     {
-        string? host = null;
+        string? hostUrl = null;
         string? referrer = null;
         foreach (string line in content.Split('\n'))
         {
             string entry = line.Trim();
             if (entry.StartsWith("HostUrl=", StringComparison.OrdinalIgnoreCase))
-                host = entry["HostUrl=".Length..];
+                hostUrl = entry["HostUrl=".Length..];
             else if (entry.StartsWith("ReferrerUrl=", StringComparison.OrdinalIgnoreCase))
                 referrer = entry["ReferrerUrl=".Length..];
         }
-        string? url = string.IsNullOrWhiteSpace(host) || host == "about:internet" ? referrer : host;
+        string? url = string.IsNullOrWhiteSpace(hostUrl) || hostUrl == "about:internet" ? referrer : hostUrl;
         return string.IsNullOrWhiteSpace(url) ? null : url;
     }
 }
