@@ -95,8 +95,8 @@ public sealed record AppSettings
     /// (kept as-is and out of the review).</summary>
     public IReadOnlyList<string> IgnoredUncoveredExtensions { get; init; } = [];
 
-    /// <summary>Per-folder: leftover names (.localized, DS_Store, ...) you've left behind and don't
-    /// want reviewed again; an exact name also stops your desktop prompting about it.</summary>
+    /// <summary>Leftovers you've left behind and don't want reviewed again, by full path
+    /// (normalized, upper-case).</summary>
     public IReadOnlyList<string> IgnoredLeftovers { get; init; } = [];
 
     public static AppSettings Load(string path)
