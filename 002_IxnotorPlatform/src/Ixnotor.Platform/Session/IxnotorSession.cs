@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Microsoft.Win32;
 using Ixnotor.Core.Files;
 using Ixnotor.Core.History;
 using Ixnotor.Core.Licensing;
