@@ -48,8 +48,7 @@ internal static class ScreenshotTour
 
     public static IxnotorSession CreateSession(string presetsFolder)
     {
-        string temp = Path.GetTempPath();
-        string target = Path.Combine(temp, $"ixnotor-screenshots-{Language}-{(DemoFolder is null ? "empty" : "demo")}");
+        string target = Path.Combine(Path.GetTempPath(), $"ixnotor-screenshots-{Language}-{(DemoFolder is null ? "empty" : "demo")}");
         if (Directory.Exists(target))
         {
             Directory.Delete(target, recursive: true);
@@ -611,16 +610,16 @@ internal static class ScreenshotTour
         RenderTargetBitmap bitmap = new();
         await bitmap.RenderAsync(root);
         byte[] pixels = (await bitmap.GetPixelsAsync()).ToArray();
-        double scale = 96.0 * (root.XamlRoot?.RasterizationScale ?? 1);
+        double dpi = 96.0 * (root.XamlRoot?.RasterizationScale ?? 1);
         await using FileStream output = File.Create(Path.Combine(folder, file));
         BitmapEncoder encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, output.AsRandomAccessStream());
         encoder.SetPixelData(
-            Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
-            Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied,
+            BitmapPixelFormat.Bgra8,
+            BitmapAlphaMode.Premultiplied,
             (uint)bitmap.PixelWidth,
             (uint)bitmap.PixelHeight,
-            scale,
-            scale,
+            dpi,
+            dpi,
             pixels);
         await encoder.FlushAsync();
     }

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using Ixnotor.Core.Files;
 using Ixnotor.Core.History;
 using Ixnotor.Core.Localization;
@@ -99,9 +100,9 @@ public sealed class OrganizationExecutor
                 RequireFile(source);
                 var compressedDestination = FreePath(plan.DestinationPath);
                 Directory.CreateDirectory(WindowsPath.GetDirectoryName(compressedDestination));
-                using (var archive = System.IO.Compression.ZipFile.Open(compressedDestination, System.IO.Compression.ZipArchiveMode.Create))
+                using (var archive = ZipFile.Open(compressedDestination, ZipArchiveMode.Create))
                 {
-                    System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(archive, source, WindowsPath.GetFileName(source), System.IO.Compression.CompressionLevel.Optimal);
+                    archive.CreateEntryFromFile(source, WindowsPath.GetFileName(source), CompressionLevel.Optimal);
                 }
 
                 return compressedDestination;
@@ -155,10 +156,10 @@ public sealed class OrganizationExecutor
         {
             case UndoStepKind.MoveBack:
                 RequireFile(step.From);
-                var restoredName = FreePath(step.To);
-                Directory.CreateDirectory(WindowsPath.GetDirectoryName(restoredName));
-                File.Move(step.From, restoredName, overwrite: false);
-                return restoredName;
+                var restoredPath = FreePath(step.To);
+                Directory.CreateDirectory(WindowsPath.GetDirectoryName(restoredPath));
+                File.Move(step.From, restoredPath, overwrite: false);
+                return restoredPath;
             case UndoStepKind.RestoreFromRecycleBin:
                 return RecycleBin.Restore(step.From, step.To);
             case UndoStepKind.RecycleCopy:
