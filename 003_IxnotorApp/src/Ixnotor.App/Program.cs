@@ -28,7 +28,7 @@ public static class Program {
 				if (Instance.Send(args.Length == 0 ? ["--show"] : args, 3)) {
 					return;
 				}
-				if (!Instance.TakeOver(TimeSpan.FromSeconds(8)) ) {
+				if (!Instance.TakeOver(TimeSpan.FromSeconds(8))) {
 					CrashLog.Write("single-instance", null, "Another Ixnotor is running but did not answer; this launch (" + string.Join(' ', args) + ") was dropped. End the old Ixnotor.exe in Task Manager if it stays unresponsive.");
 					Instance.Dispose();
 
