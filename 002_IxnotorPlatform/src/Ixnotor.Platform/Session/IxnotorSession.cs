@@ -559,7 +559,7 @@ public sealed partial class IxnotorSession : IDisposable
         return Engine(duplicates, content).BuildPlans(files, rule, Exclusions, rules, false, cancellationToken);
     }
 
-    public (int, int, int) RuleReach(Guid ruleId, CancellationToken cancellationToken = default)
+    public (int Reach, int Claimed, int Measured) RuleReach(Guid ruleId, CancellationToken cancellationToken = default)
     {
         OrganizationRule? rule = Rules.FirstOrDefault(candidate => candidate.Id == ruleId);
         if (rule is null) return (0, 0, 0);

@@ -441,8 +441,8 @@ public sealed class RuleEditorView : Grid
 					_reachCounting = null;
 					if (task.IsCompletedSuccessfully && _open == subject)
 					{
-						_reach = (subject, task.Result.Item1,
-							task.Result.Item2, task.Result.Item3);
+						_reach = (subject, task.Result.Reach,
+							task.Result.Claimed, task.Result.Measured);
 						Render();
 					}
 				}));
